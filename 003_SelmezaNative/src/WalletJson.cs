@@ -1,0 +1,6 @@
+using System.Text.Json.Serialization;
+
+namespace Selmeza.Native;
+
+[JsonSerializable(typeof(Wallet))]
+internal partial class WalletJson : JsonSerializerContext;
