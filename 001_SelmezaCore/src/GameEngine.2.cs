@@ -202,7 +202,7 @@ public static partial class GameEngine
     static bool PawnExists(GameState state, int id) => OrderedTiles(state).Any(t =>
         t.Unit?.SourceId == id || t.Unit?.DisguiseSource == id ||
         t.BuildingSourceId == id || t.FeatureSourceId == id || t.Objects.Any(o => o.SourceId == id));
-    static void RecordDefeatedPawn(GameState state, int? id, int? by)
+    static void RecordDefeatedPawn(GameState state, int? id, int? by = null)
     { if (id is { } source) state.DefeatedPawns[source] = new() { By = by, Round = state.Round }; }
     static void UpdateWinner(GameState state, int actor)
     {

@@ -8,6 +8,7 @@ public static partial class GameEngine
     internal static GameState CreateGame(GameOptions options, JsonObject? konkr)
     {
         options ??= new GameOptions();
+        options.Humans ??= [0];
         var playerCount = Math.Clamp(options.PlayerCount, 2, MaxPlayers);
         var state = new GameState { Seed = options.Seed, Map = options.Map, Players = MapCatalog.Factions().Take(playerCount).ToList() };
         foreach (var player in state.Players) player.Kind = options.Humans.Contains(player.Id) ? "human" : "bot";
@@ -52,7 +53,7 @@ public static partial class GameEngine
             if (generatedProcedural && embedded is null)
             {
                 // Sizes that are not known fall back to 27 by 19.
-                var dimensions = ProceduralMaps.Sizes.GetValueOrDefault(options.Size, (27, 19));
+                var dimensions = ProceduralMaps.Sizes.GetValueOrDefault(options.Size ?? "", (Width: 27, Height: 19));
                 var generated = ProceduralMaps.Generate(options.Seed, dimensions.Item1, dimensions.Item2, playerCount, options.ForestPercent, options.TownsPerFaction, options.ScatteredClaims, options.IonStorms, options.StellarHarvesters, options.Cargo);
                 embedded = generated.Data;
                 mapName = generated.Name;

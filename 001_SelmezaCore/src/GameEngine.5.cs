@@ -32,15 +32,11 @@ owner[region!.GetValue<int>()] = ids.TryGetValue((int)faction["id"]!, out var pl
 var colors = MapCatalog.Factions();
 state.Players = ordered.Select((faction, index) => new Player {
 Id = index,
-KonkrId = (int)faction!["id"]!,
+SourceFactionId = (int)faction!["id"]!,
 Name = faction["name"]!.GetValue<string>(),
-Color = colors[index % colors.Length],
-Human = humans.Contains(index),
-Gold = 0,
-Income = 0,
-Upkeep = 0,
-LeaderType = faction["leader"]?["type"]?.GetValue<string>() ?? (humans.Contains(index) ? "hero" : "bandit"),
-LeaderName = faction["leader"]?["name"]?.GetValue<string>(),
+Color = colors[index % colors.Count].Color,
+Dark = colors[index % colors.Count].Dark,
+Kind = humans.Contains(index) ? "human" : "bot",
 Persona = faction["ai"]?["persona"]?.DeepClone()
 }).ToList();
 foreach (var player in state.Players) if (player.AiPersonality is null && player.Persona is JsonValue persona && persona.TryGetValue<string>(out var name) && name == "goose") player.AiPersonality = new Dictionary<string, double> { ["daring"] = 1, ["ambitious"] = 0, ["combative"] = 1, ["attackSkill"] = 0.1, ["defenseSkill"] = 0, ["honorable"] = 1, ["thrifty"] = 0.5 };
@@ -137,9 +133,9 @@ Id = province.Id, Owner = province.Owner, TileIds = province.Tiles.Select(tile =
 }).ToList(),
 FortifiedTiles = FortifiedTiles(state),
 Defense = OrderedTiles(state).ToDictionary(tile => tile.Id, tile => ProtectingPath(state, tile.Id, new HashSet<string>(StringComparer.Ordinal), new Dictionary<string, int>(StringComparer.Ordinal)), StringComparer.Ordinal),
-PlayerStats = state.Players.ToDictionary(player => player.Id, player => new PlayerStatistics { Towns = provinces.Where(province => province.Owner == player.Id).Sum(province => province.Towns.Count), Provinces = provinces.Count(province => province.Owner == player.Id), Tiles = state.Tiles.Values.Count(tile => tile.Owner == player.Id), Units = state.Tiles.Values.Count(tile => tile.Owner == player.Id && tile.Unit is not null) }),
+PlayerStats = state.Players.ToDictionary(player => player.Id, player => new PlayerStatistics { Towns = provinces.Where(province => province.Owner == player.Id).Sum(province => province.Towns.Count), Provinces = provinces.Count(province => province.Owner == player.Id), Land = state.Tiles.Values.Count(tile => tile.Owner == player.Id), Units = state.Tiles.Values.Count(tile => tile.Owner == player.Id && tile.Unit is not null) }),
 UnitRoster = UnitRoster(state),
-Structures = new[] { "tower", "town", "present" }.ToDictionary(type => type, type => StructureDefinition(state, type)),
+Structures = new[] { "tower", "town", "present" }.ToDictionary(type => type, type => StructureRules(state, type)),
 AvailableActions = ["move", "recruit", "tower", "endTurn", "undo", "surrender"],
 LegalTargets = from is null ? [] : LegalTargets(state, from, selectedProvince),
 LegalDeployments = provinceId is null ? [] : LegalDeployments(state, provinceId, level, deploymentType, provinces),
@@ -158,13 +154,13 @@ var ownProvince = tile.Owner.HasValue ? provinces.FirstOrDefault(province => pro
 // don't own it.
 var victories = state.Players.Select(player => player.Id).Where(owner => owner != tile.Owner && GetProvinces(state, owner).Any(province => province.ContainsTile(tile.Id))).ToList();
 var defeats = state.Players.Select(player => player.Id).Where(owner => owner != tile.Owner && provinces.Any(province => province.Towns.Count == 0 && province.Owner == owner && province.ContainsTile(tile.Id))).ToList();
-return new TileDetails { Id = tile.Id, Fortified = FortifiedTiles(state).Contains(tile.Id), Defense = !tile.Owner.HasValue || !unconnected.Contains(tile.Id) ? ProtectingPath(state, tile.Id, new HashSet<string>(StringComparer.Ordinal), new Dictionary<string, int>(StringComparer.Ordinal)) : 0,
+return new TileDetails { Id = tile.Id, Fortified = FortifiedTiles(state).ContainsKey(tile.Id), Defense = !tile.Owner.HasValue || !unconnected.Contains(tile.Id) ? ProtectingPath(state, tile.Id, new HashSet<string>(StringComparer.Ordinal), new Dictionary<string, int>(StringComparer.Ordinal)) : 0,
 VictoryProvinceIds = victories.SelectMany(owner => GetProvinces(state, owner).Where(province => province.ContainsTile(tile.Id)).Select(province => province.Id)).ToList(), DefeatProvinceIds = defeats.SelectMany(owner => provinces.Where(province => province.Towns.Count == 0 && province.Owner == owner && province.ContainsTile(tile.Id)).Select(province => province.Id)).ToList(),
 CanDefendIds = ownProvince?.Tiles.Where(defender => defender.Unit is not null && (UnitDefenseBonus(defender.Unit, tile.Building) > 0 || Adjacent(defender, tile))).Select(defender => defender.Id).ToList() ?? [],
 DefenseBonus = tile.Unit is null ? 0 : UnitDefenseBonus(tile.Unit, tile.Building),
 AttackChances = defeats.Select(owner => state.Players.First(player => player.Id == owner)).Where(target => HasPlugin(state, "chance-of-capture")).SelectMany(target => ProvinceLevelsAndTotal(GetProvinces(state, target.Id).Where(province => province.ContainsTile(tile.Id) && province.Towns.Count == 0), tile.Id) is var (levels, total) ? Enum.GetValues<UnitType>().Where(level => levels.ContainsKey(level) && levels[level] > levels.GetValueOrDefault(CaptureLevel(tile.Unit, level)) + 1).Select(level => new CaptureChance { Player = target.Id, Level = (int)level, Chance = CaptureChance(tile.Unit, total, level) }) : []).OrderBy(chance => chance.Player).ThenBy(chance => chance.Level).ToList()
 }; }, StringComparer.Ordinal);
-result.Diplomacy = state.Players.ToDictionary(viewer => viewer.Id, viewer => state.Players.Where(other => other.Id != viewer.Id).ToDictionary(other => other.Id, other => DiplomaticAttitude(state, viewer.Id, other.Id)));
+result.Diplomacy = state.Players.ToDictionary(viewer => viewer.Id, viewer => state.Players.Where(other => other.Id != viewer.Id).ToDictionary(other => other.Id, other => DescribeAttitude(state, other.Id, viewer.Id)));
 result.WinningPlayerIds = state.Players.Where(player => Won(state, player.Id)).Select(player => player.Id).ToList();
 result.DefeatedPlayerIds = state.Players.Where(player => SurrendersByDefeat(state, player)).Select(player => player.Id).ToList();
 bool spoiled;

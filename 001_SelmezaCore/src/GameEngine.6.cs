@@ -414,8 +414,8 @@ public static partial class GameEngine
             var owner = pirate.Owner;
             FoundCamp(state, pirate);
             bases++;
-            if (owner == null) AddLog(state, "rules.log.pirates_base_unclaimed", [], owner, public_: false);
-            else AddLog(state, "rules.log.pirates_base_seized", [FactionName(state, owner.Value)], owner, public_: false);
+            if (owner == null) AddLog(state, "rules.log.pirates_base_unclaimed", [], owner, neutral: false);
+            else AddLog(state, "rules.log.pirates_base_seized", [FactionName(state, owner.Value)], owner, neutral: false);
         }
     }
 

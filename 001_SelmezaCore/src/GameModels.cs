@@ -51,6 +51,7 @@ public sealed class Unit
     public int? Age { get; set; }
     public int? Raid { get; set; }
     public string? Target { get; set; }
+    public int? DisguiseSource { get; set; }
 
     /// <summary>
     /// Shallow copy; all fields are values or strings, so the copy shares no mutable state.
@@ -201,4 +202,9 @@ public sealed class Objective
     public int? PawnId { get; set; }
     public int? FactionId { get; set; }
     public string? Description { get; set; }
+    public int? Turn { get; set; }
+    public List<string> Towns { get; set; } = [];
+    public bool Anywhere { get; set; }
+    public int? Owner { get; set; }
+    public List<string> Escape { get; set; } = [];
 }

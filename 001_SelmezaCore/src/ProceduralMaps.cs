@@ -13,7 +13,7 @@ public static class ProceduralMaps
     public static GeneratedMap Generate(GameOptions options)
     {
         ArgumentNullException.ThrowIfNull(options);
-        var size = Sizes.GetValueOrDefault(options.Size, (27, 19));
+        var size = Sizes.GetValueOrDefault(options.Size ?? "", (Width: 27, Height: 19));
         return Generate(options.Seed, size.Width, size.Height, options.PlayerCount, options.ForestPercent, options.TownsPerFaction, options.ScatteredClaims, options.IonStorms, options.StellarHarvesters, options.Cargo);
     }
 

@@ -1,3 +1,5 @@
+using System.Globalization;
+
 namespace Selmeza.Core;
 
 public sealed partial class RuleException : InvalidOperationException
@@ -7,4 +9,11 @@ public sealed partial class RuleException : InvalidOperationException
     /// </summary>
     public string Key { get; }
     public IReadOnlyList<string> Args { get; }
+
+    public RuleException(string key, params object?[] args)
+        : base(Loc.T(key, args.Select(a => (object)(a ?? "")).ToArray()))
+    {
+        Key = key;
+        Args = args.Select(a => Convert.ToString(a, CultureInfo.InvariantCulture) ?? "").ToList();
+    }
 }
