@@ -272,7 +272,7 @@ public static partial class GameEngine
                 lair.Unit = new Unit { Level = 3, Type = "dread-knight", SourceId = AllocatePawnId(state), Age = 0 };
                 derelict.Mana = 0;
                 titanCount++;
-                AddLog(state, "rules.log.void.titan_emerged");
+                AddLog(state, "rules.log.void.titan_emerged", []);
             }
             else if (Fires(state, derelict.Id, 2)) SpawnCreatureNear(state, derelict, $"derelict:{derelict.Id}");
         }

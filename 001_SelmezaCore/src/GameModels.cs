@@ -198,7 +198,7 @@ public sealed class Relationship
 
 public sealed class Objective
 {
-    public string Type { get; set; } = "defeat-all-rivals";
+    public string Type { get; set; } = "eliminate-rivals";
     public int? PawnId { get; set; }
     public int? FactionId { get; set; }
     public string? Description { get; set; }
