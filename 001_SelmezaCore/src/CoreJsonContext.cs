@@ -7,7 +7,7 @@ using System.Text.Json.Serialization;
 namespace Selmeza.Core;
 
 // Compilation context for System.Text.Json. Allows AOT compilation. See https://devblogs.microsoft.com/dotnet/try-the-new-system-text-json-source-generator/
-[JsonSourceGenerationOptions(PropertyNamingPolicy = JsonKnownNamingPolicy.CamelCase, DefaultIgnoreCondition = JsonIgnoreCondition.WhenWritingNull, GenerationMode = JsonSourceGenerationMode.Metadata)]
+[JsonSourceGenerationOptions(PropertyNamingPolicy = JsonKnownNamingPolicy.CamelCase, DefaultIgnoreCondition = JsonIgnoreCondition.WhenWritingNull)]
 [JsonSerializable(typeof(GameState))]
 [JsonSerializable(typeof(GameSession))]
 [JsonSerializable(typeof(GameOptions))]

@@ -10,7 +10,7 @@ public static partial class GameEngine
         options ??= new GameOptions();
         options.Humans ??= [0];
         var playerCount = Math.Clamp(options.PlayerCount, 2, MaxPlayers);
-        var state = new GameState { Seed = options.Seed, Map = options.Map, Players = MapCatalog.Factions().Take(playerCount).ToList() };
+        var state = new GameState { Seed = options.Seed ?? "", Map = options.Map, Players = MapCatalog.Factions().Take(playerCount).ToList() };
         foreach (var player in state.Players) player.Kind = options.Humans.Contains(player.Id) ? "human" : "bot";
         var embedded = konkr is not null ? null : (options.MapData ?? MapCatalog.CampaignData(options.Map))?.Trim();
         var generatedProcedural = options.Map == "uncharted";

@@ -113,8 +113,8 @@ public sealed class GameEvent
 }
 
 /// <summary>
-/// One journal line: its message key and arguments, the text as written, and any further fields
-/// it carried.
+/// One journal line: its message key and arguments, the text as written, and any structured
+/// fields it carries (such as the factions it names).
 /// </summary>
 public sealed class JournalEntry
 {
@@ -123,8 +123,6 @@ public sealed class JournalEntry
     public string Text { get; set; } = "";
     public int? Player { get; set; }
     public int Round { get; set; }
-
-    [JsonExtensionData]
     public JsonObject Fields { get; set; } = new();
 }
 

@@ -78,7 +78,7 @@ public static class MapCatalog
     internal static string? CampaignData(string id) => campaign.Value.Find(c => c.Info.Id == id).Data;
 
     // ASCII rows of a map; an unknown id falls back to greenreach.
-    internal static List<string> Ascii(string id) => (maps.Value["ascii"]![id] ?? maps.Value["ascii"]!["greenreach"])!.AsArray().Select(n => n!.GetValue<string>()).ToList();
+    internal static List<string> Ascii(string? id) => (maps.Value["ascii"]![id ?? ""] ?? maps.Value["ascii"]!["greenreach"])!.AsArray().Select(n => n!.GetValue<string>()).ToList();
 
     public static List<Player> Factions()
     {
