@@ -222,9 +222,10 @@ public static partial class GameEngine
     /// </summary>
     public static GameState ApplyAction(GameState state, int player, GameAction action)
     {
-        var funding = ValidateAction(state, player, action);
+        var next = CoreJson.Clone(state);
+        var funding = ValidateAction(next, player, action);
         Require(action.Type != "undo", "rules.undo.session_only");
-        return ApplyActionValidated(CoreJson.Clone(state), player, action, funding);
+        return ApplyActionValidated(next, player, action, funding);
     }
 
     /// <summary>
