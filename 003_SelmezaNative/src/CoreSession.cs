@@ -37,7 +37,7 @@ public sealed class CoreSession {
   /// playback stops queued rival moves from landing on a replaced session.
   /// </summary>
   void Invalidate() { _generation++; Planning = false; _playback.Clear(); }
-  public void New(GameOptions options, bool restarted = false, int charges = 3) { Invalidate(); Session = GameEngine.CreateSession(options); if (charges != 3) Session = TimelineEngine.WithCharges(Session, charges); Observe(a => a.Start(Session, options, restarted)); Changed?.Invoke(null); }
+  public void New(GameOptions options, bool restarted = false, int charges = 3) { Invalidate(); Session = GameEngine.CreateSession(options, true); if (charges != 3) Session = TimelineEngine.WithCharges(Session, charges); Observe(a => a.Start(Session, options, restarted)); Changed?.Invoke(null); }
   public void Restart(GameOptions options, int charges) { if (Session is null) return; Invalidate(); Session = GameEngine.RestartSession(Session); if (charges != 3) Session = TimelineEngine.WithCharges(Session, charges); Observe(a => a.Start(Session, options, true)); Changed?.Invoke(null); }
   public void Load(string json) { var loaded = GameEngine.RecoverSavedSession(CoreJson.DeserializeSession(json)); Invalidate(); Session = loaded; Changed?.Invoke(null); }
   /// <summary>

@@ -17,10 +17,10 @@ public partial class Main : Node2D
         var vp = UiSize; var f = Form; var si = SafeInsets();
         // Margins are at least 10 px from the screen edge, expressed relative to the safe-area
         // inset. Example: inset 4 gives 6, inset 20 gives 0.
-        var top = Mathf.Max(10f, si.top) - si.top;
+        var top = Mathf.Max(10f, si.Top) - si.Top;
         var hudH = f == HudForm.Landscape ? 46 : 52;
-        var left = Mathf.Max(10f, si.left) - si.left;
-        var right = Mathf.Max(10f, si.right) - si.right;
+        var left = Mathf.Max(10f, si.Left) - si.Left;
+        var right = Mathf.Max(10f, si.Right) - si.Right;
         // Desktop width is clamped to 240–480 px. Example: a 1000 px viewport gives 360.
         var w = f == HudForm.Desktop ? Mathf.Max(240f, Mathf.Min(480f, vp.X - 640f)) : f == HudForm.Landscape ? Mathf.Min(460f, vp.X - 290f) : vp.X - left - right;
         var maxH = f == HudForm.Desktop ? Mathf.Min(150f, vp.Y * 0.26f) : f == HudForm.Landscape ? 84f : Mathf.Min(96f, vp.Y * 0.18f);
@@ -29,11 +29,11 @@ public partial class Main : Node2D
         _coachScroll!.CustomMinimumSize = new Vector2(0, _coachScroll.Visible ? Mathf.Min(_coachContent!.GetCombinedMinimumSize().Y, maxH) : 0);
         // A height of 0 lets the panel shrink to its content before its bottom edge is read.
         _coach.Size = new Vector2(w, 0);
-        var y = f == HudForm.Phone ? 112f : top + hudH + 8;
-        _coach.Position = new Vector2(f == HudForm.Phone ? (vp.X - w) / 2f : left, y);
+        var y = f == HudForm.Portrait ? 112f : top + hudH + 8;
+        _coach.Position = new Vector2(f == HudForm.Portrait ? (vp.X - w) / 2f : left, y);
         var coachBottom = y + _coach.Size.Y;
         // On phones the coach does not push the lesson content down; only the board is inset.
-        _lessonInset = coachOpen && f != HudForm.Phone ? coachBottom : 0;
+        _lessonInset = coachOpen && f != HudForm.Portrait ? coachBottom : 0;
         _board.TutorialInset = coachOpen ? coachBottom : 0;
         _board.TutorialFooter = 0;
         PositionFocusRing();
@@ -342,7 +342,6 @@ public partial class Main : Node2D
         }
         finally { _authenticationGate.Release(); }
     }
-    internal enum SecretKind { Email, Secret }
     // Email keeps the last character of the local part and of the domain's
     // second-level label: ****p@**c.org.
     internal static string Mask(string value, SecretKind kind) {
@@ -360,7 +359,7 @@ public partial class Main : Node2D
         Label? label = null;
         Button? toggle = null;
         void Show() {
-            var shown = Prefs().RevealedSecrets.Contains(key);
+            var shown = RevealedSecrets.Contains(key);
             label!.Text = shown ? value : Main.Mask(value, kind);
             toggle!.Text = Loc.T(shown ? "godot.game.common.hide" : "godot.game.common.show");
             // The glyph-only affordance needs a state-specific accessible name
@@ -372,11 +371,11 @@ public partial class Main : Node2D
         label.SizeFlagsHorizontal = Control.SizeFlags.ShrinkBegin;
         label.SizeFlagsVertical = Control.SizeFlags.ShrinkCenter;
         toggle = Ui.GlyphButton(row, "Eye", "", () => {
-            var secrets = Prefs().RevealedSecrets;
+            var secrets = RevealedSecrets;
             // Add fails when the key is already present, so the same click toggles it back to
             // hidden.
             if (!secrets.Add(key)) secrets.Remove(key);
-            Save(); Show();
+            Show();
         }, Ui.Tone.Icon, size >= 24 ? 40 : 30, size >= 24 ? 22 : 16);
         Show();
         return label;
@@ -431,8 +430,8 @@ public partial class Main : Node2D
                 Label(list, section, 12);
                 foreach (var entry in entries) {
                     if (UiSize.X > 760) Divider(list, 8);
-                    if (entry is SavedChart sc) ListRow(list, c => { c.Modulate = _atlasChart == sc.Id ? BoardView.GoldBright : BoardView.Parchment; }, () => ChartFeature(sc));
-                    else { var m = (MapInfo)entry; ListRow(list, c => { c.CustomMinimumSize = new Vector2(0, UiSize.X <= 560 ? 30 : 48); c.Modulate = (_atlasChoice ?? maps[0]) == m ? BoardView.GoldBright : BoardView.Parchment; },
+                    if (entry is SavedChart sc) ListRow(list, sc.Name, c => { c.Modulate = _atlasChart == sc.Id ? Ui.GoldHi : BoardView.Ink; }, () => ChartFeature(sc));
+                    else { var m = (MapInfo)entry; ListRow(list, m.Name, c => { c.CustomMinimumSize = new Vector2(0, UiSize.X <= 560 ? 30 : 48); c.Modulate = (_atlasChoice ?? maps[0]) == m ? Ui.GoldHi : BoardView.Ink; },
                         () => AtlasFeature(m), AtlasIcon(m)); }
                 }
             }

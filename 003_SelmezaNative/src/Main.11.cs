@@ -30,7 +30,7 @@ public partial class Main : Node2D
 		// digits of a fresh GUID are used.
 		var slot = Array.Find(OS.GetCmdlineUserArgs(), a => a.StartsWith("--seed="))?[7..] ?? Guid.NewGuid().ToString("N")[..8];
 		var seed = Entry(seedRow, slot, Loc.T("godot.game.generator.seed"));
-		seed.SizeFlagsHorizontal = SizeFlags.ExpandFill;
+		seed.SizeFlagsHorizontal = Control.SizeFlags.ExpandFill;
 		seed.MaxLength = 64;
 		// Reroll refreshes immediately rather than waiting for the debounce.
 		Button(seedRow, Loc.T("godot.game.generator.reroll"), () => { seed.Text = Guid.NewGuid().ToString("N")[..8]; RefreshGeneratorPreview(); }, false);
@@ -93,33 +93,9 @@ public partial class Main : Node2D
 		stats = Label(_panel, "", 10); stats.Modulate = BoardView.Muted;
 		var debounce = new Timer { WaitTime = .22, OneShot = true };
 		_feature.AddChild(debounce);
-		// async void because it is a Timer signal handler; an exception after the await is not
-		// observed by a caller.
-		async void Refresh()
-		{
-			var opts = new GameOptions { Seed = seed.Text.Trim(), SizeName = sizeValues[sizes.Selected], Players = (int)players.Value, ForestPercent = (int)forests.Value, TownsPerPlayer = (int)towns.Value, Scattered = scattered.ButtonPressed, Storms = storms.ButtonPressed, Harvesters = harvesters.ButtonPressed, CargoRuns = cargo.ButtonPressed, VoidRaids = voidRaids.ButtonPressed };
-			// The local AI location must be ready before its brain profile is read, or the profile
-			// would be null.
-			await LocalAi.EnsureLocation(_prefs.HumanLocation);
-			opts.AiProfile = LocalAi.EnsureBrain(_prefs.HumanLocation)?.Profile;
-			caption!.Text = Loc.T("godot.game.generator.apportioning");
-			stats!.Text = "";
-			// The session is created only to evaluate and draw the map; nothing is started from
-			// it.
-			var session = GameEngine.CreateSession(opts, false);
-			var status = session.State.Status == "won" ? Loc.T("godot.game.generator.interesting") : Loc.T("godot.game.generator.imbalanced") + (session.State.AiErrors.Count > 0 ? Loc.T("godot.game.generator.monkey_error") : "");
-			caption.Text = session.State.Status == "won" ? Loc.T("godot.game.generator.preview") : Loc.T("godot.game.generator.hidden", status);
-			stats.Text = Loc.T("godot.game.generator.stats", session.State.Tiles.Count, session.State.Players.Count);
-			// When the generated session already ends in "won" the board is drawn with hiding on
-			// and the AI errors are marked; otherwise the caption carries the imbalance status and
-			// any monkey error note.
-			bool hide = session.State.Status == "won";
-			mapBoard.ShowPosition(CoreSession.Present(session.State, null), true, hide);
-			mapBoard.Mark(null, Array.Empty<string>(), hide, null, null, hide ? session.State.AiErrors : null);
-			stage.Texture = viewport.GetTexture();
-			stage.QueueRedraw();
-			ConfigureScreenshot();
-		}
+		// The preview is GeneratorScope's (Main.19.cs): it reads the options from these controls and redraws the board.
+		var scope = new GeneratorScope { seed = seed, sizes = sizes, sizeValues = sizeValues, players = players, forests = forests, towns = towns, scattered = scattered, storms = storms, harvesters = harvesters, cargo = cargo, voidRaids = voidRaids, viewport = viewport, stage = stage, owner = this, mapBoard = mapBoard, caption = caption, stats = stats, debounce = debounce };
+		void Refresh() => scope.RefreshPreviewGuarded();
 		// Only the debounce timeout rebuilds the preview; the handlers below restart the timer, so
 		// a burst of changes inside 0.22 s causes one rebuild.
 		debounce.Timeout += Refresh;
@@ -133,15 +109,12 @@ public partial class Main : Node2D
 		storms.Toggled += _ => Trigger();
 		harvesters.Toggled += _ => Trigger();
 		cargo.Toggled += _ => Trigger();
-		// Start, copy and export each build their own GameOptions from the current control values
-		// at click time, with Asteroids forced to 0; these four option lists and the one in
-		// Refresh have to be kept matching by hand.
-		GoldButton(_featureActions, Loc.T("godot.game.generator.engage"), () => Start(new GameOptions { Seed = seed.Text.Trim(), SizeName = sizeValues[sizes.Selected], Players = (int)players.Value, ForestPercent = (int)forests.Value, Asteroids = 0, TownsPerPlayer = (int)towns.Value, Scattered = scattered.ButtonPressed, Storms = storms.ButtonPressed, Harvesters = harvesters.ButtonPressed, CargoRuns = cargo.ButtonPressed, VoidRaids = voidRaids.ButtonPressed }), false);
+		GoldButton(_featureActions, Loc.T("godot.game.generator.engage"), scope.StartGame, false);
 		var exchange = new HBoxContainer();
 		_featureActions.AddChild(exchange);
-		_generatorExport = () => MapExchange.Export(new GameOptions { Seed = seed.Text.Trim(), SizeName = sizeValues[sizes.Selected], Players = (int)players.Value, ForestPercent = (int)forests.Value, Asteroids = 0, TownsPerPlayer = (int)towns.Value, Scattered = scattered.ButtonPressed, Storms = storms.ButtonPressed, Harvesters = harvesters.ButtonPressed, CargoRuns = cargo.ButtonPressed, VoidRaids = voidRaids.ButtonPressed });
-		FlatButton(exchange, Loc.T("godot.game.generator.copy"), () => DisplayServer.ClipboardSet(MapExchange.Export(new GameOptions { Seed = seed.Text.Trim(), SizeName = sizeValues[sizes.Selected], Players = (int)players.Value, ForestPercent = (int)forests.Value, Asteroids = 0, TownsPerPlayer = (int)towns.Value, Scattered = scattered.ButtonPressed, Storms = storms.ButtonPressed, Harvesters = harvesters.ButtonPressed, CargoRuns = cargo.ButtonPressed, VoidRaids = voidRaids.ButtonPressed })), 10);
-		FlatButton(exchange, Loc.T("godot.game.generator.export"), () => ExportMap(new GameOptions { Seed = seed.Text.Trim(), SizeName = sizeValues[sizes.Selected], Players = (int)players.Value, ForestPercent = (int)forests.Value, Asteroids = 0, TownsPerPlayer = (int)towns.Value, Scattered = scattered.ButtonPressed, Storms = storms.ButtonPressed, Harvesters = harvesters.ButtonPressed, CargoRuns = cargo.ButtonPressed, VoidRaids = voidRaids.ButtonPressed }), 10);
+		_generatorExport = scope.ExportText;
+		FlatButton(exchange, Loc.T("godot.game.generator.copy"), scope.CopyExport, 10);
+		FlatButton(exchange, Loc.T("godot.game.generator.export"), scope.SaveExport, 10);
 		// Deferred so the first preview runs after the controls are in the tree and sized, and
 		// after _generatorPreview is assigned below.
 		CallDeferred(MethodName.RefreshGeneratorPreview);
@@ -187,7 +160,7 @@ public partial class Main : Node2D
 		int mission = 0;
 		foreach (var lesson in Tutorials.Lessons)
 		{
-			var card = Card(grid, 18); card.GetParent<Control>().SizeFlagsHorizontal = SizeFlags.ExpandFill;
+			var card = Card(grid, 18); card.GetParent<Control>().SizeFlagsHorizontal = Control.SizeFlags.ExpandFill;
 			// Mission numbers are 1-based and zero-padded to two digits, such as "01".
 			Label(card, Loc.T("godot.game.training.mission", (++mission).ToString("00")), 9).Modulate = BoardView.Gold;
 			((Control)Label(card, lesson.Name, 24)).AddThemeFontOverride("font", Serif);
@@ -223,7 +196,7 @@ public partial class Main : Node2D
 	/// Keeps moments that can be resumed, plus those needing a charge while charges are gated, so
 	/// gated moments stay visible and can prompt for a charge.
 	/// </summary>
-	private List<TimelineMoment> TimewarpMoments() => GameEngine.Presentation(_local.Session!).Timeline
+	private List<TimelineMoment> TimewarpMoments() => TimelineMoment.Of(_local.Session!)
 		.Where(m => m.CanResume || (_monetization.Gated && m.NeedsCharge))
 		.ToList();
 
@@ -298,7 +271,7 @@ public partial class Main : Node2D
 		_shellFooter.AddThemeConstantOverride("separation", 8);
 		var top = new HBoxContainer(); _shellFooter.AddChild(top);
 		((Control)Label(top, Loc.T(Watching ? "godot.game.replay" : "godot.game.common.timewarp"), 28)).AddThemeFontOverride("font", Serif);
-		((Control)top.GetChild(0)).SizeFlagsHorizontal = SizeFlags.ExpandFill;
+		((Control)top.GetChild(0)).SizeFlagsHorizontal = Control.SizeFlags.ExpandFill;
 		IconButton(top, "X", Loc.T(Watching ? "godot.game.common.main_menu" : "godot.game.timewarp.keep_present"), () => LeaveTimeline());
 		var transport = new HBoxContainer(); _shellFooter.AddChild(transport);
 		var chargesLeft = _local.Session!.Rewind.LivesLeft;
@@ -308,14 +281,14 @@ public partial class Main : Node2D
 			bank.Modulate = BoardView.Gold;
 			bank.AutowrapMode = TextServer.AutowrapMode.Off;
 		}
-		_timewarpCounter = Label(transport, ""); _timewarpCounter.SizeFlagsHorizontal = SizeFlags.ExpandFill; _timewarpCounter.HorizontalAlignment = HorizontalAlignment.Right;
+		_timewarpCounter = Label(transport, ""); _timewarpCounter.SizeFlagsHorizontal = Control.SizeFlags.ExpandFill; _timewarpCounter.HorizontalAlignment = HorizontalAlignment.Right;
 		var speed = new OptionButton { TooltipText = Loc.T("godot.game.timewarp.speed") };
 		foreach (var value in new[] { "slow", "normal", "fast" }) speed.AddItem(Loc.T("godot.game.timewarp.speed." + value));
 		// Maps the stored pace to a menu index using the thresholds around the three values set
 		// below: 2.0 slow, 1.1 normal, 0.4 fast.
 		speed.Selected = _playPace > 1.5 ? 0 : _playPace < .5 ? 2 : 1; transport.AddChild(speed);
 		speed.ItemSelected += i => _playPace = i == 0 ? 2.0 : i == 2 ? .4 : 1.1;
-		_timewarpChoice = new OptionButton { SizeFlagsHorizontal = SizeFlags.ExpandFill, CustomMinimumSize = new Vector2(0, 42), FitToLongestItem = false, TextOverrunBehavior = TextServer.OverrunBehavior.TrimEllipsis, TooltipText = Loc.T("godot.game.timewarp.choose") };
+		_timewarpChoice = new OptionButton { SizeFlagsHorizontal = Control.SizeFlags.ExpandFill, CustomMinimumSize = new Vector2(0, 42), FitToLongestItem = false, TextOverrunBehavior = TextServer.OverrunBehavior.TrimEllipsis, TooltipText = Loc.T("godot.game.timewarp.choose") };
 		_shellFooter.AddChild(_timewarpChoice);
 		foreach (var moment in _timewarpMoments) _timewarpChoice.AddItem(Loc.T("godot.game.timewarp.moment", moment.Round, moment.Label));
 		// A placeholder entry when empty; the choice is disabled in that case so the handler below
@@ -324,7 +297,7 @@ public partial class Main : Node2D
 		_timewarpChoice.ItemSelected += i => { _playing = false; Seek(_timewarpMoments[(int)i].Index); };
 		var play = new HBoxContainer(); _shellFooter.AddChild(play);
 		_timewarpPrevious = Button(play, "←", () => StepTimewarp(-1)); _timewarpPrevious.CustomMinimumSize = new Vector2(44, 44); _timewarpPrevious.TooltipText = Loc.T("godot.game.timewarp.previous");
-		_timewarpSlider = new HSlider { MinValue = 0, MaxValue = Math.Max(0, _timewarpMoments.Count - 1), Step = 1, SizeFlagsHorizontal = SizeFlags.ExpandFill, CustomMinimumSize = new Vector2(0, 44), TooltipText = Loc.T("godot.game.timewarp.position") };
+		_timewarpSlider = new HSlider { MinValue = 0, MaxValue = Math.Max(0, _timewarpMoments.Count - 1), Step = 1, SizeFlagsHorizontal = Control.SizeFlags.ExpandFill, CustomMinimumSize = new Vector2(0, 44), TooltipText = Loc.T("godot.game.timewarp.position") };
 		play.AddChild(_timewarpSlider);
 		_timewarpSlider.ValueChanged += value => { _playing = false; if (_timewarpMoments.Count > 0) Seek(_timewarpMoments[(int)value].Index); };
 		_timewarpNext = Button(play, "→", () => StepTimewarp(1)); _timewarpNext.CustomMinimumSize = new Vector2(44, 44); _timewarpNext.TooltipText = Loc.T("godot.game.timewarp.next");

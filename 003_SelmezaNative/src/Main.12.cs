@@ -18,11 +18,11 @@ public partial class Main : Node2D
         var layout = new HBoxContainer();
         layout.AddThemeConstantOverride("separation", narrow ? 14 : 20);
         _panel.AddChild(layout);
-        var badge=new PanelContainer{CustomMinimumSize=new Vector2(54,54),SizeFlagsVertical=SizeFlags.ShrinkCenter,MouseFilter=MouseFilterEnum.Ignore};
-        badge.AddThemeStyleboxOverride("panel",Ui.Chamfer(Ui.Plate2,5));layout.AddChild(badge);var glyph=new CenterContainer{MouseFilter=MouseFilterEnum.Ignore};badge.AddChild(glyph);Ui.GlyphRect(glyph,"Settings",22,Ui.Gold);
+        var badge=new PanelContainer{CustomMinimumSize=new Vector2(54,54),SizeFlagsVertical=Control.SizeFlags.ShrinkCenter,MouseFilter=Control.MouseFilterEnum.Ignore};
+        badge.AddThemeStyleboxOverride("panel",Ui.Chamfer(Ui.Plate2,5));layout.AddChild(badge);var glyph=new CenterContainer{MouseFilter=Control.MouseFilterEnum.Ignore};badge.AddChild(glyph);Ui.GlyphRect(glyph,"Settings",22,Ui.Gold);
         // For example, a 1200 px width gives 36. Widths above roughly 1333 px cap the title at 40.
-        var titles=new VBoxContainer{SizeFlagsVertical=SizeFlags.ShrinkCenter};titles.AddThemeConstantOverride("separation",4);layout.AddChild(titles);Ui.Text(titles,Loc.T("godot.main.settings.title"),narrow?30:Mathf.RoundToInt(Mathf.Clamp(UiSize.X*0.03f,30,40)),Ui.Heading,Ui.Ink,1f);
-        _panel.AddChild(new Control{CustomMinimumSize=new Vector2(0,22),MouseFilter=MouseFilterEnum.Ignore});Rule(_panel);
+        var titles=new VBoxContainer{SizeFlagsVertical=Control.SizeFlags.ShrinkCenter};titles.AddThemeConstantOverride("separation",4);layout.AddChild(titles);Ui.Text(titles,Loc.T("godot.main.settings.title"),narrow?30:Mathf.RoundToInt(Mathf.Clamp(UiSize.X*0.03f,30,40)),Ui.Heading,Ui.Ink,1f);
+        _panel.AddChild(new Control{CustomMinimumSize=new Vector2(0,22),MouseFilter=Control.MouseFilterEnum.Ignore});Rule(_panel);
         // For example, a 1000 px width gives 30 px side padding. Narrow screens get no padding.
         var padS=narrow?0:Mathf.RoundToInt(Mathf.Clamp(UiSize.X*0.03f,12,48));var s=new MarginContainer();s.AddThemeConstantOverride("margin_left",padS);s.AddThemeConstantOverride("margin_right",padS);s.AddThemeConstantOverride("margin_top",26);s.AddThemeConstantOverride("margin_bottom",8);_panel.AddChild(s);
         var rows = new VBoxContainer();
@@ -40,8 +40,10 @@ public partial class Main : Node2D
         SettingRow(rows, Loc.T("godot.main.settings.commander"), Loc.T("godot.main.settings.commander_hint"), name);
         var home=AccountAddress(_prefs.ServerAddress); var account=SavedIdentity(home);
         var (accountText,accountIntent)=IdentityAction(account);
-        var accountButton=new Button{Text=accountText,CustomMinimumSize=new Vector2(0,44),MouseDefaultCursorShape=CursorShape.PointingHand};
-        accountButton.Pressed+=()=>LinkIdentity(home,accountIntent);
+        // The handlers are SettingsScope's (Main.19.cs).
+        var scope = new SettingsScope { owner = this, home = home, intent = accountIntent };
+        var accountButton=new Button{Text=accountText,CustomMinimumSize=new Vector2(0,44),MouseDefaultCursorShape=Control.CursorShape.PointingHand};
+        accountButton.Pressed+=scope.OpenIdentity;
         var identityLabel=SettingRow(rows,Loc.T("godot.main.identity.title"),"",accountButton);
         IdentityTitle(identityLabel,account,12).Modulate=Ui.Muted;
         var lang = new OptionButton { TooltipText = Loc.T("locale.label"), CustomMinimumSize = new Vector2(0, 44) };
@@ -51,30 +53,13 @@ public partial class Main : Node2D
         // entry. The same fallback is used for difficulty, scale, resolution and window mode
         // below.
         lang.Selected = Math.Max(0, Loc.Locales.ToList().IndexOf(Loc.Normalize(_prefs.Locale)));
-        lang.ItemSelected += index => {
-            _prefs.Locale = Loc.Locales[(int)index];
-            _storage.SavePreferences(_prefs);
-            _monetization.SetLanguage(Loc.Normalize(_prefs.Locale));
-            // The whole screen is rebuilt so every label is fetched again in the newly chosen
-            // language.
-            ShowSettings();
-        };
+        lang.ItemSelected += scope.ChangeLocale;
         SettingRow(rows, Loc.T("locale.label"), Loc.T("godot.main.settings.language_hint"), lang);
         // The box shows as checked only when adult features are allowed, even if consent was
         // stored earlier.
         var analytics = new CheckBox { ButtonPressed = AdultFeaturesAllowed && _prefs.AnalyticsConsent };
-        analytics.Toggled += value => {
-            // The age gate decides the outcome of this toggle. A Teen result opens age assurance
-            // and leaves consent unchanged. Otherwise consent is stored as true only when the box
-            // was checked and the gate returned Ads, so any other result clears it.
-            var gate=_monetization.EvaluateAgeChange(value);
-            if(gate==AgeGateAction.Teen) ShowAgeAssurance(true);
-            else _prefs.AnalyticsConsent = value && gate==AgeGateAction.Ads;
-            // Preferences are saved and pushed to monetization on every path, including the Teen
-            // path where consent was not touched.
-            _storage.SavePreferences(_prefs);
-            _monetization.UpdatePreferences(_prefs);
-        };
+        scope.analytics = analytics;
+        analytics.Toggled += scope.ToggleAnalytics;
         // Teens can never change this box. Adults are locked out until adult features are allowed,
         // which matches the "pending" hint chosen in the next row.
         analytics.Disabled = _prefs.AgeBand == "teen" || (_prefs.AgeBand == "adult" && !AdultFeaturesAllowed);
@@ -87,29 +72,23 @@ public partial class Main : Node2D
         SettingRow(rows, Loc.T("godot.main.settings.reduce_motion"), Loc.T("godot.main.settings.motion_hint"), Check(_prefs.ReducedMotion, v => _prefs.ReducedMotion = v));
         SettingRow(rows, Loc.T("godot.main.settings.fast_rivals"), Loc.T("godot.main.settings.fast_rivals_hint"), Check(_prefs.FastRivalTurns, v => _prefs.FastRivalTurns = v));
         SettingRow(rows, Loc.T("godot.main.settings.show_defense"), "", Check(_prefs.ShowDefense, v => _prefs.ShowDefense = v));
-        string[] difficulties = ["relaxed", "standard"];
+        string[] difficulties = scope.difficulties = ["relaxed", "standard"];
         var difficulty=new OptionButton{CustomMinimumSize=new Vector2(0,44)};foreach(var item in difficulties)difficulty.AddItem(Loc.T("godot.main.settings.difficulty."+item));difficulty.Selected=Math.Max(0,Array.IndexOf(difficulties,_prefs.Difficulty));
-        difficulty.ItemSelected+=index=>{_prefs.Difficulty=difficulties[(int)index];_storage.SavePreferences(_prefs);ShowSettings();};
+        difficulty.ItemSelected+=scope.SelectDifficulty;
         SettingRow(rows,Loc.T("godot.main.settings.difficulty"),"",difficulty);
         var preferredMode=new OptionButton{CustomMinimumSize=new Vector2(0,44)};preferredMode.AddItem(Loc.T("godot.main.settings.mode_live"));preferredMode.AddItem(Loc.T("godot.main.settings.mode_async"));preferredMode.Selected=_prefs.PreferredMode=="async"?1:0;
-        // Changing the play mode refreshes the account instead of rebuilding the screen.
-        preferredMode.ItemSelected+=index=>{_prefs.PreferredMode=index==1?"async":"live";_storage.SavePreferences(_prefs);FetchAccount();};
+        preferredMode.ItemSelected+=scope.SelectMode;
         SettingRow(rows,Loc.T("godot.main.settings.preferred_mode"),"",preferredMode);
         // The value 0 stands for the automatic entry. The other values are multipliers that line
         // up with the labels below, by index.
-        float[] sizes = [0, 1, 1.25f, 1.5f, 1.75f, 2];
+        float[] sizes = scope.sizes = [0, 1, 1.25f, 1.5f, 1.75f, 2];
         var scale = new OptionButton { CustomMinimumSize = new Vector2(0, 44) };
         foreach (var item in new[] { Loc.T("godot.main.settings.automatic_window"), "100%", "125%", "150%", "175%", "200%" })
             scale.AddItem(item);
         // This is an exact float match against the sizes array, so a stored scale outside it shows
         // as the automatic entry (0).
         scale.Selected = Math.Max(0, Array.IndexOf(sizes, _prefs.UiScale));
-        scale.ItemSelected += index => {
-            _prefs.UiScale = sizes[(int)index];
-            _storage.SavePreferences(_prefs);
-            InvalidateBoardFrame();
-            Layout();
-        };
+        scale.ItemSelected += scope.SelectUiScale;
         SettingRow(rows, Loc.T("godot.main.settings.ui_scale"), Loc.T("godot.main.settings.ui_scale_help"), scale);
         // Window mode and resolution rows are built only on desktop platforms.
         if(OS.GetName() is not ("Android" or "iOS")){
@@ -123,34 +102,21 @@ public partial class Main : Node2D
         // Resolution only applies in windowed mode, so the picker is locked in borderless and
         // fullscreen.
         resolution.Disabled = CurrentWindowMode() != "windowed";
-        resolution.ItemSelected += index => {
-            _prefs.Resolution = resolutions[(int)index];
-            _storage.SavePreferences(_prefs);
-            ApplyResolution(_prefs.Resolution);
-            InvalidateBoardFrame();
-        };
         string[] windowModes = ["windowed","borderless","fullscreen"];
         var mode = new OptionButton { CustomMinimumSize = new Vector2(0, 44) };
         foreach (var item in windowModes) mode.AddItem(Loc.T("godot.main.settings.window_mode."+item));
         // An empty stored mode falls back to the window's current mode, so the picker reflects the
         // real state.
         mode.Selected = Math.Max(0, Array.IndexOf(windowModes, _prefs.WindowMode.Length > 0 ? _prefs.WindowMode : CurrentWindowMode()));
-        mode.ItemSelected += index => {
-            _prefs.WindowMode = windowModes[(int)index];
-            _storage.SavePreferences(_prefs);
-            // The stored resolution is applied again because switching mode changes what the
-            // window size should be.
-            ApplyResolution(_prefs.Resolution);
-            // The resolution picker is updated in place rather than rebuilding the screen.
-            resolution.Disabled = _prefs.WindowMode != "windowed";
-            InvalidateBoardFrame();
-        };
+        var display = new DisplayScope { resolutions = resolutions, windowModes = windowModes, resolution = resolution, settings = scope };
+        resolution.ItemSelected += display.SelectResolution;
+        mode.ItemSelected += display.SelectWindowMode;
         SettingRow(rows,Loc.T("godot.main.settings.window_mode"),"",mode);
         SettingRow(rows, Loc.T("godot.main.settings.resolution"), Loc.T("godot.main.settings.resolution_help"), resolution);
         }
         ControllerSettingsUi(rows);
         var age = new Button { Text = Loc.T("age.update"), CustomMinimumSize = new Vector2(0, 44) };
-        age.Pressed += () => ShowAgeAssurance(false);
+        age.Pressed += scope.OpenAgeGate;
         // If no age update has been recorded, the row shows the unknown group instead of the
         // stored band.
         SettingRow(rows, Loc.T("age.group")+": "+Loc.T("age."+(_prefs.AgeUpdatedAt>0?_prefs.AgeBand:"unknown")), Loc.T("age.update_hint"), age);
@@ -166,7 +132,7 @@ public partial class Main : Node2D
             var button = new Button {
                 Text = Loc.T(item.Item1),
                 Flat = true,
-                MouseDefaultCursorShape = CursorShape.PointingHand
+                MouseDefaultCursorShape = Control.CursorShape.PointingHand
             };
             button.AddThemeFontSizeOverride("font_size", 13);
             button.AddThemeColorOverride("font_color", Ui.Muted);
@@ -181,9 +147,9 @@ public partial class Main : Node2D
     private void PrivacyChoicesRow(VBoxContainer rows) {
         var slot=new VBoxContainer{Visible=false};rows.AddChild(slot);
         // The slot stays hidden until privacy options are reported as required. The callback may
-        // fire again later, so it clears the slot before adding the row.
-        void update(){Clear(slot);if(!_monetization.PrivacyOptionsRequired)return;slot.Visible=true;SettingRow(slot,Loc.T("consent.privacy_choices"),Loc.T("godot.main.settings.cookies_hint"),new Control());}
-        update();_monetization.Ads.CheckPrivacyOptions(update);
+        // fire again later; the row is added at most once.
+        var privacy=new PrivacyScope{slot=slot,owner=this};
+        privacy.AddPrivacyRow();_monetization.Ads.CheckPrivacyOptions(privacy.AddPrivacyRow);
     }
 
     private VBoxContainer SettingRow(Node parent, string title, string hint, Control control) {
@@ -193,12 +159,12 @@ public partial class Main : Node2D
         var row = new HBoxContainer();
         row.AddThemeConstantOverride("separation", 16);
         panel.AddChild(row);
-        var copy = new VBoxContainer { SizeFlagsHorizontal = SizeFlags.ExpandFill, SizeFlagsVertical = SizeFlags.ShrinkCenter };
+        var copy = new VBoxContainer { SizeFlagsHorizontal = Control.SizeFlags.ExpandFill, SizeFlagsVertical = Control.SizeFlags.ShrinkCenter };
         copy.AddThemeConstantOverride("separation", 2);row.AddChild(copy);var heading=Ui.Text(copy,title,15,Ui.Face(650));heading.AutowrapMode=TextServer.AutowrapMode.WordSmart;
         // An empty hint adds no second line.
         if (hint.Length > 0) { var support=Ui.Text(copy,hint,12,null,Ui.Muted);support.AutowrapMode=TextServer.AutowrapMode.WordSmart; }
-        control.SizeFlagsVertical = SizeFlags.ShrinkCenter;
-        control.SizeFlagsHorizontal = SizeFlags.ShrinkEnd;
+        control.SizeFlagsVertical = Control.SizeFlags.ShrinkCenter;
+        control.SizeFlagsHorizontal = Control.SizeFlags.ShrinkEnd;
         row.AddChild(control);
         // The text column is returned so callers can style or extend it, as the account row does
         // with its title.
@@ -206,7 +172,7 @@ public partial class Main : Node2D
     }
 
     private CheckBox Check(bool value, Action<bool> changed) {
-        var box = new CheckBox { ButtonPressed = value, MouseDefaultCursorShape = CursorShape.PointingHand };
+        var box = new CheckBox { ButtonPressed = value, MouseDefaultCursorShape = Control.CursorShape.PointingHand };
         // Every toggle is saved immediately after the change is applied.
         box.Toggled += v => { changed(v); _storage.SavePreferences(_prefs); };
         return box;
@@ -257,13 +223,13 @@ public partial class Main : Node2D
             },
             StretchMode = TextureRect.StretchModeEnum.Scale,
             ExpandMode = TextureRect.ExpandModeEnum.IgnoreSize,
-            MouseFilter = MouseFilterEnum.Ignore
+            MouseFilter = Control.MouseFilterEnum.Ignore
         };
         _menuFloor = new TextureRect {
             Texture = Wash(new("06121ae0"), new("06121a00"), .34f, true),
             StretchMode = TextureRect.StretchModeEnum.Scale,
             ExpandMode = TextureRect.ExpandModeEnum.IgnoreSize,
-            MouseFilter = MouseFilterEnum.Ignore
+            MouseFilter = Control.MouseFilterEnum.Ignore
         };
         _ui.AddChild(_menuShade);
         _ui.AddChild(_menuFloor);
@@ -283,8 +249,8 @@ public partial class Main : Node2D
         row.AddThemeConstantOverride("separation", narrow ? 12 : 15);
         _brand.AddChild(row);
         var compass = narrow ? 44 : compact ? 48 : 58;
-        var icon=Picture(row,"res://Assets/UI/compass.svg",new Vector2(compass,compass));icon.SizeFlagsVertical=SizeFlags.ShrinkCenter;
-        var titles = new VBoxContainer { SizeFlagsVertical = SizeFlags.ShrinkCenter };
+        var icon=Picture(row,"res://Assets/UI/compass.svg",new Vector2(compass,compass));icon.SizeFlagsVertical=Control.SizeFlags.ShrinkCenter;
+        var titles = new VBoxContainer { SizeFlagsVertical = Control.SizeFlags.ShrinkCenter };
         titles.AddThemeConstantOverride("separation", 10);
         row.AddChild(titles);
         // For example, a wide 1000 px window gives 1000 × .044 = 44. A narrow 600 px window gives
@@ -305,7 +271,7 @@ public partial class Main : Node2D
             return box;
         }
         bool narrow = UiSize.X <= 800f, compact = CompactLandscape, tablet = narrow && UiSize.Y > UiSize.X;
-        var button = new Button { Disabled = disabled, MouseDefaultCursorShape = CursorShape.PointingHand, SizeFlagsHorizontal = SizeFlags.ExpandFill };
+        var button = new Button { Disabled = disabled, MouseDefaultCursorShape = Control.CursorShape.PointingHand, SizeFlagsHorizontal = Control.SizeFlags.ExpandFill };
         button.Pressed += action;
         // The resume button keeps a faint gold fill at rest, while other buttons have none until
         // hover, press or focus.
@@ -318,23 +284,23 @@ public partial class Main : Node2D
         foreach (var state in new[] { "hover", "pressed", "hover_pressed" }) button.AddThemeStyleboxOverride(state, pressed);
         button.AddThemeStyleboxOverride("focus", pressed);
         _panel.AddChild(button);
-        var marker = new ColorRect { Color = Ui.Gold, MouseFilter = MouseFilterEnum.Ignore, Visible = resume };
+        var marker = new ColorRect { Color = Ui.Gold, MouseFilter = Control.MouseFilterEnum.Ignore, Visible = resume };
         button.AddChild(marker);
         // A 3 px bar on the left edge, inset 10 px top and bottom, marks the resume button.
         marker.SetAnchorsAndOffsetsPreset(Control.LayoutPreset.LeftWide);
         marker.OffsetRight = 3;
         marker.OffsetTop = 10;
         marker.OffsetBottom = -10;
-        var row = new HBoxContainer { MouseFilter = MouseFilterEnum.Ignore };
+        var row = new HBoxContainer { MouseFilter = Control.MouseFilterEnum.Ignore };
         row.AddThemeConstantOverride("separation", 14);
         button.AddChild(row);
-        var glyph = new CenterContainer { CustomMinimumSize = new Vector2(30, 0), MouseFilter = MouseFilterEnum.Ignore };
+        var glyph = new CenterContainer { CustomMinimumSize = new Vector2(30, 0), MouseFilter = Control.MouseFilterEnum.Ignore };
         row.AddChild(glyph);
         Ui.GlyphRect(glyph, icon, tablet ? 26 : 22, resume ? Ui.Gold : Ui.Muted);
         var text = new VBoxContainer {
-            SizeFlagsHorizontal = SizeFlags.ExpandFill,
-            SizeFlagsVertical = SizeFlags.ShrinkCenter,
-            MouseFilter = MouseFilterEnum.Ignore
+            SizeFlagsHorizontal = Control.SizeFlags.ExpandFill,
+            SizeFlagsVertical = Control.SizeFlags.ShrinkCenter,
+            MouseFilter = Control.MouseFilterEnum.Ignore
         };
         row.AddChild(text);
         // For example, a 1000 px width gives 17, which is raised to 20. Widths of about 1530 px or

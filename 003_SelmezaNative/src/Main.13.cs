@@ -42,13 +42,13 @@ public partial class Main : Node2D {
 		Operation("res://Assets/UI/versus.svg",Loc.T("godot.game.menu.multiplayer.title"),ShowMultiplayer);
 		Operation("Ship",Loc.T("godot.game.training.title"),ShowTraining);
 		Clear(_bottom);
-		var links=new HBoxContainer { SizeFlagsHorizontal=SizeFlags.ExpandFill };
+		var links=new HBoxContainer { SizeFlagsHorizontal=Control.SizeFlags.ExpandFill };
 		links.AddThemeConstantOverride("separation",UiSize.X<=800 ? 16 : 25);
 		_bottom.AddChild(links);
 		FooterLink(links,"Ship",Loc.T("godot.game.common.field_guide"),ShowHelp,true);FooterLink(links,"Settings",Loc.T("godot.game.common.settings"),ShowSettings);
 		if(CanQuit && UiSize.X>800) FooterLink(links,"X",Loc.T("godot.game.common.quit"),()=>{ Save();_storage.SavePreferences(_prefs);GetTree().Quit(); });
 		// This spacer pushes the language choice to the far right.
-		links.AddChild(new Control { SizeFlagsHorizontal=SizeFlags.ExpandFill,MouseFilter=Control.MouseFilterEnum.Ignore });
+		links.AddChild(new Control { SizeFlagsHorizontal=Control.SizeFlags.ExpandFill,MouseFilter=Control.MouseFilterEnum.Ignore });
 		LanguageChoice(links,false);
 		Layout();
 	}

@@ -1,3 +1,6 @@
+using System;
+using System.Collections.Generic;
+using System.Threading;
 using Selmeza.Contracts;
 using Selmeza.Core;
 using Godot;

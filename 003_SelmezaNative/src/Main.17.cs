@@ -1,3 +1,6 @@
+using System;
+using System.Collections.Generic;
+using System.Threading.Tasks;
 using System.IO;
 using System.Text.Json;
 using System.Text.Json.Nodes;
@@ -67,7 +70,7 @@ public partial class Main : Node2D
 			}
 			else
 			{
-				aag._local.Surrender();
+				aag._local.Surrender(aag.Viewer);
 			}
 		}
 
@@ -528,7 +531,7 @@ public partial class Main : Node2D
 				AtlasMapScope entry = new AtlasMapScope();
 				entry.scope = scope;
 				entry.map = enumerator.Current;
-				(Button(list, (entry.map.Id == "greenreach") ? Loc.T("godot.main.atlas.map.greenreach") : entry.map.Name, entry.Preview, busy: false)).TooltipText = entry.map.Description ?? "";
+				(Button(list, (entry.map.Id == "greenreach") ? Loc.T("godot.main.atlas.map.greenreach") : entry.map.Name, entry.Preview, disabled: false)).TooltipText = entry.map.Description ?? "";
 			}
 		}
 	}

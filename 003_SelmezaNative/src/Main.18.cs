@@ -12,12 +12,15 @@ namespace Selmeza.Native;
 
 public partial class Main : Node2D
 {
-    private async Task Multiplayer()
+    // The other half of MultiplayerScope (Main.17.cs).
+    private sealed partial class MultiplayerScope
+    {
+    private async Task PrimaryAsync()
     {
         string typed = address.Text;
-        await Authenticate(typed, name.Text);
+        await main.Authenticate(typed, name.Text);
         string server = ServerConnection.NormalizeAddress(typed);
-        JsonObject dto = await _network.Request(server, "/v1/me/matches", HttpClient.Method.Get, null, _token);
+        JsonObject dto = await main._network.Request(server, "/v1/me/matches", HttpClient.Method.Get, null, main._token);
         // The await can outlast the screen or a retyped address; a stale response would fill a
         // freed or wrong list, so it is dropped.
         if (!GodotObject.IsInstanceValid(matches) || !matches.IsInsideTree() || address.Text != typed)
@@ -40,33 +43,33 @@ public partial class Main : Node2D
             {
                 continue;
             }
-            Button(matches, Loc.T("godot.main.multiplayer.match_entry", ServerConnection.Destination(server).Label, row?["code"]?.GetValue<string>() ?? id, row?["status"]?.GetValue<string>()), () => Async(async () =>
+            Button(matches, Loc.T("godot.main.multiplayer.match_entry", ServerConnection.Destination(server).Label, row?["code"]?.GetValue<string>() ?? id, row?["status"]?.GetValue<string>()), () => main.Async(async () =>
             {
                 // Re-authenticates on click because the token may have changed since the list was
                 // built.
-                await Authenticate(server, name.Text);
-                _multiplayer = true;
-                _network.ConnectRoom(server, id, _token);
+                await main.Authenticate(server, name.Text);
+                main._multiplayer = true;
+                main._network.ConnectRoom(server, id, main._token);
             }), false);
         }
     }
 
-    private async Task Notifications()
+    private async Task SecondaryAsync()
     {
-        await Authenticate(address.Text, name.Text);
-        await ShowNotifications(_prefs.ServerAddress);
+        await main.Authenticate(address.Text, name.Text);
+        await main.ShowNotifications(main._prefs.ServerAddress);
     }
 
-    private async Task Resume()
+    private async Task TertiaryAsync()
     {
         // An empty room address falls back to the saved server address.
         string destination = saved.RoomAddress.Length > 0 ? saved.RoomAddress : saved.ServerAddress;
-        await Authenticate(destination, name.Text);
-        _multiplayer = true;
-        _network.ConnectRoom(destination, saved.RoomId, _token);
+        await main.Authenticate(destination, name.Text);
+        main._multiplayer = true;
+        main._network.ConnectRoom(destination, saved.RoomId, main._token);
     }
 
-    private async Task CreateRoom(bool matchmaking = false)
+    private async Task EnterRoomAsync(bool matchmaking = false)
     {
         GameOptions options = new()
         {
@@ -75,23 +78,24 @@ public partial class Main : Node2D
             PlayerCount = 4,
             Humans = new List<int> { 0 }
         };
-        await Authenticate(address.Text, name.Text);
+        await main.Authenticate(address.Text, name.Text);
         // Requests go to the stored preference, not the typed text, after Authenticate has run.
-        string server = _prefs.ServerAddress;
-        JsonObject dto = await _network.Request(server, matchmaking ? "/v1/matchmaking" : "/v1/rooms", HttpClient.Method.Post, new JsonObject
+        string server = main._prefs.ServerAddress;
+        JsonObject dto = await main._network.Request(server, matchmaking ? "/v1/matchmaking" : "/v1/rooms", HttpClient.Method.Post, new JsonObject
         {
             ["requestId"] = Guid.NewGuid().ToString("N"),
             ["options"] = JsonSerializer.SerializeToNode(options, CoreJsonContext.Default.GameOptions),
             ["mode"] = "live",
             ["turnSeconds"] = 60,
-            ["displayName"] = _prefs.PlayerName
-        }, _token);
+            ["displayName"] = main._prefs.PlayerName
+        }, main._token);
         // Accepts the id under "roomId", "id" or "room.id"; with none, the room cannot be joined,
         // so this throws.
         string room = dto["roomId"]?.GetValue<string>() ?? dto["id"]?.GetValue<string>() ?? dto["room"]?["id"]?.GetValue<string>() ?? throw new IOException(Loc.T("godot.main.error.missing_room_id"));
-        _multiplayer = true;
-        _network.ConnectRoom(server, room, _token);
+        main._multiplayer = true;
+        main._network.ConnectRoom(server, room, main._token);
     }
 
-    private async Task JoinRoom() => await JoinLocator(code.Text, address.Text, name.Text);
+    private async Task QuaternaryAsync() => await main.JoinLocator(code.Text, address.Text, name.Text);
+    }
 }

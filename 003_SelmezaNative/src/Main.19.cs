@@ -230,7 +230,7 @@ public partial class Main : Node2D
             owner._identityCode = null;
             StoredIdentity saved = owner.SavedIdentity(server);
             VBoxContainer panel = Card(owner._panel, 14);
-            IdentityTitle(panel, saved);
+            IdentityTitle(panel, saved, 16);
             Label(panel, IdentityHint(saved), 12).Modulate = Ui.Muted;
             if (step == "choose")
             {

@@ -556,7 +556,7 @@ public partial class Main : Node2D
         {
             // Clearing the prompt key makes the hint bar pick up the new icon style on the next
             // frame.
-            _prefs.ControllerPrompts = styles[(int)index]; _prefs.Save(); _controllerPromptKey = "";
+            _prefs.ControllerPrompts = styles[(int)index]; _storage.SavePreferences(_prefs); _controllerPromptKey = "";
             ShowPreview();
         };
         ShowPreview();

@@ -13,8 +13,6 @@ public partial class Main : Node2D
 {
     internal enum SecretKind { Email, Code }
 
-    private enum HudForm { Desktop, Portrait, Landscape }
-
     private struct ay
     {
         public Vector2 s;
@@ -22,32 +20,27 @@ public partial class Main : Node2D
         public HudForm form;
     }
 
-    private struct ar
-    {
-        public VBoxContainer rows;
-    }
-
-    private sealed partial class du
+    private sealed partial class CodeStepScope
     {
         internal void aod()
         {
             // The deletion callback is created once and cached, so repeated presses reuse the same
             // delegate.
-            aob.amw(verify, Loc.T("godot.main.identity.deleting", (object?[])[]), aoc ??= aoe);
+            identity.RunBusy(verify, Loc.T("godot.main.identity.deleting", (object?[])[]), aoc ??= aoe);
         }
 
         internal Task aoe()
         {
-            return aob.anf(new JsonObject
+            return identity.DeleteAccountAsync(new JsonObject
             {
-                ["email"] = aob.email,
+                ["email"] = identity.email,
                 ["code"] = code.Text
             });
         }
 
         internal void aof()
         {
-            aob.anj(code.Text, verify);
+            identity.VerifyCode(code.Text, verify);
         }
 
         internal void aog(string text)
@@ -66,7 +59,7 @@ public partial class Main : Node2D
             verify.Disabled = digits.Length < 6;
             if (digits.Length == 6 && !deleting)
             {
-                aob.anj(digits, verify);
+                identity.VerifyCode(digits, verify);
             }
         }
 
@@ -77,7 +70,7 @@ public partial class Main : Node2D
 
         internal void aoi()
         {
-            aob.ang(aob.email, resend);
+            identity.SendCode(identity.email, resend);
         }
 
         internal void aoj()
@@ -89,7 +82,7 @@ public partial class Main : Node2D
 
             // Remaining milliseconds until resend is allowed; it is negative once the deadline has
             // passed.
-            long remaining = (long)(aob.resendAt - Time.GetTicksMsec());
+            long remaining = (long)(identity.resendAt - Time.GetTicksMsec());
             resend.Disabled = remaining > 0;
             // Rounds seconds up, so 1 to 1000 ms shows 1 and 1001 ms shows 2; the button never
             // reads 0 while still disabled.
@@ -100,90 +93,8 @@ public partial class Main : Node2D
             // the chain once the button leaves the tree.
             if (remaining > 0)
             {
-                aob.amm.GetTree().CreateTimer(1).Timeout += aoj;
+                identity.owner.GetTree().CreateTimer(1).Timeout += aoj;
             }
-        }
-    }
-
-    private sealed class dv
-    {
-        public string code;
-        public dn aok;
-
-        internal async Task aol()
-        {
-            // For linking, the current account is authenticated first so the link request can
-            // carry its token.
-            bool linking = aok.intent == "link";
-            if (linking)
-            {
-                await aok.amm.Authenticate(aok.amm._prefs.ServerAddress, aok.amm._prefs.PlayerName);
-            }
-
-            JsonObject session = await aok.amm._network.Request(aok.server, "/v1/auth/email/verify", Godot.HttpClient.Method.Post,
-                new JsonObject { ["email"] = aok.email, ["code"] = code }, null);
-            // A verify response without an access token is treated as a failure rather than
-            // continuing without an identity.
-            string verifiedToken = session["accessToken"]?.GetValue<string>()
-                ?? throw new IOException(Loc.T("godot.main.error.no_verified_identity", (object?[])[]));
-            if (linking)
-            {
-                try
-                {
-                    await aok.amm._network.Request(aok.server, "/v1/auth/link", Godot.HttpClient.Method.Post,
-                        new JsonObject { ["verifiedAccessToken"] = verifiedToken }, aok.amm._token);
-                }
-                catch (ServerConnection.RequestFailure failure) when (failure.Code == "account_has_matches")
-                {
-                    aok.taken = session;
-                    aok.amq("taken", "");
-                    return;
-                }
-
-                // After a successful link, the session is refreshed so the returned tokens reflect
-                // the linked account.
-                session = await aok.amm._network.Request(aok.server, "/v1/auth/refresh", Godot.HttpClient.Method.Post,
-                    new JsonObject { ["refreshToken"] = session["refreshToken"]?.GetValue<string>() }, null);
-            }
-
-            aok.ann(session, linking);
-        }
-    }
-
-    private sealed class dx
-    {
-        public HFlowContainer preview;
-        public Main aoo;
-        public string[] styles;
-
-        internal void aop()
-        {
-            Clear(preview);
-            foreach ((string action, string text) in new[] { ("pad_select", "Select"), ("pad_cancel", "Back"), ("pad_build", "Build"), ("pad_undo", "Undo") })
-            {
-                HBoxContainer row = new();
-                preview.AddChild(row);
-                row.AddChild(new TextureRect
-                {
-                    Texture = aoo._controllerIcons.ParsePath(action, ControllerIcons.EInputType.CONTROLLER, aoo._controllerDevice, aoo.ControllerStyle),
-                    CustomMinimumSize = new Vector2(28, 28),
-                    ExpandMode = TextureRect.ExpandModeEnum.IgnoreSize,
-                    StretchMode = TextureRect.StretchModeEnum.KeepAspectCentered
-                });
-                Label label = Label(row, text, 11);
-                label.VerticalAlignment = VerticalAlignment.Center;
-                label.AutowrapMode = TextServer.AutowrapMode.Off;
-            }
-        }
-
-        internal void aoq(long index)
-        {
-            aoo._prefs.ControllerPrompts = styles[(int)index];
-            aoo._storage.SavePreferences(aoo._prefs);
-            // Clearing the cached prompt key forces prompts to be rebuilt in the newly chosen
-            // style.
-            aoo._controllerPromptKey = "";
-            aop();
         }
     }
 

@@ -158,7 +158,7 @@ public partial class Main : Node2D
             return os == "Android" || os == "iOS"; }
     }
     /// <summary>Platform safety insets in the Main.cs panel coordinate plane.</summary>
-    private (float, float, float, float) SafeInsets()
+    private (float Left, float Top, float Right, float Bottom) SafeInsets()
     {
         var size = GetViewport().GetVisibleRect().Size; var area = SafeArea.For(GetViewport()); var scale = InterfaceScale;
         // Each inset is divided by the interface scale, so a 60 px top notch at scale 2 becomes 30

@@ -7,8 +7,6 @@ using System.Threading.Tasks;
 using Selmeza.Core;
 using Selmeza.Contracts;
 using Godot;
-using ProtocolAccount = Selmeza.Contracts.Account;
-using ProtocolJson = Selmeza.Contracts.ProtocolJson;
 
 namespace Selmeza.Native;
 
@@ -117,32 +115,33 @@ public partial class Main : Node2D
         var s = UiSize;
         var form = Form;
         var safe = SafeInsets();
+        var layout = new ay { s = s, aaw = this, form = form };
         if (form == HudForm.Desktop)
         {
-            Rect(_hudMenu, 16, 16, 48, 48);
-            Rect(_hudEnergy, 72, 16);
+            PlaceControl(_hudMenu, 16, 16, 48, 48);
+            PlaceControl(_hudEnergy, 72, 16);
             // The turn panel is centred on the window but never left of x = 592, so narrow windows
             // push it right. At width 1000 the centre is 592; at 1600 it is 800.
             var turnCenter = Mathf.Max(s.X / 2, 592);
-            var turnWidth = Mathf.Max(300, MinimumSize(_hudTurn).X);
-            Rect(_hudTurn, turnCenter - turnWidth / 2, 16, turnWidth);
-            Rect(_hudTerritory, turnCenter - 128, 75, 256, 13);
-            Rect(_hudLinks, Right(_hudLinks, 16), 16);
+            var turnWidth = Mathf.Max(300, MinSize(_hudTurn).X);
+            PlaceControl(_hudTurn, turnCenter - turnWidth / 2, 16, turnWidth);
+            PlaceControl(_hudTerritory, turnCenter - 128, 75, 256, 13);
+            PlaceControl(_hudLinks, RightAlignedX(_hudLinks, 16, ref layout), 16);
             // At widths of 1000 or less the views and camera panels drop 48 pixels lower.
-            Rect(_hudViews, Right(_hudViews, 16), s.X <= 1000 ? 112 : 64);
-            Rect(_hudCamera, Right(_hudCamera, 16), s.X <= 1000 ? 158 : 110);
-            FitSession(Mathf.Max(120, s.X - 330 - 16));
-            Rect(_hudBuild, 16, s.Y - 16 - MinimumSize(_hudBuild).Y);
+            PlaceControl(_hudViews, RightAlignedX(_hudViews, 16, ref layout), s.X <= 1000 ? 112 : 64);
+            PlaceControl(_hudCamera, RightAlignedX(_hudCamera, 16, ref layout), s.X <= 1000 ? 158 : 110);
+            FitHudCards(Mathf.Max(120, s.X - 330 - 16), ref layout);
+            PlaceControl(_hudBuild, 16, s.Y - 16 - MinSize(_hudBuild).Y);
             var turnW = 272f; var tx = s.X - 16 - turnW;
-            var turnY = s.Y - 16 - MinimumSize(_hudTurnRow).Y;
-            Rect(_hudTurnRow, tx, turnY, turnW);
-            var readyY = turnY - 6 - (_hudReady is null ? 0 : MinimumSize(_hudReady).Y);
-            Rect(_hudReady, tx + 2, readyY, turnW - 4);
+            var turnY = s.Y - 16 - MinSize(_hudTurnRow).Y;
+            PlaceControl(_hudTurnRow, tx, turnY, turnW);
+            var readyY = turnY - 6 - (_hudReady is null ? 0 : MinSize(_hudReady).Y);
+            PlaceControl(_hudReady, tx + 2, readyY, turnW - 4);
             // With no time-warp control, the ready row's position is used directly and no 38-pixel
             // slot is reserved.
             var warpY = readyY - 6 - (_hudTimewarp is null ? 0 : 38);
-            Rect(_hudTimewarp, tx, warpY, turnW, 38);
-            if (_hudMultiplayer.GetChildCount() > 0) Rect(_hudMultiplayer, tx, (_hudTimewarp is null ? readyY : warpY) - 8 - MinimumSize(_hudMultiplayer).Y, turnW);
+            PlaceControl(_hudTimewarp, tx, warpY, turnW, 38);
+            if (_hudMultiplayer.GetChildCount() > 0) PlaceControl(_hudMultiplayer, tx, (_hudTimewarp is null ? readyY : warpY) - 8 - MinSize(_hudMultiplayer).Y, turnW);
             else _hudMultiplayer.Position = new Vector2(-9999, 0);
             _board.ChartInset = new Vector4(32, 100, 32, 170); _board.BriefGap = 23; _board.CompactChart = false;
         }
@@ -160,32 +159,32 @@ public partial class Main : Node2D
             // The second HUD row sits beneath the top row or the lesson card,
             // whichever is lower.
             var hudTop = Mathf.Max(topSafe + rowH + 8, _lessonInset > 0 ? _lessonInset + 8 : 0);
-            Rect(_hudMenu, leftSafe, topSafe, rowH, rowH);
+            PlaceControl(_hudMenu, leftSafe, topSafe, rowH, rowH);
             var energyW = landscape ? 168f : -1f;
-            Rect(_hudEnergy, leftSafe + rowH + 6, topSafe, energyW, Mathf.Max(rowH, MinimumSize(_hudEnergy).Y));
-            if (landscape) Rect(_hudTurn, leftSafe + rowH + 180, topSafe, -1f, rowH);
-            else Rect(_hudTurn, Right(_hudTurn, rightSafe), topSafe, -1f, rowH);
-            if (landscape) Rect(_hudTerritory, leftSafe, topSafe + rowH + 6, rowH + 180 + 150, 13);
-            else Rect(_hudTerritory, leftSafe, hudTop + 46, s.X - leftSafe - rightSafe, 13);
-            Rect(_hudViews, Right(_hudViews, rightSafe + 162), landscape ? topSafe : hudTop, -1f);
-            Rect(_hudCamera, s.X - rightSafe - 156, landscape ? topSafe : hudTop, 156);
+            PlaceControl(_hudEnergy, leftSafe + rowH + 6, topSafe, energyW, Mathf.Max(rowH, MinSize(_hudEnergy).Y));
+            if (landscape) PlaceControl(_hudTurn, leftSafe + rowH + 180, topSafe, -1f, rowH);
+            else PlaceControl(_hudTurn, RightAlignedX(_hudTurn, rightSafe, ref layout), topSafe, -1f, rowH);
+            if (landscape) PlaceControl(_hudTerritory, leftSafe, topSafe + rowH + 6, rowH + 180 + 150, 13);
+            else PlaceControl(_hudTerritory, leftSafe, hudTop + 46, s.X - leftSafe - rightSafe, 13);
+            PlaceControl(_hudViews, RightAlignedX(_hudViews, rightSafe + 162, ref layout), landscape ? topSafe : hudTop, -1f);
+            PlaceControl(_hudCamera, s.X - rightSafe - 156, landscape ? topSafe : hudTop, 156);
             if (landscape)
             {
-                Rect(_hudTurnRow, s.X - rightSafe - 250, s.Y - bottomSafe - rowH, 250, rowH);
-                Rect(_hudTimewarp, s.X - rightSafe - 250, s.Y - bottomSafe - rowH - 6 - 36, 250, 36);
-                FitSession(Mathf.Max(80, s.X - leftSafe - rightSafe - 266 - 12));
-                Rect(_hudBuild, leftSafe, s.Y - bottomSafe - MinimumSize(_hudBuild).Y);
-                if (_hudMultiplayer.GetChildCount() > 0) Rect(_hudMultiplayer, s.X - rightSafe - 250, topSafe + rowH + 18, 250);
+                PlaceControl(_hudTurnRow, s.X - rightSafe - 250, s.Y - bottomSafe - rowH, 250, rowH);
+                PlaceControl(_hudTimewarp, s.X - rightSafe - 250, s.Y - bottomSafe - rowH - 6 - 36, 250, 36);
+                FitHudCards(Mathf.Max(80, s.X - leftSafe - rightSafe - 266 - 12), ref layout);
+                PlaceControl(_hudBuild, leftSafe, s.Y - bottomSafe - MinSize(_hudBuild).Y);
+                if (_hudMultiplayer.GetChildCount() > 0) PlaceControl(_hudMultiplayer, s.X - rightSafe - 250, topSafe + rowH + 18, 250);
                 else _hudMultiplayer.Position = new Vector2(-9999, 0);
             }
             else
             {
-                Rect(_hudTurnRow, leftSafe, s.Y - bottomSafe - rowH, s.X - leftSafe - rightSafe, rowH);
-                Rect(_hudTimewarp, leftSafe, hudTop, -1f, 40);
-                FitSession(s.X - leftSafe - rightSafe - 12);
-                var buildH = MinimumSize(_hudBuild).Y;
-                Rect(_hudBuild, leftSafe, s.Y - bottomSafe - rowH - 6 - buildH, s.X - leftSafe - rightSafe, buildH);
-                if (_hudMultiplayer.GetChildCount() > 0) Rect(_hudMultiplayer, leftSafe, hudTop, Mathf.Min(250, s.X - 220));
+                PlaceControl(_hudTurnRow, leftSafe, s.Y - bottomSafe - rowH, s.X - leftSafe - rightSafe, rowH);
+                PlaceControl(_hudTimewarp, leftSafe, hudTop, -1f, 40);
+                FitHudCards(s.X - leftSafe - rightSafe - 12, ref layout);
+                var buildH = MinSize(_hudBuild).Y;
+                PlaceControl(_hudBuild, leftSafe, s.Y - bottomSafe - rowH - 6 - buildH, s.X - leftSafe - rightSafe, buildH);
+                if (_hudMultiplayer.GetChildCount() > 0) PlaceControl(_hudMultiplayer, leftSafe, hudTop, Mathf.Min(250, s.X - 220));
                 else _hudMultiplayer.Position = new Vector2(-9999, 0);
             }
             _board.ChartInset = landscape ? new Vector4(8, 70, 8, 112) : new Vector4(8, 136, 8, 180); _board.BriefGap = landscape ? 12 : 58; _board.CompactChart = true;
@@ -269,8 +268,10 @@ public partial class Main : Node2D
         DrawContinuously(1500);
         var background = new Sprite2D { Texture = GD.Load<Texture2D>("res://Assets/star-atlas.svg"), Centered = false, Modulate = new Color(1, 1, 1, 0.7f) };
         AddChild(background);
-        // The backdrop is scaled to the viewport size at start-up only.
+        // The backdrop is scaled to the viewport size at start-up and again on each resize (ReadyScope).
         background.Scale = GetViewportRect().Size / background.Texture.GetSize();
+        // The start-up handlers are ReadyScope's (Main.17.cs).
+        var ready = new ReadyScope { main = this, background = background };
         _board = new BoardView(); AddChild(_board);
         _board.CellPressed += SelectCell;
         _board.CellHovered += UpdateTooltip;
@@ -278,38 +279,36 @@ public partial class Main : Node2D
         _board.InspectPressed += InspectTile;
         _board.PointerMoved += (_, _, _) => DrawContinuously(250);
         _network = new ServerConnection(); AddChild(_network);
-        // Once sign-in expires, the saved identity for this server is forgotten and a fresh local
-        // game is started as a restart.
-        _network.AuthenticationExpired += () => { _identity = null; _vault.Forget(AccountAddress(_prefs.ServerAddress)); AccountChanged(null); Start(_options, true); Notify("Sign-in expired."); };
-        _network.RefreshAccessToken = refresh => ProfileSync.RefreshAccess(refresh, _storage.LoadProfileState(_identity?.Handle)?.LastUploadedRevision ?? 0);
+        // Once sign-in expires, the identity is marked expired so that the next request signs in
+        // again.
+        _network.AuthenticationExpired += ready.ExpireIdentity;
+        _network.RefreshAccessToken = ready.RefreshTokenAsync;
         _network.Notice += Notify; _network.Received += NetworkChanged;
-        _network.Left += () => { _board.ClearCursors(); Notify("Left the room."); if (_screen == "game") ShowMenu(); };
+        _network.Left += ready.LeaveRoom;
         _steam = new SteamPlatform(); AddChild(_steam);
         _analytics = new() { AdultEligible = () => _prefs.AgeBand == "adult" && _prefs.AnalyticsConsent };
         AddChild(_analytics);
         _analytics.Initialize(_prefs.AnalyticsConsent, _steam.IsAvailable);
         _analytics.SetAccount(_identity?.AnalyticsId);
         _local.Analytics = _analytics;
-        _network.AnalyticsContext = Analytics.Current;
+        _network.AnalyticsContext = ready.GetAnalyticsContext;
         _audio = new AudioStreamPlayer(); AddChild(_audio);
         _music = new(); AddChild(_music);
         _local.Difficulty = _prefs.Difficulty;
         _local.Error += Notify;
-        // The pattern matches a null action or an EndTurn whose Bot is false. Only those keep the
-        // game drawing for 1.5 s; bot actions and other moves do not.
-        _local.Changed += action => { if (_screen == "game" && !_timeline && !_multiplayer) { if (!TrackWork(action)) ShowCommands(); if (action is not (not null and not EndTurn { Bot: false })) DrawContinuously(1500); } };
+        _local.Changed += ready.OnLocalAction;
         // Any control built below may be a pointer target, so touch buttons
         // are laid out as controls enter the tree.
         GetTree().NodeAdded += TouchUi.Attach;
         BuildInterface();
         SetupController();
-        _platform.JoinRequested += room => Async(() => { _lobbyCode = room; return Join(); });
-        _steam.JoinRequested += room => Async(() => { _lobbyCode = room; return Join(); });
-        _platform.PushTokenAvailable += token => { if (!_multiplayer && _screen != "game") _monetization.StoreMobileAdToken(token); };
-        _platform.RecoveryLinkReceived += link => NativeLaunch.AcceptRecoveryLink(link, ref _join, ShowJoin, Notify);
+        _platform.JoinRequested += ready.OnJoinRequested;
+        _steam.JoinRequested += ready.OnJoinRequested;
+        _platform.PushTokenAvailable += ready.RegisterPushToken;
+        _platform.RecoveryLinkReceived += ready.OnRecoveryLink;
         ShowMenu();
         _platform.ReadLaunchArguments();
-        GetViewport().SizeChanged += () => CallDeferred(MethodName.CaptureGameScreen);
+        GetViewport().SizeChanged += ready.OnViewportResized;
         // Quit requests are not accepted automatically, so the game handles them itself.
         GetTree().AutoAcceptQuit = false;
         var autoCapture = OS.GetCmdlineUserArgs().FirstOrDefault(a => a.StartsWith("--capture="));
@@ -413,7 +412,7 @@ public partial class Main : Node2D
             _selected = Current.Tiles.Values.FirstOrDefault(t => t.Owner == (_multiplayer ? _network.MySeat : 0) && t.Building == "town")?.Id;
             _province = _selected is null ? null : GameEngine.ProvinceAt(Current, _selected)?.Id;
         }
-        Present(step: true); ShowCommands();
+        Present(fit: true); ShowCommands();
         if (Watching) ShowTimeline(0);
     }
 
@@ -452,31 +451,4 @@ public partial class Main : Node2D
         _storage.Write(OptionsFile, JsonSerializer.Serialize(_options, CoreJsonContext.Default.GameOptions));
         _selected = null; _province = null; EnterGame();
     });
-
-    private void AddSharedCatalog(bool tutorials)
-    {
-        if (tutorials)
-        {
-            foreach (var lesson in Tutorials.Lessons)
-            {
-                var card = Button(_panel, (_prefs.CompletedTutorials.Contains(lesson.Id) ? "✓ " : "") + lesson.Name, () => Start(new() { Map = lesson.Map }));
-                card.TooltipText = lesson.Topic + "\n" + lesson.Summary;
-            }
-        }
-        else
-        {
-            var search = Entry(_panel, "", Loc.T("godot.main.atlas.search"));
-            var list = new VBoxContainer();
-            _panel.AddChild(list);
-            var maps = MapCatalog.Maps.Where(m => m.Kind != "procedural").ToArray();
-            void Filter(string query)
-            {
-                Clear(list);
-                foreach (var map in maps.Where(m => m.Name.Contains(query, StringComparison.OrdinalIgnoreCase) || m.Region.Contains(query, StringComparison.OrdinalIgnoreCase) || m.Tags.Any(t => t.Contains(query, StringComparison.OrdinalIgnoreCase))))
-                    Label(list, $"{map.Name} · {string.Join(' ', Enumerable.Repeat("★", Math.Clamp(map.Difficulty, 1, 5)))} · {(_multiplayer ? Loc.T("welcome.mode.disabled.online") : string.Format(new System.Globalization.CultureInfo(I18n.Active.Name), I18n.Pick("{0} moves", "{0} movimientos", "{0} Züge", "{0} mouvements"), _monetization.StartingCharges))}");
-            }
-            search.TextChanged += Filter;
-            Filter("");
-        }
-    }
 }

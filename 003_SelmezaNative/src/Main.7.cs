@@ -226,10 +226,11 @@ public partial class Main : Node2D
         var matches = new VBoxContainer();
         join.AddChild(matches);
         var matchesRef = matches;
+        // The screen's actions are MultiplayerScope's (Main.17.cs, Main.18.cs).
+        var scope = new MultiplayerScope { main = this, code = code, address = address, name = name, matches = matches, saved = _identity };
         Label(matchesRef, Loc.T("godot.main.multiplayer.matches_hint"), 12);
-        Button(join, Loc.T("godot.main.multiplayer.refresh_matches"), () =>
-            Guard(() => RefreshRooms(address.Text, matchesRef)), false);
-        Button(join, Loc.T("godot.main.multiplayer.notifications"), () => Guard(() => ShowNotifications(address.Text)), false);
+        Button(join, Loc.T("godot.main.multiplayer.refresh_matches"), scope.RunPrimary, false);
+        Button(join, Loc.T("godot.main.multiplayer.notifications"), scope.RunSecondary, false);
         var saved = _identity;
         if (saved?.RoomId is { Length: > 0 })
         {
@@ -240,12 +241,8 @@ public partial class Main : Node2D
         var create = Card(_multiplayerColumns, 16);
         Label(create, Loc.T("godot.main.multiplayer.create_heading"), 11).Modulate = BoardView.Gold;
         Label(create, Loc.T("godot.main.multiplayer.create_hint"), 12);
-        Button(create, Loc.T("godot.main.multiplayer.find_public"), () =>
-            Guard(() => OpenPublicGamesAsync(address.Text)), false);
-        GoldButton(create, Loc.T("godot.main.multiplayer.create_room"), () =>
-        {
-            Guard(() => ConfigureRoom(address.Text, name.Text, null));
-        }, false);
+        Button(create, Loc.T("godot.main.multiplayer.find_public"), scope.FindMatch, false);
+        GoldButton(create, Loc.T("godot.main.multiplayer.create_room"), scope.EnterPrivateRoom, false);
         var savedForThisRegion = SavedIdentity(AccountAddress(_prefs.ServerAddress));
         var (title, intent) = IdentityAction(savedForThisRegion);
         var accountRow = new HBoxContainer();
@@ -255,9 +252,8 @@ public partial class Main : Node2D
         accountRow.AddChild(accountText);
         IdentityTitle(accountText, savedForThisRegion, 13);
         Label(accountText, IdentityHint(savedForThisRegion), 11).Modulate = Ui.Muted;
-        // The forget option is used only when the action offered is "account".
-        Button(accountRow, title, () =>
-            Guard(() => AccountDialog(AccountAddress(address.Text), name.Text), forget: intent == "account"), false);
+        scope.intent = intent;
+        Button(accountRow, title, scope.OpenIdentity, false);
         Layout();
     }
 

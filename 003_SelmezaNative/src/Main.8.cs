@@ -152,10 +152,9 @@ public partial class Main : Node2D
         if (_screen != "game" && key.Keycode is not (Key.F6 or Key.Escape or Key.F11 or Key.F12 or >= Key.F1 and <= Key.F2)) return;
         switch (key.Keycode)
         {
-            // Keys 1 to 4 map to recruit levels 1 to 4. A level is offered only when the palace's
-            // Levels is strictly greater than it, so Key2 (level 2) needs Levels of at least 3.
-            case >= Key.Key1 and <= Key.Key4 when key.Keycode - Key.Key1 + 1 < Current.Palaces[Viewer].Levels: ChooseBuild("recruit", 1 + (int)(key.Keycode - Key.Key1)); break;
-            case Key.Key5 when Current.Palaces[Viewer].Levels >= 2: ChooseBuild("tower", 1); break;
+            // Keys 1 to 4 map to recruit levels 1 to 4; ChooseBuild checks the province and its gold.
+            case >= Key.Key1 and <= Key.Key4: ChooseBuild("recruit", 1 + (int)(key.Keycode - Key.Key1)); break;
+            case Key.Key5: ChooseBuild("tower", 1); break;
             case Key.F6: _board.Fit(); break;
             case Key.Space when _timeline: ToggleTimewarpPlayback(); break;
             case Key.F11:
@@ -165,7 +164,7 @@ public partial class Main : Node2D
                 if (_screen == "settings") ShowSettings();
                 break;
             case Key.F12: Capture(ProjectSettings.GlobalizePath("user://capture.png")); break;
-            case Key.Z when Current is { Actions.Count: > 0 }: Command(new GameAction { Type = "undo" }); break;
+            case Key.Z when (_multiplayer ? _network.Room?.UndoDepth : _local.Session?.History.Count) > 0: Command(new GameAction { Type = "undo" }); break;
             case Key.Enter: if (CanSkip) SkipBotDelays(); else EndTurn(); break;
             case Key.Escape:
                 if (_screen == "settings") CloseSettings();
@@ -254,7 +253,7 @@ public partial class Main : Node2D
             if (OS.GetCmdlineUserArgs().Contains("--exit-after-capture")) GetTree().Quit(0);
         }
     }
-    private static string NameOf(string name) => GamePresentation.EntityName(name);
+    private static string NameOf(string name) => Loc.Text("presentation.name." + name, name);
     private string MapHome => AccountAddress(_prefs.ServerAddress);
     /// <summary>
     /// Map calls that need an account fail with a 401 when there is no profile session.

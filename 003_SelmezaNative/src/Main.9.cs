@@ -26,9 +26,9 @@ public partial class Main : Node2D
 	// The headline typeface.
 	static Font Serif => Ui.Heading;
 
-	// The panel style every card takes, with a hairline border.
-	internal static StyleBoxFlat PanelStyle(string color = "0b1c24f2", int padding = 12, bool border = true)
-		=> Ui.Chamfer(new Color(color), radius: 8, padding: padding, vertical: padding, border: border);
+	// The panel style every card takes, with a hairline border (the map editor picks its own corner radius).
+	internal static StyleBoxFlat PanelStyle(string color = "0b1c24f2", int padding = 12, bool border = true, int radius = 8)
+		=> Ui.Chamfer(new Color(color), radius: radius, padding: padding, vertical: padding, border: border);
 
 	// A file from Assets/UI placed in a parent, shrunk rather than stretched.
 	static TextureRect Picture(Node parent, string path, Vector2 size)

@@ -1,3 +1,6 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
 using Selmeza.Contracts;
 using Selmeza.Core;
 using Godot;
@@ -56,7 +59,7 @@ public partial class Main
     {
         if (_hoverRow is null) return;
         (Control control, Vector2 size)[] items = [.. _hoverRow.GetChildren().OfType<Control>().ToArray()
-            .Select(c => (control: c, size: Measure(c)))];
+            .Select(c => (control: c, size: MeasureNatural(c)))];
         // On desktop the wrap width follows the viewport: 1300 px wide gives min(520, 300) = 300,
         // minus 28 padding = 272; below 1200 px it is a fixed 272 - 28 = 244.
         var maxWidth = (UiSize.X >= 1200 ? Mathf.Max(160f, Mathf.Min(520f, UiSize.X - 1000)) : 272) - 28;
@@ -118,13 +121,13 @@ public partial class Main
         var snapshot = Derived(state);
         var owner = snapshot.Factions.Find(p => p.Id == tile.Owner);
         var details = snapshot.TileDetails.GetValueOrDefault(id);
-        var owning = WithIcon(OfType);
+        var owning = WithIcon(_hoverRow);
         var dot = new Control { CustomMinimumSize = new Vector2(8, 8), MouseFilter = Control.MouseFilterEnum.Ignore };
         owning.AddChild(dot);
         var dotColor = owner is null ? BoardView.Muted : new Color(owner.Color);
         dot.Draw += () =>
         {
-            using var image = Image.CreateEmpty(1, 4, false, Image.FormatEnum.Rgba8);
+            using var image = Image.CreateEmpty(1, 4, false, Image.Format.Rgba8);
             image.SetPixel(0, 0, dotColor);
             image.SetPixel(0, 1, dotColor with { A = 0.24f });
             // The four pixels fade from full to transparent and are stretched across the left half
@@ -175,12 +178,12 @@ public partial class Main
             .AddThemeFontOverride("font", Ui.Face(650, 100));
         Arrange(owning);
         var info = Ui.Muted;
-        Text(_hoverRow, details?.Description ?? "", 12, info);
+        Text(_hoverRow, NameOf(tile.Building ?? tile.Terrain), 12, info);
         if (tile.Unit is not null)
-            Text(_hoverRow, Loc.T("godot.game.tooltip.unit", details?.UnitName, details?.UnitStrength ?? tile.Unit.Level), 12, info);
-        if (details?.ShowDefense == true)
+            Text(_hoverRow, Loc.T("godot.game.tooltip.unit", NameOf(GameEngine.UnitType(state, tile.Unit) ?? ""), tile.Unit.Level), 12, info);
+        if (_prefs.ShowDefense)
         {
-            var defense = WithIcon(OfType);
+            var defense = WithIcon(_hoverRow);
             var icon = Picture(defense, "res://Assets/UI/Shield.svg", new Vector2(15, 15));
             icon.Modulate = info;
             icon.SizeFlagsVertical = Control.SizeFlags.ShrinkCenter;
@@ -371,18 +374,8 @@ public partial class Main
             });
             if (!_multiplayer) Button(box, Loc.T("godot.game.result.review"),
                 () => ReviewWinner(state, victory, lessonDone));
-            if (!_multiplayer) Button(box, Loc.T("godot.game.result.restart"), () =>
-                {
-                    // The overlay is removed only if a new local game actually started, so a
-                    // failed restart leaves the result screen in place.
-                    if (_local.StartLocal())
-                    {
-                        overlay.QueueFree();
-                        _resultOverlay = null;
-                        _board.ClearReplay();
-                        Refresh();
-                    }
-                });
+            // Restart clears the result screen (ResetParity) when it starts the game again.
+            if (!_multiplayer) Button(box, Loc.T("godot.game.result.restart"), Restart);
         }
         GoldButton(box, Loc.T("godot.game.result.back"), () => Open("menu")).GrabFocus();
     }

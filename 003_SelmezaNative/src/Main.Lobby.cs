@@ -27,7 +27,7 @@ public partial class Main
 		_lobbyHeader = new BoxContainer();
 		_lobbyHeader.AddThemeConstantOverride("separation", 14);
 		_panel.AddChild(_lobbyHeader);
-		_multiplayerColumns = new GridContainer { SizeFlagsHorizontal = SizeFlags.ExpandFill, SizeFlagsVertical = SizeFlags.ExpandFill };
+		_multiplayerColumns = new GridContainer { SizeFlagsHorizontal = Control.SizeFlags.ExpandFill, SizeFlagsVertical = Control.SizeFlags.ExpandFill };
 		_multiplayerColumns.AddThemeConstantOverride("h_separation", 24);
 		_multiplayerColumns.AddThemeConstantOverride("v_separation", 16);
 		_panel.AddChild(_multiplayerColumns);
@@ -68,7 +68,7 @@ public partial class Main
 		// Everyone else sees each team as text on the seat line.
 		var stacked = leader && room.Status == "lobby";
 		Clear(_lobbyHeader);
-		var info = new VBoxContainer { SizeFlagsHorizontal = SizeFlags.ExpandFill };
+		var info = new VBoxContainer { SizeFlagsHorizontal = Control.SizeFlags.ExpandFill };
 		info.AddThemeConstantOverride("separation", 2);
 		_lobbyHeader.AddChild(info);
 		SecretText(info, "godot.main.lobby.title", room.Code, SecretKind.Code, 30).AddThemeFontOverride("font", Ui.Heading);
@@ -77,7 +77,7 @@ public partial class Main
 		subtitle.Modulate = Ui.Muted;
 		subtitle.TooltipText = Loc.T("godot.main.lobby.region_locked");
 		subtitle.MouseFilter = Control.MouseFilterEnum.Pass;
-		var actions = new HFlowContainer { SizeFlagsHorizontal = SizeFlags.ExpandFill, SizeFlagsVertical = SizeFlags.ShrinkCenter, Alignment = FlowContainer.AlignmentMode.End };
+		var actions = new HFlowContainer { SizeFlagsHorizontal = Control.SizeFlags.ExpandFill, SizeFlagsVertical = Control.SizeFlags.ShrinkCenter, Alignment = FlowContainer.AlignmentMode.End };
 		actions.AddThemeConstantOverride("h_separation", 8);
 		_lobbyHeader.AddChild(actions);
 		LobbyAction(actions, Loc.T("godot.main.lobby.copy_invitation"), () => Async(async () =>
@@ -104,10 +104,10 @@ public partial class Main
 			var state = Loc.T(seat.PlayerId == room.LeaderPlayerId ? "godot.main.lobby.seat_entry_host" : "godot.main.lobby.seat_entry", seat.Seat + 1, seat.DisplayName, Loc.T(seat.PlayerId == null ? "godot.main.lobby.seat.open" : seat.Connected ? "godot.main.lobby.seat.online" : "godot.main.lobby.seat.away"));
 			if (!stacked && seat.Team != null)
 				state += " · " + Loc.T("godot.main.lobby.team", seat.Team.Value);
-			Label(row, state, 15).SizeFlagsVertical = SizeFlags.ShrinkCenter;
+			Label(row, state, 15).SizeFlagsVertical = Control.SizeFlags.ShrinkCenter;
 			if (stacked)
 			{
-				var team = new OptionButton { Disabled = _network.Pending, SizeFlagsVertical = SizeFlags.ShrinkCenter };
+				var team = new OptionButton { Disabled = _network.Pending, SizeFlagsVertical = Control.SizeFlags.ShrinkCenter };
 				team.AddItem(Loc.T("godot.main.lobby.free_for_all"), -1);
 				for (var i = 1; i <= 16; i++)
 					team.AddItem(Loc.T("godot.main.lobby.team", i), -1);
@@ -123,7 +123,7 @@ public partial class Main
 					// takes the new pick (index 0 means free-for-all, sent as null; index n means
 					// team n), every other seat keeps its current team, and a seat index with no
 					// snapshot entry gets null.
-					options.Teams = Enumerable.Range(0, room.Options.PlayerCount).Select(id => id == seat.Seat ? (team.Selected == 0 ? null : team.Selected) : room.Seats.Find(s => s.Seat == id)?.Team).ToList();
+					options.Teams = Enumerable.Range(0, room.Options.PlayerCount).Select(id => id == seat.Seat ? (team.Selected == 0 ? null : (int?)team.Selected) : room.Seats.Find(s => s.Seat == id)?.Team).ToList();
 					_network.Send(new ClientMessage { Type = "configure", Options = options });
 				});
 			}
@@ -169,12 +169,12 @@ public partial class Main
 		_lobbyHost.Visible = leader && room.Status != "finished";
 		if (_lobbyHost.Visible)
 		{
-			var grid = new HFlowContainer { SizeFlagsHorizontal = SizeFlags.ExpandFill };
+			var grid = new HFlowContainer { SizeFlagsHorizontal = Control.SizeFlags.ExpandFill };
 			grid.AddThemeConstantOverride("h_separation", 10);
 			grid.AddThemeConstantOverride("v_separation", 8);
 			_lobbyHost.AddChild(grid);
 			Caption(grid, Loc.T("godot.main.lobby.host_heading")).Modulate = BoardView.Gold;
-			var mode = new OptionButton { SizeFlagsVertical = SizeFlags.ShrinkCenter };
+			var mode = new OptionButton { SizeFlagsVertical = Control.SizeFlags.ShrinkCenter };
 			mode.AddItem(Loc.T("godot.main.lobby.mode_live"), -1);
 			mode.AddItem(Loc.T("godot.main.lobby.mode_async"), -1);
 			mode.Selected = room.Clock.Mode == "async" ? 1 : 0;
@@ -187,7 +187,7 @@ public partial class Main
 				MaxValue = 604800,
 				Value = room.Clock.TurnSeconds,
 				Step = 5,
-				SizeFlagsVertical = SizeFlags.ShrinkCenter
+				SizeFlagsVertical = Control.SizeFlags.ShrinkCenter
 			};
 			grid.AddChild(seconds);
 			// Switching mode only resets the suggested timer (a day for async, a minute for live).
@@ -287,7 +287,7 @@ public partial class Main
 		var stacked = s.X < 760;
 		_multiplayerColumns.Columns = columns ? 2 : 1;
 		_panel.GetParent<ScrollContainer>().VerticalScrollMode = columns ? ScrollContainer.ScrollMode.Disabled : ScrollContainer.ScrollMode.Auto;
-		_panel.SizeFlagsVertical = columns ? SizeFlags.ExpandFill : SizeFlags.Fill;
+		_panel.SizeFlagsVertical = columns ? Control.SizeFlags.ExpandFill : Control.SizeFlags.Fill;
 		foreach (var child in _multiplayerColumns.GetChildren())
 			if (child.GetChildOrNull<ScrollContainer>(0) is {} scroll) scroll.VerticalScrollMode = columns ? ScrollContainer.ScrollMode.Auto : ScrollContainer.ScrollMode.Disabled;
 		if (_lobbyHeader != null && GodotObject.IsInstanceValid(_lobbyHeader)) _lobbyHeader.Vertical = stacked;
@@ -297,15 +297,15 @@ public partial class Main
 
 	private void FitLobbyStart()
 	{
-		if (_lobbyStart != null && GodotObject.IsInstanceValid(_lobbyStart)) _lobbyStart.SizeFlagsHorizontal = UiSize.X < 760 ? SizeFlags.ExpandFill : SizeFlags.ShrinkEnd;
+		if (_lobbyStart != null && GodotObject.IsInstanceValid(_lobbyStart)) _lobbyStart.SizeFlagsHorizontal = UiSize.X < 760 ? Control.SizeFlags.ExpandFill : Control.SizeFlags.ShrinkEnd;
 	}
 
 	private static Label Caption(Node parent, string text)
 	{
 		var label = Label(parent, text, 11);
 		label.AutowrapMode = TextServer.AutowrapMode.Off;
-		label.SizeFlagsHorizontal = SizeFlags.ShrinkBegin;
-		label.SizeFlagsVertical = SizeFlags.ShrinkCenter;
+		label.SizeFlagsHorizontal = Control.SizeFlags.ShrinkBegin;
+		label.SizeFlagsVertical = Control.SizeFlags.ShrinkCenter;
 		return label;
 	}
 
@@ -331,7 +331,7 @@ public partial class Main
 	{
 		var button = FlatButton(parent, text, action);
 		button.Disabled = disabled;
-		button.SizeFlagsHorizontal = SizeFlags.ShrinkBegin;
+		button.SizeFlagsHorizontal = Control.SizeFlags.ShrinkBegin;
 		button.CustomMinimumSize = new Vector2(0, 32);
 		return button;
 	}
@@ -348,7 +348,7 @@ public partial class Main
 		Label(parent, Loc.T("godot.main.chat.heading"), 11).Modulate = BoardView.Gold;
 		_chatScroll = new ScrollContainer { CustomMinimumSize = new Vector2(0, 180), HorizontalScrollMode = ScrollContainer.ScrollMode.Disabled };
 		parent.AddChild(_chatScroll);
-		_chatList = new VBoxContainer { SizeFlagsHorizontal = SizeFlags.ExpandFill };
+		_chatList = new VBoxContainer { SizeFlagsHorizontal = Control.SizeFlags.ExpandFill };
 		_chatScroll.AddChild(_chatList);
 		RefreshRoomChat();
 		var composer = new HBoxContainer();
@@ -359,10 +359,10 @@ public partial class Main
 		channel.AddItem(Loc.T("godot.main.chat.channel.whisper"), -1);
 		channel.Selected = _chatChannel;
 		composer.AddChild(channel);
-		var recipient = new OptionButton { SizeFlagsHorizontal = SizeFlags.ExpandFill };
+		var recipient = new OptionButton { SizeFlagsHorizontal = Control.SizeFlags.ExpandFill };
 		// Lists occupied seats other than the local one. The list is captured when chat is built,
 		// so later joins appear only after a rebuild.
-		var seats = _network.Room?.Seats.Where(seat => seat.PlayerId != null && seat.Seat != _network.Seat).ToArray() ?? [];
+		var seats = _network.Room?.Seats.Where(seat => seat.PlayerId != null && seat.Seat != _network.MySeat).ToArray() ?? [];
 		foreach (var seat in seats) recipient.AddItem(seat.DisplayName, -1);
 		composer.AddChild(recipient);
 		recipient.Visible = _chatChannel == 2;
@@ -370,20 +370,14 @@ public partial class Main
 		var line = new HBoxContainer();
 		parent.AddChild(line);
 		var text = Entry(line, _chatDraft, Loc.T("godot.main.chat.placeholder"));
-		text.SizeFlagsHorizontal = SizeFlags.ExpandFill;
+		text.SizeFlagsHorizontal = Control.SizeFlags.ExpandFill;
 		text.MaxLength = 500;
 		text.TextChanged += draft => _chatDraft = draft;
 		RoomAction(line, Loc.T("godot.main.chat.send"), () => Guard(() =>
 		{
 			var message = text.Text.Trim();
 			if (message.Length == 0) return;
-			_network.Send(new ClientMessage
-			{
-				Type = "chat",
-				Channel = (ChatChannel)channel.Selected,
-				Text = message,
-				Recipient = channel.Selected == 2 && seats.Length != 0 ? seats[recipient.Selected].PlayerId : null
-			});
+			_network.Chat(message, ((ChatChannel)channel.Selected).ToString().ToLowerInvariant(), channel.Selected == 2 && seats.Length != 0 ? seats[recipient.Selected].PlayerId : null);
 			// Clearing the draft too stops the rebuilt chat from restoring a message that was
 			// already sent.
 			text.Text = _chatDraft = "";

@@ -22,7 +22,7 @@ public partial class Main
         Clear(_hudMultiplayer);
         bool phone = Form != HudForm.Desktop;
         int viewer = Viewer;
-        DerivedState derived = Derived(state);
+        PresentationSnapshot derived = Derived(state);
         Player me = GameEngine.PlayerFor(state, viewer);
         Province selected = _selected == null ? null : GameEngine.ProvinceAt(state, _selected);
         Province[] provinces = GameEngine.GetProvinces(state, viewer).Where(item => item.Towns.Count > 0).ToArray();
@@ -164,14 +164,14 @@ public partial class Main
         HBoxContainer frame = new();
         frame.AddThemeConstantOverride("separation", 2);
         _hudCamera.AddChild(frame);
-        Ui.GlyphButton(frame, "Plus", Loc.T("godot.game.hud.zoom_in"), () => Zoom(0.1f, _camHost.Size / 2), Ui.Tone.Icon, 36, 14);
+        Ui.GlyphButton(frame, "Plus", Loc.T("godot.game.hud.zoom_in"), () => _board.ZoomBy(1.1f), Ui.Tone.Icon, 36, 14);
         // The zoom readout divides out the interface scale so 100% means native size at any UI
         // scale; the 0.01 floor keeps a zero scale from dividing by zero.
         _zoomLabel = Ui.Text(frame, $"{Mathf.RoundToInt(_board.Zoom / Mathf.Max(0.01f, InterfaceScale) * 100)}%", 12, Ui.Face(FontWeight.Medium, 100), Ui.Muted);
         _zoomLabel.CustomMinimumSize = new Vector2(40, 36);
         _zoomLabel.HorizontalAlignment = HorizontalAlignment.Center;
         _zoomLabel.SizeFlagsHorizontal = Control.SizeFlags.ExpandFill;
-        Ui.GlyphButton(frame, "Minus", Loc.T("godot.game.hud.zoom_out"), () => Zoom(-0.1f, _camHost.Size / 2), Ui.Tone.Icon, 36, 14);
+        Ui.GlyphButton(frame, "Minus", Loc.T("godot.game.hud.zoom_out"), () => _board.ZoomBy(1 / 1.1f), Ui.Tone.Icon, 36, 14);
         Ui.GlyphButton(frame, "LocateFixed", Loc.T("godot.game.hud.center"), _board.Fit, Ui.Tone.Icon, 36, 14);
 
         _hudBuild = HudPlate(_hud, phone ? 6 : 8, phone ? 6 : 0, phone ? 6 : 8, phone ? 6 : 8, 8);
@@ -261,16 +261,15 @@ public partial class Main
                 }
                 // Copied for the lambdas below so each card keeps its own command type.
                 string commandType = type;
-                // A card is shown only if the command can be used on at least one tile right now,
-                // which scans every tile each rebuild.
-                if (CanAct() && state.Tiles.Keys.Any(key => GameEngine.CanUseOnTile(state, key, commandType, null)))
+                // A card is shown only if the command has at least one legal target right now.
+                if (CanAct() && GameEngine.LegalDeployments(state, _province ?? "", 1, commandType).Count > 0)
                 {
                     // Only town and present have structure rules; the others get cost -1, which
                     // BuildCard receives in place of a price.
                     StructureDefinition rule = type is "town" or "present" ? GameEngine.StructureRules(state, type) : null;
                     _focusTargets[type] = BuildCard(_hudCardsRow, NameOf(type), "", rule?.Cost ?? -1, rule?.Upkeep ?? 0,
                         type == "town" ? "res://Assets/Art/town-" + viewer % 16 + ".svg" : type == "present" ? "res://Assets/Art/cargo.svg" : type == "dread" ? "res://Assets/Art/ship-0-4.svg" : "res://Assets/UI/Target.svg",
-                        0, () => SetTool(commandType), _tool == commandType);
+                        0, () => SetTool(commandType), _tool == commandType, false);
                 }
             }
             // The move tool shows no hint; any other tool shows the deploy hint, with the cargo
@@ -394,8 +393,8 @@ public partial class Main
             VBoxContainer balanceSheet = new();
             balanceSheet.AddThemeConstantOverride("separation", 2);
             strip.AddChild(balanceSheet);
-            AddBuildReportLine(Loc.T("godot.game.hud.systems_income"), income.ToString(), Ui.Ink);
-            AddBuildReportLine(Loc.T("godot.game.hud.fleet_upkeep"), $"−{upkeep}", Ui.Ink);
+            AddBuildReportLine(balanceSheet, Loc.T("godot.game.hud.systems_income"), income.ToString(), Ui.Ink);
+            AddBuildReportLine(balanceSheet, Loc.T("godot.game.hud.fleet_upkeep"), $"−{upkeep}", Ui.Ink);
             // The shortfall warning appears when current gold plus net income would go below zero,
             // e.g. 2 gold, 3 income and 7 upkeep gives -2.
             if (gold + income - upkeep < 0)

@@ -1,3 +1,7 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
 using System.Text.Json;
 using System.Text.Json.Nodes;
 using System.Text.RegularExpressions;
@@ -611,6 +615,39 @@ public partial class MapEditor : Control
         _ => Loc.T("godot.editor.tool.erase"),
     };
 
+    /// <summary>
+    /// The inspector's section for the selected system: its terrain, owner, structure with gold and
+    /// timer, fleet and resources, each edited in place. Rebuilt only when the selection or the
+    /// cell changes, and hidden on void or with nothing selected.
+    /// </summary>
+    void ShowSystem()
+    {
+        MapCell? cell = _selected is { } hex && MapModel.IndexAt(_draft, hex) is { } index ? _draft.Cells[index] : null;
+        if (Equals(_systemShown, (_selected, cell))) return;
+        _systemShown = (_selected, cell);
+        foreach (Node old in _system.GetChildren()) old.QueueFree();
+        _systemHeading.Visible = _system.Visible = cell is { Space: true };
+        if (cell is not { Space: true } || _selected is not { } at) return;
+        _systemHeading.Text = Loc.T("godot.editor.system", at.Q, at.R).ToUpperInvariant();
+        string none = Loc.T("godot.editor.field.none");
+        Choice(_system, Loc.T("godot.editor.palette.space"), [.. MapModel.Terrains.Select(t => Loc.T("presentation.name." + t))],
+            Array.IndexOf(MapModel.Terrains, cell.Terrain), i => EditCell(at, c => c with { Terrain = MapModel.Terrains[i] }));
+        Choice(_system, Loc.T("godot.editor.palette.factions"), [Loc.T("godot.editor.item.neutral"), .. MapModel.FactionNames],
+            (cell.Owner ?? -1) + 1, i => EditCell(at, c => c with { Owner = i == 0 ? null : i - 1 }));
+        Choice(_system, Loc.T("godot.editor.palette.structures"), [none, .. MapModel.Buildings.Select(b => Loc.T("presentation.name." + b))],
+            Array.IndexOf(MapModel.Buildings, cell.Building) + 1, i => EditCell(at, c => MapModel.WithBuilding(c, i == 0 ? null : MapModel.Buildings[i - 1])));
+        if (cell.Building != null) Number(_system, Loc.T("godot.editor.field.gold"), cell.Gold, 0, 999, v => EditCell(at, c => c with { Gold = v }));
+        if (MapModel.TimerLimit(cell) is > 0 and var limit)
+            Number(_system, Loc.T("godot.editor.field.timer"), cell.Timer ?? 0, 0, limit, v => EditCell(at, c => c with { Timer = v == 0 ? null : v }));
+        // Fleet entries: none, a bandit, then levels 1 to 4.
+        Choice(_system, Loc.T("godot.editor.palette.fleets"), [none, Loc.T("presentation.name.bandit"), .. Levels.Select(l => Loc.T("presentation.name." + l))],
+            cell.Unit is not { } unit ? 0 : unit.Pirate ? 1 : unit.Level + 1,
+            i => EditCell(at, c => MapModel.WithUnit(c, i == 0 ? null : i == 1 ? new MapUnit(true, 0) : new MapUnit(false, i - 1))));
+        Divider(_system, Loc.T("godot.editor.palette.resources"));
+        Check(_system, Loc.T("presentation.name.gold-mine"), cell.Harvester, v => EditCell(at, c => c with { Harvester = v }));
+        Number(_system, Loc.T("presentation.name.chest"), cell.Cargo ?? 0, 0, 99, v => EditCell(at, c => c with { Cargo = v == 0 ? null : v }));
+    }
+
     void ShowChecks()
     {
         // Check rows are rebuilt only when the text of the check list changes, avoiding widget
@@ -704,7 +741,7 @@ public partial class MapEditor : Control
         {
             if (MapModel.IndexAt(_draft, from) is not { } a || MapModel.IndexAt(_draft, to) is not { } b ||
                 MapModel.Move(_draft.Cells[a], _draft.Cells[b]) is not { } moved) return;
-            Change(d => MapModel.SetCell(MapModel.SetCell(d, a, moved.from), b, moved.to));
+            Change(d => MapModel.SetCell(MapModel.SetCell(d, a, moved.Source), b, moved.Target));
             Select(to);
         };
         _board.Dropped += (hex, brush) =>

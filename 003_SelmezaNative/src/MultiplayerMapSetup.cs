@@ -222,7 +222,7 @@ public partial class MultiplayerMapSetup : VBoxContainer
             ReadyOptions = options;
             _board.Visible = true;
             _board.ShowPosition(preview.Item2);
-            _board.Mark();
+            _board.Mark(null, [], false);
             _viewport.RenderTargetUpdateMode = SubViewport.UpdateMode.Once;
             _chart = (preview.chart.MapName ?? MapCatalog.Maps.Find(m => m.Id == options.Map)?.Name ?? Loc.T("godot.platform.lobby.imported_cluster"), preview.chart.Tiles.Count, seats);
             ShowSummary();

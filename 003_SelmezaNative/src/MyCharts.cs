@@ -1,5 +1,7 @@
 namespace Selmeza.Native;
 
+using System.Collections.Generic;
+using System.Linq;
 using System.Text.Json.Nodes;
 
 using Selmeza.Contracts;

@@ -70,7 +70,7 @@ public partial class SteamPlatform : Node, IPlatformIdentity
             _ticketCompletion.TrySetException(new IOException(Loc.T("godot.main.steam.ticket_failed", result)));
     }
 
-    public Task<string> GetSteamWebApiTicketAsync(CancellationToken cancellationToken)
+    public Task<string> GetSteamWebApiTicketAsync(CancellationToken cancellationToken = default)
     {
         if (_steam == null)
             return Task.FromException<string>(new InvalidOperationException(Availability));

@@ -37,4 +37,7 @@ public sealed class StoredIdentity
 
     /// <summary>Persisted user-level soft-delete hold.</summary>
     public bool Deleted { get; set; }
+
+    /// <summary>The account's age band as the server last reported it; "unknown" until then.</summary>
+    public string AgeBand { get; set; } = "unknown";
 }
