@@ -94,7 +94,9 @@ public sealed class Host
 			case "show": Show(Tree.Root, 0, output); return;
 			case "press":
 			{
-				var button = Visible<BaseButton>().FirstOrDefault(b => !b.Disabled && (TextOf(b) == rest || b.TooltipText == rest));
+				// A button without text of its own is known by the first label it holds, as a player reads it.
+				var button = Visible<BaseButton>().FirstOrDefault(b => !b.Disabled && (TextOf(b) == rest || b.TooltipText == rest
+					|| TextOf(b) == "" && FirstLabel(b)?.Text == rest));
 				if (button == null) output.AppendLine($"no button: {rest}"); else button.Click();
 				return;
 			}
@@ -196,6 +198,9 @@ public sealed class Host
 
 	System.Collections.Generic.IEnumerable<T> Visible<T>() where T : Control =>
 		Tree.Nodes().OfType<T>().Where(c => c.IsVisibleInTree());
+
+	static Label FirstLabel(Node node) =>
+		node.GetChildren(true).Select(c => c as Label ?? FirstLabel(c)).FirstOrDefault(l => l != null);
 
 	static string TextOf(Control control) => control switch
 	{
