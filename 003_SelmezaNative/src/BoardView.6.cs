@@ -185,8 +185,9 @@ public partial class BoardView : Node2D
                 }
                 foreach (var province in provinces)
                 {
-                    // Each rival province is assumed to have at least one town; its first town
-                    // anchors the button.
+                    // A rival province's first town anchors the button; a province without a town
+                    // (a scattered claim) gets none.
+                    if (province.TownIds.Count == 0) continue;
                     var town = _centers[province.TownIds[0]];
                     var attitude = Attitude(province.Owner);
                     var button = new Button

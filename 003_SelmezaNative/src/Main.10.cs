@@ -425,7 +425,7 @@ public partial class Main : Node2D
                 // Sections are matched by their localized titles, which assumes the three titles
                 // differ.
                 var entries = section == Loc.T("godot.game.atlas.imported") ? allCharts.Cast<object>().ToArray()
-                    : allMaps.Where(m => section == Loc.T("godot.game.atlas.official") ? (m.Kind == "official" || m.Kind == "variant") : m.Kind == "original").Cast<object>().ToArray();
+                    : allMaps.Where(m => section == Loc.T("godot.game.atlas.official") ? m.Kind == "authored" : m.Kind == "imported").Cast<object>().ToArray();
                 if (entries.Length == 0) continue;
                 Label(list, section, 12);
                 foreach (var entry in entries) {

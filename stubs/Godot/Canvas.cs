@@ -349,6 +349,7 @@ public partial class AcceptDialog : Window
 	public AcceptDialog()
 	{
 		Visible = false;
+		Exclusive = true;
 		Size = new Vector2I(200, 100);
 		var box = new VBoxContainer();
 		box.AddChild(_label);
@@ -387,13 +388,19 @@ public partial class FileDialog : ConfirmationDialog
 	public event FileSelectedEventHandler FileSelected { add => AddSignal(SignalName.FileSelected, value); remove => RemoveSignal(SignalName.FileSelected, value); }
 	public FileModeEnum FileMode { get; set; } = FileModeEnum.SaveFile;
 	public AccessEnum Access { get; set; }
-	public string CurrentFile { get; set; } = "";
+	// The dialog's "File:" field, where the player types a name in the current folder or a whole path.
+	readonly LineEdit _file = new();
+	public string CurrentFile { get => _file.Text; set => _file.Text = value; }
 	public string CurrentDir { get; set; } = "";
-	public string CurrentPath { get; set; } = "";
+	public string CurrentPath { get => System.IO.Path.Combine(CurrentDir, CurrentFile); set { CurrentDir = System.IO.Path.GetDirectoryName(value) ?? ""; CurrentFile = System.IO.Path.GetFileName(value); } }
 	public string[] Filters { get; set; } = Array.Empty<string>();
 	public bool UseNativeDialog { get; set; }
 	public FileDialog()
 	{
-		Confirmed += () => EmitSignal(SignalName.FileSelected, string.IsNullOrEmpty(CurrentPath) ? System.IO.Path.Combine(CurrentDir, CurrentFile) : CurrentPath);
+		var row = new HBoxContainer();
+		row.AddChild(new Label { Text = "File:" });
+		row.AddChild(_file);
+		AddChild(row, false, InternalMode.Front);
+		Confirmed += () => EmitSignal(SignalName.FileSelected, CurrentPath);
 	}
 }

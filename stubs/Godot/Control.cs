@@ -332,8 +332,11 @@ internal static class Gui
 		if (focus == null || !focus.IsVisibleInTree()) return;
 		Deliver(viewport, focus, @event, false);
 		if (viewport.InputHandled) return;
-		var step = @event.IsActionPressed("ui_focus_next", true) || @event.IsActionPressed("ui_down", true) || @event.IsActionPressed("ui_right", true) ? 1
-			: @event.IsActionPressed("ui_focus_prev", true) || @event.IsActionPressed("ui_up", true) || @event.IsActionPressed("ui_left", true) ? -1 : 0;
+		var step = @event.IsActionPressed("ui_focus_next", true) ? 1 : @event.IsActionPressed("ui_focus_prev", true) ? -1 : 0;
+		// The arrows move to the nearest control on that side, Tab to the next in tree order.
+		var side = @event.IsActionPressed("ui_down", true) ? Vector2.Down : @event.IsActionPressed("ui_up", true) ? Vector2.Up
+			: @event.IsActionPressed("ui_right", true) ? Vector2.Right : @event.IsActionPressed("ui_left", true) ? Vector2.Left : Vector2.Zero;
+		if (side != Vector2.Zero) { FocusByPosition.Neighbor(viewport, focus, side)?.GrabFocus(); viewport.SetInputAsHandled(); return; }
 		if (step == 0) return;
 		var focusable = viewport.GetTree().Nodes().OfType<Control>()
 			.Where(c => c.FocusMode == Control.FocusModeEnum.All && c.IsVisibleInTree() && c.GetViewport() == viewport).ToList();

@@ -364,6 +364,7 @@ public partial class SceneTree : MainLoop
 		foreach (var tween in Tweens.ToArray())
 			if (!tween.Step(delta)) Tweens.Remove(tween);
 		FlushDeferred();
+		Container.SortAll(this);
 		foreach (var item in Redraws.ToArray())
 		{
 			Redraws.Remove(item);

@@ -358,6 +358,12 @@ public partial class SpinBox : Range
 	public string Prefix { get; set; } = "";
 	public string Suffix { get; set; } = "";
 	public LineEdit GetLineEdit() => _line;
+	// Godot's SpinBox rewrites its field from the value when it draws, so values set without a signal show too.
+	internal override void NotificationInternal(int what)
+	{
+		base.NotificationInternal(what);
+		if (what == NotificationDraw) _line.Text = Value.ToString(System.Globalization.CultureInfo.InvariantCulture);
+	}
 	public void Apply()
 	{
 		if (double.TryParse(_line.Text, System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out var v)) Value = v;

@@ -148,6 +148,29 @@ public sealed class Host
 				Tree.Root.PushInput(new InputEventKey { Keycode = key, PhysicalKeycode = key, Unicode = unicode, Pressed = false });
 				return;
 			}
+			case "pad":
+			{
+				// A pad button pressed for one frame (the client reads the d-pad in _Process), then released.
+				if (!Enum.TryParse<JoyButton>(rest, true, out var pad) || pad < 0) { output.AppendLine($"no pad button: {rest} ({string.Join(", ", Enum.GetNames<JoyButton>()[1..16])})"); return; }
+				Tree.Root.PushInput(new InputEventJoypadButton { ButtonIndex = pad, Pressed = true, Pressure = 1 });
+				Frame();
+				Tree.Root.PushInput(new InputEventJoypadButton { ButtonIndex = pad, Pressed = false });
+				return;
+			}
+			case "tap":
+			{
+				// A finger on the screen; the engine also emulates the mouse from it (input_devices/pointing/emulate_mouse_from_touch).
+				var parts = rest.Split(' ', StringSplitOptions.RemoveEmptyEntries);
+				if (parts.Length < 2 || !float.TryParse(parts[0], NumberStyles.Float, CultureInfo.InvariantCulture, out var x)
+					|| !float.TryParse(parts[1], NumberStyles.Float, CultureInfo.InvariantCulture, out var y)) { output.AppendLine("usage: tap X Y"); return; }
+				var at = new Vector2(x, y);
+				foreach (var pressed in new[] { true, false })
+				{
+					Tree.Root.PushInput(new InputEventMouseButton { Device = InputEvent.DeviceIdEmulation, Position = at, GlobalPosition = at, ButtonIndex = MouseButton.Left, Pressed = pressed, ButtonMask = pressed ? MouseButtonMask.Left : 0 });
+					Tree.Root.PushInput(new InputEventScreenTouch { Index = 0, Position = at, Pressed = pressed });
+				}
+				return;
+			}
 			case "wait":
 			{
 				var frames = int.TryParse(rest, out var n) ? n : 1;
@@ -161,7 +184,7 @@ public sealed class Host
 				Stop();
 				return;
 			default:
-				output.AppendLine($"unknown command: {verb} (show, press, fill, submit, pick, click, key, wait, quit)");
+				output.AppendLine($"unknown command: {verb} (show, press, fill, submit, pick, click, key, pad, tap, wait, quit)");
 				return;
 		}
 	}
@@ -196,8 +219,11 @@ public sealed class Host
 		return false;
 	}
 
+	// While an exclusive window (a dialog) is open, only its own controls can be reached, as in the engine.
 	System.Collections.Generic.IEnumerable<T> Visible<T>() where T : Control =>
-		Tree.Nodes().OfType<T>().Where(c => c.IsVisibleInTree());
+		Tree.Nodes().OfType<T>().Where(c => c.IsVisibleInTree() && (Modal() is not { } modal || modal.IsAncestorOf(c)));
+
+	Window Modal() => Tree.Nodes().OfType<Window>().LastOrDefault(w => w != Tree.Root && w.Visible && w.Exclusive && w.IsInsideTree());
 
 	static Label FirstLabel(Node node) =>
 		node.GetChildren(true).Select(c => c as Label ?? FirstLabel(c)).FirstOrDefault(l => l != null);
@@ -225,7 +251,8 @@ public sealed class Host
 			_ => "",
 		};
 		var disabled = control is BaseButton { Disabled: true } ? " [disabled]" : "";
-		return (control.GetType().Name + " " + text.Replace("\n", "\\n")).TrimEnd() + disabled;
+		var focus = control.HasFocus() ? " [focus]" : "";
+		return (control.GetType().Name + " " + text.Replace("\n", "\\n")).TrimEnd() + disabled + focus;
 	}
 
 	static void Show(Node node, int depth, StringBuilder output)
