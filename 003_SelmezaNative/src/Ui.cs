@@ -39,7 +39,6 @@ public static class Ui
     public static readonly Color Plate = new("0b1c24eb");
     public static readonly Color Plate2 = new("132a33f2");
     public static readonly Color PlateSolid = new("0b1c24");
-    public static readonly Color Paper = new("0e2029");
     // The sunken ground of a text field.
     public static readonly Color Surface = new("07141b");
 
@@ -108,17 +107,6 @@ public static class Ui
         var label = Text(parent, text, 11, Caps, color ?? Muted);
         label.Uppercase = true;
         return label;
-    }
-
-    /// <summary>A block with the given space above and below, at least the given width wide, to
-    /// hold a heading.</summary>
-    public static MarginContainer HeadingBlock(Node parent, int top, int bottom, float width)
-    {
-        var block = new MarginContainer { CustomMinimumSize = new Vector2(width, 0), SizeFlagsHorizontal = Control.SizeFlags.ShrinkBegin, MouseFilter = Control.MouseFilterEnum.Ignore };
-        block.AddThemeConstantOverride("margin_top", top);
-        block.AddThemeConstantOverride("margin_bottom", bottom);
-        parent.AddChild(block);
-        return block;
     }
 
     // ---- Style boxes ----
@@ -225,35 +213,6 @@ public static class Ui
     /// pixels beside the text.</summary>
     public static T Style<T>(T control, Tone tone, int pad, int font) where T : Button => Style(control, tone, padding: pad, horizontal: font);
 
-    /// <summary>A control (a field) on a fill with a border, cut corners and even padding; the
-    /// border turns gold while it has focus.</summary>
-    public static T Style<T>(T control, Color fill, Color border, int width, int radius, int padding) where T : Control
-    {
-        control.AddThemeStyleboxOverride("normal", Bordered(fill, border, width, radius, padding));
-        control.AddThemeStyleboxOverride("focus", Bordered(fill, GoldHi, width, radius, padding));
-        return control;
-    }
-
-    /// <summary>A panel in a parent, on a fill with a border, cut corners and even padding.</summary>
-    public static PanelContainer Panel(Control parent, Color fill, Color border, int width, int radius, int padding)
-    {
-        var panel = new PanelContainer();
-        panel.AddThemeStyleboxOverride("panel", Bordered(fill, border, width, radius, padding));
-        parent.AddChild(panel);
-        return panel;
-    }
-
-    /// <summary>Fades a control in from transparent.</summary>
-    public static void MountEntrance(Control control)
-    {
-        if (!control.IsInsideTree())
-        {
-            control.Modulate = Colors.White;
-            return;
-        }
-        control.CreateTween().TweenProperty(control, "modulate", Colors.White, 0.18).SetTrans(Tween.TransitionType.Cubic).SetEase(Tween.EaseType.Out);
-    }
-
     // ---- Glyphs: the SVG icon set under Assets/UI/Glyphs, or any SVG by its res:// path. ----
 
     public static Texture2D Glyph(string name) => GD.Load<Texture2D>(name.StartsWith("res://") ? name : "res://Assets/UI/Glyphs/" + name + ".svg");
@@ -309,74 +268,6 @@ public static class Ui
     {
         foreach (var name in new[] { "icon_normal_color", "icon_hover_color", "icon_pressed_color", "icon_focus_color", "icon_hover_pressed_color", "icon_disabled_color" })
             button.AddThemeColorOverride(name, Colors.White);
-    }
-
-    /// <summary>A round-ended button with text at <paramref name="size"/>.</summary>
-    public static Button PillButton(Node parent, string text, int size, Action pressed)
-    {
-        StyleBoxFlat Pill(Color fill)
-        {
-            var pill = Flat(fill, 99, 8);
-            pill.ContentMarginLeft = pill.ContentMarginRight = 12;
-            pill.SetBorderWidthAll(1);
-            pill.BorderColor = Line;
-            return pill;
-        }
-        var button = new Button { Text = text, MouseDefaultCursorShape = Control.CursorShape.PointingHand };
-        button.AddThemeFontSizeOverride("font_size", size);
-        button.AddThemeStyleboxOverride("normal", Pill(Plate2));
-        button.AddThemeStyleboxOverride("hover", Pill(new Color("1d3a45f2")));
-        button.AddThemeStyleboxOverride("pressed", Pill(Gold with { A = 0.3f }));
-        button.AddThemeStyleboxOverride("focus", Ring(GoldHi, 1, 99));
-        button.Pressed += pressed;
-        parent.AddChild(button);
-        return button;
-    }
-
-    /// <summary>A titled pager over named choices: the arrows step through them and pressing the
-    /// choice shown gives its value, while the dialog that owns the pager is still there.</summary>
-    public static Control ChoicePager(Node owner, string title, Godot.Collections.Array<string> names, Godot.Collections.Array<Variant> values, Variant selected, Action<Variant> chosen)
-    {
-        var labels = new List<string>();
-        foreach (var name in names) labels.Add(name);
-        var index = 0;
-        for (var i = 0; i < labels.Count; i++)
-            if (values[i].AsString() == selected.AsString()) index = i;
-        var pager = new VBoxContainer();
-        pager.AddThemeConstantOverride("separation", 8);
-        Eyebrow(pager, title).HorizontalAlignment = HorizontalAlignment.Center;
-        var row = new HBoxContainer { Alignment = BoxContainer.AlignmentMode.Center };
-        row.AddThemeConstantOverride("separation", 8);
-        pager.AddChild(row);
-        Button choice = null;
-        void Step(int by)
-        {
-            index = (index + by + labels.Count) % labels.Count;
-            choice.Text = labels[index];
-        }
-        PillButton(row, "‹", 16, () => Step(-1));
-        choice = Style(new Button { Text = labels[index], CustomMinimumSize = new Vector2(160, 40), MouseDefaultCursorShape = Control.CursorShape.PointingHand }, Tone.Primary);
-        choice.Pressed += () =>
-        {
-            if (GodotObject.IsInstanceValid(owner)) chosen(values[index]);
-        };
-        row.AddChild(choice);
-        PillButton(row, "›", 16, () => Step(1));
-        choice.CallDeferred(Control.MethodName.GrabFocus);
-        return pager;
-    }
-
-    /// <summary>A grid in a parent whose columns of <paramref name="cell"/>-wide cells fill the
-    /// viewport's width, held between <paramref name="narrow"/> and <paramref name="wide"/>.</summary>
-    public static GridContainer GridForWidth(Node parent, float cell, float wide, float narrow, int hGap, int vGap, int minColumns, string constant, int value)
-    {
-        var width = parent is CanvasItem item && item.IsInsideTree() ? item.GetViewportRect().Size.X : wide;
-        var grid = new GridContainer { Columns = Math.Max(minColumns, (int)(Mathf.Clamp(width, narrow, wide) / (cell + hGap))) };
-        grid.AddThemeConstantOverride("h_separation", hGap);
-        grid.AddThemeConstantOverride("v_separation", vGap);
-        grid.AddThemeConstantOverride(constant, value);
-        parent.AddChild(grid);
-        return grid;
     }
 
     /// <summary>The interface theme: the kit's body face, ink on text, toned buttons and sunken
