@@ -41,7 +41,8 @@ public partial class Control : CanvasItem
 	readonly float[] _offset = new float[4];
 	Vector2 _customMinimumSize;
 
-	Vector2 ParentSize => GetParent() switch
+	// Outside the tree a control has no parent rect to anchor to (Control::get_parent_anchorable_rect).
+	Vector2 ParentSize => !IsInsideTree() ? Vector2.Zero : GetParent() switch
 	{
 		Control c when !TopLevel => c.Size,
 		_ => GetViewport()?.GetVisibleRect().Size ?? new Vector2(1280, 720),
@@ -68,12 +69,17 @@ public partial class Control : CanvasItem
 			if (old != value) OnResized();
 		}
 	}
+	Vector2 _sizeCache;
 	void OnResized()
 	{
+		_sizeCache = Size;
 		Notification((int)NotificationResized);
 		EmitSignal(SignalName.Resized);
 		QueueRedraw();
+		foreach (var child in GetChildren(true)) if (child is Control { TopLevel: false } c) c.SizeChanged();
 	}
+	/// <summary>The engine's _size_changed: a size that follows the anchors (on entering the tree, or when the parent resizes) is notified too.</summary>
+	void SizeChanged() { if (IsInsideTree() && Size != _sizeCache) OnResized(); }
 	public Vector2 GlobalPosition
 	{
 		get => GetGlobalTransform().Origin;
@@ -250,6 +256,7 @@ public partial class Control : CanvasItem
 	{
 		base.NotificationInternal(what);
 		if (what == NotificationExitTree && HasFocus()) GetViewport().SetFocus(null);
+		if (what == NotificationEnterTree) SizeChanged();
 	}
 }
 

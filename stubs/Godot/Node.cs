@@ -351,6 +351,7 @@ public partial class SceneTree : MainLoop
 		EmitSignal(SignalName.ProcessFrame);
 		GodotSynchronizationContext.Pump();
 		FlushDeferred();
+		Container.SortAll(this);
 		foreach (var node in Nodes().ToList())
 			if (node.Tree == this && !node.Freed) Guard(() => node.ProcessFrame(delta));
 		FlushDeferred();

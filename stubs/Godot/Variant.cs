@@ -79,6 +79,7 @@ public readonly struct Variant : IDisposable
 	public static implicit operator Variant(bool from) => new(from);
 	public static implicit operator Variant(int from) => new((long)from);
 	public static implicit operator Variant(long from) => new(from);
+	public static implicit operator Variant(ulong from) => new((long)from);
 	public static implicit operator Variant(float from) => new((double)from);
 	public static implicit operator Variant(double from) => new(from);
 	public static implicit operator Variant(string from) => new(from);

@@ -33,6 +33,9 @@ public sealed class Host
 		OS.UserArgs = split < 0 ? Array.Empty<string>() : args[(split + 1)..];
 		var userDir = Array.IndexOf(own, "--user-dir");
 		if (userDir >= 0 && userDir + 1 < own.Length) ProjectSettings.UserDir = Path.GetFullPath(own[userDir + 1]);
+		// --steam: the Steam add-on is in the game and configured (stubs/Steam); the engine's singletons live as long as the process.
+		if (own.Contains("--steam")) { Engine.RegisterSingleton("Steam", new SteamStandIn.Steam()); ProjectSettings.SetSetting("platform/steam/app_id", 480); }
+		else Engine.UnregisterSingleton("Steam");
 		Directory.CreateDirectory(ProjectSettings.UserDir);
 		InContext(() =>
 		{
@@ -159,15 +162,18 @@ public sealed class Host
 			}
 			case "tap":
 			{
-				// A finger on the screen; the engine also emulates the mouse from it (input_devices/pointing/emulate_mouse_from_touch).
+				// A finger on the screen, held N frames (a long press) or lifted at once; the engine also emulates the mouse
+				// from it (input_devices/pointing/emulate_mouse_from_touch).
 				var parts = rest.Split(' ', StringSplitOptions.RemoveEmptyEntries);
 				if (parts.Length < 2 || !float.TryParse(parts[0], NumberStyles.Float, CultureInfo.InvariantCulture, out var x)
-					|| !float.TryParse(parts[1], NumberStyles.Float, CultureInfo.InvariantCulture, out var y)) { output.AppendLine("usage: tap X Y"); return; }
+					|| !float.TryParse(parts[1], NumberStyles.Float, CultureInfo.InvariantCulture, out var y)) { output.AppendLine("usage: tap X Y [N]"); return; }
 				var at = new Vector2(x, y);
+				var hold = parts.Length > 2 && int.TryParse(parts[2], out var n) ? n : 0;
 				foreach (var pressed in new[] { true, false })
 				{
 					Tree.Root.PushInput(new InputEventMouseButton { Device = InputEvent.DeviceIdEmulation, Position = at, GlobalPosition = at, ButtonIndex = MouseButton.Left, Pressed = pressed, ButtonMask = pressed ? MouseButtonMask.Left : 0 });
 					Tree.Root.PushInput(new InputEventScreenTouch { Index = 0, Position = at, Pressed = pressed });
+					for (var i = 0; pressed && i < hold && !Finished; i++) Frame();
 				}
 				return;
 			}
@@ -177,6 +183,14 @@ public sealed class Host
 				for (var i = 0; i < frames - 1 && !Finished; i++) Frame();
 				return;
 			}
+			case "push":
+			{
+				// The platform hands the game a push-notification token, as the mobile OS does through NativePlatformHooks.
+				var hooks = typeof(Selmeza.Native.Main).GetFields(System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)
+					.Single(f => f.FieldType == typeof(Selmeza.Native.NativePlatformHooks));
+				((Selmeza.Native.NativePlatformHooks)hooks.GetValue(Tree.Root.GetNode("Main"))).RegisterPushToken(rest);
+				return;
+			}
 			case "quit":
 				Tree.Root.PropagateNotification((int)Node.NotificationWMCloseRequest);
 				if (Tree.AutoAcceptQuit) Tree.Quit();
@@ -184,7 +198,7 @@ public sealed class Host
 				Stop();
 				return;
 			default:
-				output.AppendLine($"unknown command: {verb} (show, press, fill, submit, pick, click, key, pad, tap, wait, quit)");
+				output.AppendLine($"unknown command: {verb} (show, press, fill, submit, pick, click, key, pad, tap, wait, push, quit)");
 				return;
 		}
 	}
