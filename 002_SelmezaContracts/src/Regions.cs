@@ -83,7 +83,7 @@ public static class Regions
         $"{webOrigin.TrimEnd('/')}/join/{Uri.EscapeDataString(code)}?"
         + (destination.RegionId == Custom ? "server=" + Uri.EscapeDataString(destination.ApiOrigin) : "region=" + Uri.EscapeDataString(destination.RegionId));
 
-    private static bool IsCode(string code) => code.Length > 0 && code.All(c => char.IsAsciiLetterOrDigit(c) || c is '-' or '_');
+    private static bool IsCode(string code) => code.Length > 0 && char.IsAsciiLetterOrDigit(code[0]) && code.All(c => char.IsAsciiLetterOrDigit(c) || c is '-' or '_');
 
     private static ArgumentException Malformed() =>
         new(Loc.Text("contracts.region.invalid_invitation", "This is not a room code or invitation link."));
