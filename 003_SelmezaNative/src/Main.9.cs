@@ -226,6 +226,7 @@ public partial class Main : Node2D
 	{
 		// This is called before _screen changes, so it still sees the outgoing screen.
 		ControllerSurfaceChanging(screen);
+		var previous = _screen;
 		_screen = screen;
 		_hud.Visible = _hudMultiplayer.Visible = screen == "game";
 		_shell.Visible = screen != "game" && screen != "editor";
@@ -264,7 +265,7 @@ public partial class Main : Node2D
 			_shell.AddThemeStyleboxOverride("panel", Ui.Chamfer(Ui.Plate, radius: 8, padding: inset, vertical: inset));
 		}
 		// Any notice from the previous screen is cleared.
-		_notice.Text = "";
+		if (previous != screen) _notice.Text = "";
 		Layout();
 	}
 
