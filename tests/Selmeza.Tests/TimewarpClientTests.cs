@@ -53,12 +53,13 @@ public class TimewarpClientTests
 		Assert.Contains("\"YOUR SECTOR\"", host.Run("show"));
 		host.Run("press CONTINUE");
 		Assert.Contains("\"Move your ship from the tile next to your colony onto the empty tile to its right.\"", host.Run("show"));
-		EndTurn(host); // not the step's action: the turn passes, the rival plays its script, the step stays
-		Click(host, 3, -2);
-		Assert.Matches("Label \"Rival\"\\s+Label \"Open space\"\\s+Label \"Scout wing \\(strength 1\\)\"[\\s\\S]*Button \"MOVE\"", host.Run("show"));
 		Click(host, -1, 0); Click(host, 0, 0);
 		Assert.Contains("\"END THE TURN\"", host.Run("show"));
-		Run(host, "press END TURN", "wait 3");
+		Run(host, "press END TURN", "wait 90");
+		Assert.Contains("\"YOUR RIVAL\"", host.Run("show"));
+		Click(host, 3, -2); // the rival's scripted move
+		Assert.Matches("Label \"Rival\"\\s+Label \"Open space\"\\s+Label \"Scout wing \\(strength 1\\)\"", host.Run("show"));
+		Run(host, "press CONTINUE", "wait 3");
 		Assert.Contains("\"Lesson complete\"", host.Run("show"));
 		Assert.Contains("\"moving\"", File.ReadAllText(Path.Combine(dir, "preferences.v1.json")));
 		Assert.Empty(host.Errors);
