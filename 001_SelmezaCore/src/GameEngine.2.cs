@@ -237,7 +237,7 @@ public static partial class GameEngine
                         ? OrderedTiles(state).Any(t => t.Owner == c.Owner && t.Building == "castle" && c.Escape.Contains(t.Id))
                         : state.Players.Count == 2 ? Seats(state).Count == 1 : c.Escape.Exists(id => state.Tiles.TryGetValue(id, out var exit) && exit.Owner == c.Owner && exit.Unit != null),
                     "no-pawn-joins-army" => state.DefeatedPawns.TryGetValue(c.PawnId!.Value, out var defeat) &&
-                        defeat.By == c.Owner && state.Tiles.Values.Count(t => IsArmy(t.Unit) && t.FeatureSourceId == c.PawnId) >= 2,
+                        defeat.By == c.Owner && state.Tiles.Values.Count(t => IsPlayerFleet(t) && t.FeatureSourceId == c.PawnId) >= 2,
                     "not-constrained" => false, _ => false
                 }))
         {

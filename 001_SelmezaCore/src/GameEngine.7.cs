@@ -212,7 +212,7 @@ public static partial class GameEngine
         if (spawners.Count > 0)
             foreach (var tile in spawners.OrderBy(t => t.Id, StringComparer.Ordinal))
                 AddPresent(state, Choice(state, Neighbors(state, tile).Where(IsWorldEmpty).OrderBy(t => t.Id, StringComparer.Ordinal).ToList(), $"spawner:{tile.Id}"));
-        else AddPresent(state, Choice(state, OrderedTiles(state).Where(TileCanWalk).OrderBy(t => t.Id, StringComparer.Ordinal).ToList(), "present"));
+        else AddPresent(state, Choice(state, OrderedTiles(state).Where(IsWorldEmpty).OrderBy(t => t.Id, StringComparer.Ordinal).ToList(), "present"));
     }
 
     private static void ScenarioHook(GameState state, string evt)

@@ -243,7 +243,7 @@ public static partial class GameEngine
 
     static Tile NearestPlayerTown(GameState state, Tile from) => OrderedTiles(state)
         .Where(t => t.Building == "town" && t.Owner != null && IsPlayerFleet(t))
-        .OrderBy(t => Distance(from, t)).ThenBy(t => t.Id, StringComparer.Ordinal).FirstOrDefault();
+        .OrderBy(t => HexDistance(from, t)).ThenBy(t => t.Id, StringComparer.Ordinal).FirstOrDefault();
 
     // ------------------------------------------------------------------
     // The VOID phase. Runs after players have ended their rounds, like maintenance.

@@ -7,12 +7,7 @@ namespace Selmeza.Core;
 /// </summary>
 public static partial class GameEngine
 {
-    static int Distance(Tile a, Tile b) => (int)HexDistance(a, b);
-
     static bool Adjacent(Tile a, Tile b) => HexDistance(a, b) == 1;
-
-    public static List<Tile> Neighbors(GameState state, string id) =>
-        state.Tiles.TryGetValue(id, out var tile) ? Neighbors(state, tile) : [];
 
     /// <summary>True when both tile keys name the same coordinates.</summary>
     static bool SameCoordinates(string a, string b)
@@ -25,9 +20,6 @@ public static partial class GameEngine
         }
         return string.Equals(a, b, StringComparison.Ordinal) || Parse(a) is { } x && Parse(b) is { } y && x == y;
     }
-
-    /// <summary>A player's unit that can still act this turn.</summary>
-    static bool CanMove(Unit unit, string tileId) => IsReadyUnit(unit);
 
     /// <summary>Attack power: heroes count 3, pests nothing, other units their level.</summary>
     static int UnitPower(Unit? unit) =>
@@ -50,7 +42,7 @@ public static partial class GameEngine
     /// <summary>How much a unit raises the defense of a tile beyond its building.</summary>
     static int UnitDefenseBonus(Unit unit, string? building)
     {
-        var own = IsPest(unit) ? 0 : unit.Type is "hero" or "unique-hero" ? 3 : unit.Level;
+        var own = UnitPower(unit);
         var walls = building is "tower" or "castle" ? 2 : building == "town" ? 1 : 0;
         return Math.Max(0, own - walls);
     }
@@ -73,19 +65,12 @@ public static partial class GameEngine
     static double CaptureChance(Unit? defender, int total, UnitType level) =>
         total <= 0 || (int)level <= (defender is null || IsPest(defender) ? 0 : defender.Level) ? 0 : Math.Min(1, (double)(int)level / 4);
 
-    static bool Won(GameState state, int player) => HasWon(state, player);
-
-    static bool SurrendersByDefeat(GameState state, Player player) => IsDefeated(state, player.Id);
-
     /// <summary>An ally-everyone objective holds when every living rival is allied with the first human.</summary>
     static bool ObjectiveSatisfied(GameState state, Objective objective)
     {
         var human = state.Players.Find(p => p.Kind == "human")?.Id ?? 0;
         return state.Players.Where(p => p.Id != human && IsAlive(state, p.Id)).All(p => IsAllied(state, p.Id, human));
     }
-
-    /// <summary>A faction's fighting unit: any unit that is neither a pest nor a titan.</summary>
-    static bool IsArmy(Unit? unit) => unit is not null && !IsPest(unit) && !IsTitan(unit);
 
     /// <summary>A tile raiders may pass through on their way: the non-target rule of RaiderCanEnter.</summary>
     static bool CanRaidersCross(GameState state, Tile tile, int strength) => RaiderCanEnter(state, tile, strength, null!);
@@ -102,8 +87,6 @@ public static partial class GameEngine
     /// <summary>How much a wild pawn wants a tile: treasure draws it, nearby fleets push it away.</summary>
     static double TileGoal(GameState state, Tile tile, string type) =>
         (HasTreasure(tile) ? 10 : 0) - Neighbors(state, tile).Count(IsPlayerFleet);
-
-    static bool TileCanWalk(Tile tile) => IsWorldEmpty(tile);
 
     /// <summary>Puts a gift on the tile, if there is one.</summary>
     static void AddPresent(GameState state, Tile? tile)
