@@ -278,6 +278,7 @@ public partial class Main : Node2D
         _board.EmptyPressed += ClearSelection;
         _board.InspectPressed += InspectTile;
         _board.PointerMoved += (_, _, _) => DrawContinuously(250);
+        _board.PointerMoved += ready.SendCursor;
         _network = new ServerConnection(); AddChild(_network);
         // Once sign-in expires, the identity is marked expired so that the next request signs in
         // again.

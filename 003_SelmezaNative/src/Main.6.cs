@@ -175,7 +175,6 @@ public partial class Main
     if (_ageWindow is not null || _screen != "game" || _menu || _timeline || _resultOverlay is not null || _decision is not null || _controllerKeyboard is not null) return false;
     if (Current is not { Winner: null } state || state.Tutorial?.Completed == true) return false;
     if (!_multiplayer) return _local.State!.Players[state.ActivePlayer].Kind == "human" && !_local.Planning;
-    if (System.Environment.GetEnvironmentVariable("MPDEBUG") != null) GD.Print($"MPDEBUG c={_network.Connected} p={_network.Pending} seat={_network.MySeat} act={state.ActivePlayer} paused={_network.Room?.Clock.Paused} owner={_network.Room?.Clock.TurnOwner}");
     return _network.Connected && !_network.Pending && _network.MySeat == state.ActivePlayer && _network.Room?.Clock.Paused == false && _network.Room.Clock.TurnOwner == "human";
   }
 

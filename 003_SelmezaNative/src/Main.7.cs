@@ -216,26 +216,23 @@ public partial class Main : Node2D
         Label(join, Loc.T("godot.main.multiplayer.room_code"), 12);
         var code = Entry(join, "", Loc.T("godot.main.multiplayer.room_code_placeholder"));
         _roomCode = code;
-        GoldButton(join, Loc.T("godot.main.multiplayer.join_room"), () =>
-        {
-            Guard(() => JoinLocator(code.Text.Trim(), address.Text, name.Text));
-        }, false);
-        code.TextSubmitted += _ => Guard(() => JoinLocator(code.Text.Trim(), address.Text, name.Text));
+        // The screen's actions are MultiplayerScope's (Main.17.cs, Main.18.cs).
+        var scope = new MultiplayerScope { main = this, code = code, address = address, name = name, saved = _identity };
+        GoldButton(join, Loc.T("godot.main.multiplayer.join_room"), scope.RunQuaternary, false);
+        code.TextSubmitted += scope.OnCodeSubmitted;
         Rule(join);
         Label(join, Loc.T("godot.main.multiplayer.matches_heading"), 11).Modulate = BoardView.Gold;
         var matches = new VBoxContainer();
         join.AddChild(matches);
         var matchesRef = matches;
-        // The screen's actions are MultiplayerScope's (Main.17.cs, Main.18.cs).
-        var scope = new MultiplayerScope { main = this, code = code, address = address, name = name, matches = matches, saved = _identity };
+        scope.matches = matches;
         Label(matchesRef, Loc.T("godot.main.multiplayer.matches_hint"), 12);
         Button(join, Loc.T("godot.main.multiplayer.refresh_matches"), scope.RunPrimary, false);
         Button(join, Loc.T("godot.main.multiplayer.notifications"), scope.RunSecondary, false);
         var saved = _identity;
         if (saved?.RoomId is { Length: > 0 })
         {
-            Button(join, Loc.T("godot.main.multiplayer.rejoin"), () =>
-                Guard(() => JoinLocator(saved.RoomId, saved.RoomAddress, name.Text)), false);
+            Button(join, Loc.T("godot.main.multiplayer.rejoin"), scope.RunTertiary, false);
         }
 
         var create = Card(_multiplayerColumns, 16);

@@ -22,7 +22,11 @@ app.UseWebSockets();
 // Every error body carries a message and an error code, as the client's RequestFailure reads them.
 static IResult Fail(int status, string message, string code) =>
     Results.Json(new JsonObject { ["message"] = message, ["errorCode"] = code }, statusCode: status);
-static IResult Unauthorized() => Fail(401, "Sign in again.", "unauthorized");
+static IResult Unauthorized()
+{
+    Console.WriteLine("[account] refused an unknown or expired access token (401)");
+    return Fail(401, "Sign in again.", "unauthorized");
+}
 static Account? Me(HttpContext context) =>
     context.Request.Headers.Authorization.ToString() is { } header && header.StartsWith("Bearer ") ? Accounts.ByAccessToken(header[7..]) : null;
 static string? Text(JsonObject body, string name) => body[name] is JsonValue value && value.TryGetValue(out string? text) ? text : null;
@@ -40,8 +44,11 @@ app.MapPost("/v1/auth/guest", (JsonObject body) =>
 app.MapPost("/v1/auth/refresh", (JsonObject body) =>
 {
     lock (Accounts.Gate)
-        return Accounts.TakeRefreshToken(Text(body, "refreshToken")) is { } account
-            ? Results.Json(Accounts.Identity(account)) : Fail(401, "This session has ended; sign in again.", "invalid_refresh_token");
+    {
+        if (Accounts.TakeRefreshToken(Text(body, "refreshToken")) is not { } account) return Fail(401, "This session has ended; sign in again.", "invalid_refresh_token");
+        Console.WriteLine($"[account] session renewed for {account.Id} ({account.DisplayName})");
+        return Results.Json(Accounts.Identity(account));
+    }
 });
 app.MapPost("/v1/auth/steam", (JsonObject body) =>
 {
@@ -182,6 +189,7 @@ app.MapPost("/v1/me/profile/sync", (HttpContext context, JsonObject body) =>
         var request = body.Deserialize(ContractJsonContext.Default.ProfileSyncRequest)!;
         var response = me.Profile.Sync(request);
         if (response.DisplayName is { } name) me.DisplayName = name;
+        Console.WriteLine($"[profile] {me.Id}: name {response.DisplayName}, age {response.Age?.Band}, tutorials [{string.Join(", ", response.CompletedTutorials)}], charts {request.Charts.Count} in / {response.Charts.Count} out");
         return Results.Json(response, ContractJsonContext.Default.ProfileSyncResponse);
     }
 });
@@ -191,8 +199,9 @@ app.MapGet("/v1/me/save", (HttpContext context, long? since) =>
     {
         if (Me(context) is not { } me) return Unauthorized();
         // Only a save newer than the caller's revision is sent; otherwise the answer is empty.
-        return me.Save is { } save && save.Revision > (since ?? 0)
-            ? Results.Json(save, ContractJsonContext.Default.CloudSave) : Results.Json(new JsonObject());
+        if (me.Save is not { } save || save.Revision <= (since ?? 0)) return Results.Json(new JsonObject());
+        Console.WriteLine($"[save] {me.Id} revision {save.Revision} sent to a device that has {since ?? 0}");
+        return Results.Json(save, ContractJsonContext.Default.CloudSave);
     }
 });
 app.MapPut("/v1/me/save", (HttpContext context, JsonObject body) =>
@@ -203,10 +212,14 @@ app.MapPut("/v1/me/save", (HttpContext context, JsonObject body) =>
         var upload = body.Deserialize(ContractJsonContext.Default.CloudSave)!;
         var current = me.Save?.Revision ?? 0;
         // An upload must build on the stored revision unless it is forced (the player chose this device's copy).
-        if (!upload.Force && upload.Revision != current) return Fail(409, "The cloud save changed on another device.", "revision_conflict");
+        if (!upload.Force && upload.Revision != current)
+        {
+            Console.WriteLine($"[save] {me.Id} upload on revision {upload.Revision} refused: the cloud has {current} (409)");
+            return Fail(409, "The cloud save changed on another device.", "revision_conflict");
+        }
         (upload.Revision, upload.Force) = (current + 1, false);
         me.Save = upload;
-        Console.WriteLine($"[save] {me.Id} revision {upload.Revision}: {upload.MapName} round {upload.Round}");
+        Console.WriteLine($"[save] {me.Id} revision {upload.Revision}{(body["force"]?.GetValue<bool>() == true ? " (forced)" : "")}: {upload.MapName} round {upload.Round}");
         return Results.Json(new JsonObject { ["revision"] = upload.Revision });
     }
 });
