@@ -408,8 +408,10 @@ public partial class Main : Node2D
             RunBusy(button, Loc.T("godot.main.identity.verifying"), async () =>
             {
                 bool linking = intent == "link";
+                // Linking is done for the signed-in account, so its session is made ready first and its token sent.
+                if (linking) await owner.Authenticate(owner._prefs.ServerAddress, owner._prefs.PlayerName);
                 JsonObject response = await owner._network.Request(server, linking ? "/v1/auth/email/link" : "/v1/auth/email/verify", HttpClient.Method.Post,
-                    new JsonObject { ["email"] = email, ["code"] = code });
+                    new JsonObject { ["email"] = email, ["code"] = code }, linking ? owner._token : null);
                 // A "taken" status means the email already belongs to another account. The
                 // response is kept so ShowTakenStep can sign in with it instead of linking.
                 if (response["status"]?.GetValue<string>() == "taken") { taken = response; ShowStep("taken"); }
