@@ -273,20 +273,7 @@ public partial class Main
     cancelLabel ??= Core.Loc.T("godot.main.confirm.cancel");
     // Only one decision overlay exists at a time. Opening a new one discards the previous one
     // without running its decline callback.
-    CloseDecision();
-    var overlay = new ColorRect { Color = new Color("020b12a0"), MouseFilter = Control.MouseFilterEnum.Stop, ZIndex = 100 };
-    _ui.AddChild(overlay);
-    overlay.SetAnchorsAndOffsetsPreset(Control.LayoutPreset.FullRect);
-    _decision = overlay;
-    var center = new CenterContainer();
-    overlay.AddChild(center);
-    center.SetAnchorsAndOffsetsPreset(Control.LayoutPreset.FullRect);
-    var panel = new PanelContainer { CustomMinimumSize = new Vector2(Mathf.Min(430, UiSize.X - 32), 0) };
-    panel.AddThemeStyleboxOverride("panel", PanelStyle("0B2029FA", 28, true));
-    center.AddChild(panel);
-    var box = new VBoxContainer();
-    box.AddThemeConstantOverride("separation", 18);
-    panel.AddChild(box);
+    var box = DecisionBox(18);
     Picture(box, "res://Assets/UI/Target.svg", new Vector2(28, 28)).SizeFlagsHorizontal = Control.SizeFlags.ShrinkCenter;
     var heading = Label(box, title, 32);
     heading.AddThemeFontOverride("font", Serif);

@@ -31,12 +31,10 @@ public partial class Main : Node2D
         scope.ShowStep(intent.Length > 0 ? "email" : "choose");
     }
 
-    /// <summary>The in-game menu: a decision overlay of choices, with a footer of toggles and exits.</summary>
-    void ShowGameMenu()
+    /// <summary>The decision overlay (one at a time): a dimmed screen with a centred panel; returns the panel's box.</summary>
+    VBoxContainer DecisionBox(int separation)
     {
-        if (Current is null) return;
         CloseDecision();
-        var menu = new GameMenuScope { aag = this };
         var overlay = new ColorRect { Color = new Color("020b12a0"), MouseFilter = Control.MouseFilterEnum.Stop, ZIndex = 100 };
         _ui.AddChild(overlay);
         overlay.SetAnchorsAndOffsetsPreset(Control.LayoutPreset.FullRect);
@@ -48,8 +46,17 @@ public partial class Main : Node2D
         panel.AddThemeStyleboxOverride("panel", PanelStyle("0B2029FA", 28, true));
         center.AddChild(panel);
         var box = new VBoxContainer();
-        box.AddThemeConstantOverride("separation", 10);
+        box.AddThemeConstantOverride("separation", separation);
         panel.AddChild(box);
+        return box;
+    }
+
+    /// <summary>The in-game menu: a decision overlay of choices, with a footer of toggles and exits.</summary>
+    void ShowGameMenu()
+    {
+        if (Current is null) return;
+        var menu = new GameMenuScope { aag = this };
+        var box = DecisionBox(10);
         Label(box, Loc.T("godot.game.game_menu.title"), 32).AddThemeFontOverride("font", Serif);
         void Choice(string text, Action action) => Button(box, text, new DecisionChoiceScope { menu = menu, action = action }.Choose);
         Choice(Loc.T("godot.game.game_menu.resume"), () => { });
