@@ -13,7 +13,7 @@ public sealed record TimelineMoment(int Index, int Round, string Label, int Cost
     /// <summary>
     /// Every moment of the session's timeline. In a replay any moment can be taken over for free;
     /// in a game only a human player's earlier moment can be restored, free within the current
-    /// player's turn and one life otherwise.
+    /// player's turn and one life otherwise (TimelineEngine.Cost).
     /// </summary>
     public static List<TimelineMoment> Of(GameSession session)
     {
@@ -25,8 +25,8 @@ public sealed record TimelineMoment(int Index, int Round, string Label, int Cost
             if (timeline.Replay) return new TimelineMoment(entry.Index, entry.Round, entry.Label, 0, true, false);
             bool human = GameEngine.PlayerFor(state, entry.Player)?.Kind == "human";
             bool restorable = human && entry.Index < timeline.Steps.Count;
-            int cost = GameEngine.PlayerFor(state, state.ActivePlayer)?.Kind == "human" && human
-                && state.ActivePlayer == entry.Player && state.TurnId == entry.TurnId ? 0 : 1;
+            // Core's rule reads only the target's players, active player and turn, which the entry holds.
+            int cost = TimelineEngine.Cost(state, new GameState { Players = state.Players, ActivePlayer = entry.Player, TurnId = entry.TurnId });
             return new TimelineMoment(entry.Index, entry.Round, entry.Label, cost,
                 restorable && timeline.LivesLeft >= cost, restorable && timeline.LivesLeft < cost);
         }).ToList();
