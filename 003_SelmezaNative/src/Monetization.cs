@@ -32,7 +32,7 @@ public sealed partial class Monetization(NativeStorage storage)
     /// <summary>True in builds exported with the premium feature.</summary>
     public static bool Premium => OS.HasFeature("premium");
 
-    public IRewardedAds Ads { get; set; } = new StubRewardedAds();
+    public IRewardedAds Ads { get; set; } = OS.GetName() is "Android" or "iOS" ? new AdMobRewardedAds() : new StubRewardedAds();
     public System.Func<bool> AdultEligible { get; set; } = () => false;
     public System.Func<bool> NeedsAgeDeclaration { get; set; } = () => false;
     /// <summary>
