@@ -24,7 +24,7 @@ public static class Regions
     public const string Custom = "custom";
 
     public static IReadOnlyList<RegionDestination> Available { get; } =
-        [new RegionDestination("local", "local", "Local server", "http://localhost:5088")];
+        [new RegionDestination("local", "local", "Local server", "http://127.0.0.1:5088")];
 
     public static RegionDestination Default => Available[0];
 

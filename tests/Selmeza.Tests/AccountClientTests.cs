@@ -70,8 +70,8 @@ public class AccountClientTests(AccountClientTests.Server server) : IClassFixtur
 	public void AGuestSavesProgressWithAnEmailCodeAndDeletesTheAccount()
 	{
 		var dir = Dir();
-		var host = ClientHost.Start(dir, Server.Arg);
-		Run(host, "press Multiplayer", "press 18 or older", "press OK", "press Refresh");
+		var host = ClientHost.Start(dir);
+		Run(host, "press Multiplayer", "press 18 or older", "press OK", "pick Local server=Custom", "fill http://localhost:5088=http://127.0.0.1:5091", "press Use address", "press Refresh");
 		Until(host, "Playing as a guest.");
 		Run(host, "press Main menu", "press SETTINGS", "press Save progress", "fill Email address=gia@example.com");
 		var code = Code(host, "press SEND CODE");

@@ -25,9 +25,9 @@ public class ContractsTests
     [Fact]
     public void InvitationTakesALinkApartAndRefusesAMalformedOne()
     {
-        var invitation = Regions.Invitation("https://rooms.example/join/ABCD?server=http%3A%2F%2F127.0.0.1%3A5088", Regions.Default.ApiOrigin, true);
+        var invitation = Regions.Invitation("https://rooms.example/join/ABCD?server=http%3A%2F%2F127.0.0.1%3A5099", Regions.Default.ApiOrigin, true);
         Assert.Equal("ABCD", invitation.Code);
-        Assert.Equal("http://127.0.0.1:5088", invitation.Destination.ApiOrigin);
+        Assert.Equal("http://127.0.0.1:5099", invitation.Destination.ApiOrigin);
         Assert.Throws<ArgumentException>(() => Regions.Invitation("https://rooms.example/rooms/ABCD", Regions.Default.ApiOrigin, true));
     }
 
