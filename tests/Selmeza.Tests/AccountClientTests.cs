@@ -179,8 +179,8 @@ public class AccountClientTests(AccountClientTests.Server server) : IClassFixtur
 			static IEnumerable<Node> All(Node n) => n.GetChildren().SelectMany(c => All(c).Prepend(c));
 			var label = All(host.Tree.Root).OfType<Label>().First(l => l.Text == "Share usage data");
 			var at = ((Control)label.GetParent().GetParent().GetChildren().Last()).GetGlobalRect().GetCenter();
-			Run(host, FormattableString.Invariant($"click {at.X} {at.Y}"), "press Main menu", "press Uncharted", "press PLAY");
-			Logged(host, mark, @"\[analytics\] event match_started[\s\S]*\[analytics\] event match_played");
+			Run(host, FormattableString.Invariant($"click {at.X} {at.Y}"), "press Main menu", "press Maps", "press Frontier", "pick Standard=Relaxed", "press PLAY");
+			Logged(host, mark, @"\[analytics\] event match_started [^\n]*""difficulty"":""relaxed""[\s\S]*\[analytics\] event match_played");
 			Quit(host);
 			mark = server.Log.Length;
 			host = ClientHost.Start(Dir(), Server.Arg);
