@@ -81,7 +81,7 @@ public static partial class GameEngine
         var victimIds = province?.Tiles.Select(t => t.Id).ToList() ?? new List<string>();
         var building = tile.Building;
         var capturedGold = UsesKonkrRules(state) || building is "town" or "camp" ? tile.Gold : 0;
-        tile.Gold = 0;
+        tile.Gold -= capturedGold;
         // This call is made while tile.Owner is still the old owner and before the building is
         // cleared, so the mana is collected under the loser's ownership.
         if (defeatedUnit?.Type is "zombie" or "ladder-zombie" && IsUndeadFaction(state, oldOwner))
@@ -114,10 +114,9 @@ public static partial class GameEngine
             && (building == "town" || (retreated && defeatedUnit?.Type == "dread-knight") ||
             GetProvinces(state, old).Count(p => p.Tiles.Any(t => victimIds.Contains(t.Id))) != 1))
             ReconcileDreadPower(state, old, victimIds, tile);
-        // capturedGold is passed again as the bonus here only matters under konkr rules, since
-        // otherwise it was already paid above and CollectImportedObjects adds it to any collected
-        // loot.
-        CollectImportedObjects(state, tile, player, capturedGold + (retreated && defeatedUnit?.Type == "bunny" ? PirateSettleRounds : 0));
+        // capturedGold is passed as the bonus only under konkr rules, since otherwise it was
+        // already paid above.
+        CollectImportedObjects(state, tile, player, (UsesKonkrRules(state) ? capturedGold : 0) + (retreated && defeatedUnit?.Type == "bunny" ? PirateSettleRounds : 0));
         if (building == "camp") AddLog(state, "rules.log.pirate_base_cleared", new object[] { FactionName(state, player), capturedGold }, player, false);
         state.TurnConquests[player] = state.TurnConquests.GetValueOrDefault(player) + 1;
     }

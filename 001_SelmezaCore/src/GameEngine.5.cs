@@ -8,8 +8,7 @@ public static partial class GameEngine {
 static void ImportKonkr(GameState state, JsonObject source, List<int> humans) {
 Require(source["version"]?.GetValue<int>() is 7 && source["map"] is JsonObject && source["regions"] is JsonArray, "content.import.unsupported_state");
 var factions = source["factions"]!.AsArray();
-// Null entries are dropped before counting. Line 22 still walks the raw array, so a null entry
-// there throws.
+// Null entries are dropped before counting.
 var listed = factions.Where(faction => faction is not null).ToList();
 var count = listed.Count;
 Require(count is >= 1 and <= MaxPlayers, "content.import.faction_count");
@@ -21,7 +20,7 @@ var ids = ordered.Select((item, index) => (source: (int)item!["id"]!, index)).To
 // default of player index order already matches. Each entry is a player index, not a source id.
 if (!ordered.SequenceEqual(listed)) state.TurnOrder = listed.Select(item => ids[(int)item!["id"]!]).ToList();
 var owner = new Dictionary<int, int?>();
-foreach (var faction in factions) {
+foreach (var faction in listed) {
 var regions = faction!["regions"]?.AsArray() ?? new JsonArray();
 foreach (var region in regions) {
 // A region whose listing faction has no player index is recorded as unowned (null). If a region

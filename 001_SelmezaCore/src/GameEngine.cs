@@ -269,9 +269,9 @@ public static partial class GameEngine
                 AddLog(next, "rules.log.surrendered", [FactionName(next, id)], id);
             }
             var remaining = next.Players.Where(p => p.Kind == "human" && !(next.Surrendered.GetValueOrDefault(p.Id) || next.Eliminated.GetValueOrDefault(p.Id))).ToList();
-            // The match ends only when all remaining humans share a non-null team; otherwise the
-            // turn moves on only if a leaving faction held it, so play continues.
-            if (remaining.Count > 0 && remaining.All(p => p.Team is not null && p.Team == remaining[0].Team))
+            // The match ends when one human remains or all remaining humans share a non-null team;
+            // otherwise the turn moves on only if a leaving faction held it, so play continues.
+            if (remaining.Count == 1 || remaining.Count > 1 && remaining.All(p => p.Team is not null && p.Team == remaining[0].Team))
             {
                 next.Winner = remaining[0].Id;
             }

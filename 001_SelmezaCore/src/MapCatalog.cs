@@ -101,7 +101,7 @@ public static class MapCatalog
         if (!encoded.StartsWith(KonkrReplayPrefix, StringComparison.Ordinal)) return inflated;
         var replay = JsonNode.Parse(inflated);
         // A replay without steps makes KonkrSnapshot throw the unsupported-state rule error.
-        return KonkrSnapshot(replay, replay?["steps"]?[0]).ToJsonString();
+        return KonkrSnapshot(replay, (replay?["steps"] as JsonArray)?.FirstOrDefault()).ToJsonString();
     }
 
     internal static string InflateKonkr(string encoded)

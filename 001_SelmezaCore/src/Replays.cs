@@ -98,10 +98,11 @@ public static class Replays
             }
             else
             {
-                // Each candidate is tried in order and the first one that dispatches wins; if
-                // every candidate throws one of the caught exception types, or Translate returns
-                // null, the step is dropped and replay continues.
-                var actions = Translate(session.State, play!);
+                // An end-turn is dispatched as one; for other plays each candidate is tried in order
+                // and the first one that dispatches wins; if every candidate throws one of the
+                // caught exception types, or Translate returns null, the step is dropped and replay
+                // continues.
+                var actions = name == "PLAY.END_TURN" ? [new GameAction { Type = "endTurn" }] : Translate(session.State, play!);
                 if (actions is not null) foreach (var item in actions)
                     try { session = GameEngine.Dispatch(session, session.State.ActivePlayer, item); break; }
                     catch (Exception e) when (e is InvalidOperationException or ArgumentException or KeyNotFoundException) { }

@@ -205,5 +205,8 @@ public class CoreJobsTests
         Assert.Equal(3, state.Tiles.Values.Count(t => t.SourceRegionId == 1 && t.Owner == 1));
         var old = "konkrmap.v7." + Convert.ToBase64String(Encoding.UTF8.GetBytes(json.Replace("\"version\":7", "\"version\":6")));
         English(Record.Exception(() => GameEngine.CreateGame(new GameOptions { Map = "custom", MapData = old })), "content.import.unsupported_state");
+        var replay = "konkrreplay.v7." + Convert.ToBase64String(Encoding.UTF8.GetBytes("""{"steps":[{"snapshot":""" + json + """},{"play":{"name":"PLAY.END_TURN"}}]}"""));
+        var watched = GameEngine.CreateSession(new GameOptions { MapData = replay }, true);
+        Assert.Equal((1, state.TurnId + 1), (watched.State.ActivePlayer, watched.State.TurnId));
     }
 }
