@@ -245,7 +245,8 @@ public partial class BoardView : Node2D
         // takes precedence over the inspected town.
         if (speaking is not null && speaking.TownIds.Count > 0 && _detailState?.Players.Find(f => f.Id == speaking.Owner)?.Kind == "bot" && Attitude(speaking.Owner) is { } attitude && _centers.TryGetValue(speaking.TownIds[0], out var anchor)) DiplomacyRibbon(draw, anchor + new Vector2(0, -84), FactionName(speaking.Owner), attitude);
         // Empty economy lines are dropped so the ribbon height fits the lines that remain.
-        if (inspected is not null && _centers.TryGetValue(inspected.TownIds.Contains(_inspection ?? "") ? _inspection! : inspected.TownIds.FirstOrDefault() ?? _inspection ?? "", out var at)) Ribbon(draw, at + new Vector2(0, 35), new[] { inspected.EconomyForecast, inspected.EconomyLabel, inspected.EconomyWarning }.Where(s => s.Length > 0).ToArray(), false);
+        // With no line left, no ribbon is drawn.
+        if (inspected is not null && new[] { inspected.EconomyForecast, inspected.EconomyLabel, inspected.EconomyWarning }.Where(s => s.Length > 0).ToArray() is { Length: > 0 } lines && _centers.TryGetValue(inspected.TownIds.Contains(_inspection ?? "") ? _inspection! : inspected.TownIds.FirstOrDefault() ?? _inspection ?? "", out var at)) Ribbon(draw, at + new Vector2(0, 35), lines, false);
     }
     private static void Ribbon(Node2D draw, Vector2 anchor, string[] lines, bool paper)
     {

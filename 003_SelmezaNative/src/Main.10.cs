@@ -281,11 +281,11 @@ public partial class Main : Node2D
             if (setupChanged) _storage.SavePreferences(_prefs);
             var more = tail.Count > batch.Count;
             cursor = result.Cursor;
-            // With charts still left, back up one millisecond before the last pushed edit so that
-            // edits sharing its timestamp are picked up by the next round. Example: last pushed at
+            // With charts still left, back up one millisecond before the first unsent edit so that
+            // edits sharing its timestamp are picked up by the next round. Example: first unsent at
             // 5000 gives since = 4999. Once everything is pushed, the round's start time becomes
             // the new baseline.
-            since = more ? batch[^1].UpdatedAt - 1 : startedAt;
+            since = more ? tail[batch.Count].UpdatedAt - 1 : startedAt;
             // Stored per server identity, so switching servers keeps each one's cursor separate.
             states[key] = new JsonObject { ["playerId"] = playerId, ["cursor"] = cursor, ["pushedAt"] = since };
             _storage.Write(ProfileSyncFile, states.ToJsonString());

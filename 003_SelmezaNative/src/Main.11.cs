@@ -109,6 +109,7 @@ public partial class Main : Node2D
 		storms.Toggled += _ => Trigger();
 		harvesters.Toggled += _ => Trigger();
 		cargo.Toggled += _ => Trigger();
+		voidRaids.Toggled += _ => Trigger();
 		GoldButton(_featureActions, Loc.T("godot.game.generator.engage"), scope.StartGame, false);
 		var exchange = new HBoxContainer();
 		_featureActions.AddChild(exchange);

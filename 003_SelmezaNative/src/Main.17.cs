@@ -341,7 +341,7 @@ public partial class Main : Node2D
 			// Setting the expiry to zero makes Authenticate fetch a fresh token instead of reusing
 			// the stored one.
 			main._identity.ExpiresAt = 0L;
-			await main.Authenticate(main._prefs.ServerAddress, main._prefs.PlayerName);
+			await main.Authenticate(address, main._prefs.PlayerName);
 			main._network.UpdateIdentity(main._token);
 			return main._token;
 		}

@@ -137,8 +137,9 @@ public partial class Main
         if (controls.Length == 0) return;
         int index = Array.IndexOf(controls, GetViewport().GuiGetFocusOwner());
         // When nothing in the list has focus, IndexOf gives -1. A step of 1 then lands on the
-        // first control and a step of -1 on the second to last. Adding Length keeps the modulo
-        // non-negative for backward steps.
+        // first control and a step of -1, counted from 0, on the last. Adding Length keeps the
+        // modulo non-negative for backward steps.
+        if (index < 0 && step < 0) index = 0;
         FocusControllerControl(controls[(index + step + controls.Length) % controls.Length]);
     }
 

@@ -145,6 +145,7 @@ public partial class Main
     // The cached board, derived state and prompt key hold localised text, so they are cleared to
     // force fresh presentation.
     _presentedBoardState = null;
+    _presentedRoomKey = null;
     _derivedState = null;
     _commandContext = null;
     _controllerPromptKey = "";

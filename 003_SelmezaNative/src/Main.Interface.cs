@@ -125,6 +125,8 @@ public partial class Main
         var dot = new Control { CustomMinimumSize = new Vector2(8, 8), MouseFilter = Control.MouseFilterEnum.Ignore };
         owning.AddChild(dot);
         var dotColor = owner is null ? BoardView.Muted : new Color(owner.Color);
+        // The sliver is kept while the dot lives, as the queued draw renders from it after the callback.
+        ImageTexture? sliver = null;
         dot.Draw += () =>
         {
             using var image = Image.CreateEmpty(1, 4, false, Image.Format.Rgba8);
@@ -134,7 +136,7 @@ public partial class Main
             // of the dot, with solid colour on the right half.
             image.SetPixel(0, 2, dotColor with { A = dotColor.A * 0.24f });
             image.SetPixel(0, 3, dotColor with { A = 0 });
-            using var sliver = ImageTexture.CreateFromImage(image);
+            sliver = ImageTexture.CreateFromImage(image);
             dot.DrawRect(new Rect2(dot.Size.X / 2, 0, Mathf.Max(1, dot.Size.X / 2), dot.Size.Y), dotColor);
             dot.DrawTextureRect(sliver, new Rect2(0, 0, dot.Size.X / 2, dot.Size.Y), false);
         };

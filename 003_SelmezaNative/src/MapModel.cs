@@ -606,7 +606,7 @@ public static partial class MapModel
                 {
                     // Null clears the owner; anything else must be an integer index of a playable
                     // faction.
-                    if (value.ValueKind != JsonValueKind.Null && (!value.TryGetInt32(out int faction) || faction < 0 || faction >= FactionNames.Length))
+                    if (value.ValueKind != JsonValueKind.Null && (value.ValueKind != JsonValueKind.Number || !value.TryGetInt32(out int faction) || faction < 0 || faction >= FactionNames.Length))
                     {
                         throw new FormatException($"owner {value} is not a faction");
                     }

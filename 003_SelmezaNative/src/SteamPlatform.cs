@@ -92,10 +92,11 @@ public partial class SteamPlatform : Node, IPlatformIdentity
         if (_ticketHandle == 0)
             _ticketCompletion.TrySetException(new IOException(Loc.T("godot.main.steam.no_ticket")));
 
-        // The token callback can fire after a newer request replaced _ticketCompletion, so it may
-        // cancel that newer request; the registration is never disposed.
-        cancellationToken.Register(() => _ticketCompletion?.TrySetCanceled(cancellationToken));
-        return _ticketCompletion.Task;
+        // The token cancels only this request's completion, and its registration ends with it.
+        var completion = _ticketCompletion;
+        var registration = cancellationToken.Register(() => completion.TrySetCanceled(cancellationToken));
+        completion.Task.ContinueWith(_ => registration.Dispose(), TaskScheduler.Default);
+        return completion.Task;
     }
 
     public void ReleaseTicket()

@@ -118,6 +118,9 @@ public class AccountClientTests(AccountClientTests.Server server) : IClassFixtur
 		string a = Dir(), b = Dir();
 		var mark = server.Log.Length;
 		Quit(SignIn(b, "pia@example.com", "press 13 to 17", "press A parent or guardian allows me to play."));
+		// Two charts too large for one push go in two rounds.
+		var wide = new string('.', 2_200_000);
+		File.WriteAllText(Path.Combine(a, "charts.v1.json"), $$"""[{"id":"wide-a","name":"Wide A","factionCount":2,"width":1,"height":1,"text":"{{wide}}","updatedAt":1000},{"id":"wide-b","name":"Wide B","factionCount":2,"width":1,"height":1,"text":"{{wide}}","updatedAt":2000}]""");
 		var host = SignIn(a, "pia@example.com");
 		Run(host, "fill Name=Pia", "press Main menu", "press Maps", "press Open map editor", "press New", "press GENERATE", "press Save", "press Back", "press Main menu");
 		Run(host, "press Training", "press BEGIN", "press CONTINUE", "wait 60");
@@ -131,6 +134,7 @@ public class AccountClientTests(AccountClientTests.Server server) : IClassFixtur
 		Quit(host);
 		host = ClientHost.Start(b, Server.Arg);
 		Until(host, () => File.ReadAllText(Path.Combine(b, "preferences.v1.json")).Contains("\"Pia\""));
+		Until(host, () => File.ReadAllText(Path.Combine(b, "charts.v1.json")).Contains("wide-b"));
 		host.Run("press SETTINGS");
 		Assert.Matches("LineEdit \"Pia\"[\\s\\S]*Age group: 18 or older", host.Run("show"));
 		Assert.Contains("\"Uncharted ", string.Concat(new[] { "press Main menu", "press Maps", "show" }.Select(host.Run)));

@@ -167,9 +167,8 @@ public class MultiplayerClientTests
 		EndTurn(ann.Run);
 		Until(bob.Run, "\"END TURN\"");
 		foreach (var step in new[] { "press Menu", "press Surrender", "press OK" }) bob.Run(step);
-		EndTurn(ann.Run);
-		Until(ann.Run, "Ann won in 4 rounds.");
-		Assert.Contains("\"Defeat\"", Until(bob.Run, "Ann won in 4 rounds."));
+		Until(ann.Run, "Ann won in 3 rounds.");
+		Assert.Contains("\"Defeat\"", Until(bob.Run, "Ann won in 3 rounds."));
 		foreach (var step in new[] { "press Explore the map", "press Room settings", "press New lobby" }) ann.Run(step);
 		Until(bob.Run, "45 s per turn · Waiting");
 		Assert.Empty(ann.Errors);
