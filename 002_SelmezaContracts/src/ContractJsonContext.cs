@@ -4,7 +4,7 @@ using System.Text.Json.Serialization;
 namespace Selmeza.Contracts;
 
 /// <summary>
-/// Registro explícito de los tipos de mensaje. SAN4 §3.6: sin serialización reflexiva como
+/// Registro explícito de los tipos de mensaje. Sin serialización reflexiva como
 /// contrato implícito. Cada nuevo mensaje se decide añadirlo aquí.
 /// </summary>
 [JsonSourceGenerationOptions(PropertyNamingPolicy = JsonKnownNamingPolicy.CamelCase, DefaultIgnoreCondition = JsonIgnoreCondition.WhenWritingNull)]
