@@ -91,9 +91,9 @@ public partial class BoardView : Node2D
             // A translucent copy of the unit that would move to the hovered
             // cell, drawn on that cell.
             if (Board.CursorActive && !Board.TimelineView && !Board._dragging && Board._hovered is { } h
-                && Board._moveSources.TryGetValue(h, out var src) && Board._cells.TryGetValue(src, out var sc)
-                && Board._centers.TryGetValue(h, out var dp))
-                BoardUnits.Fleet(this, Board, sc, dp, 0.55f, false);
+                && Board._moveSources.TryGetValue(h, out var src) && Board._cells.TryGetValue(src, out var sourceCell)
+                && Board._centers.TryGetValue(h, out var target))
+                BoardUnits.Fleet(this, Board, sourceCell, target, 0.55f, false);
         }
     }
 
@@ -176,9 +176,9 @@ public partial class BoardView : Node2D
             var shapes = new Shapes();
             foreach (var c in cells)
             {
-                var hi = OwnerColor(c.Owner);
+                var color = OwnerColor(c.Owner);
                 var fill = c.Owner == null ? new Color(c.Terrain == "forest" ? "252e40" : "34434b") { A = 0.38f }
-                    : new Color(hi.R * 0.68f, hi.G * 0.68f, hi.B * 0.68f, 0.92f);
+                    : new Color(color.R * 0.68f, color.G * 0.68f, color.B * 0.68f, 0.92f);
                 shapes.Fan(Board._hexes[c.Id], fill);
             }
             Flush(shapes);

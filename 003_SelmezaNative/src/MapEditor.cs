@@ -883,11 +883,11 @@ public partial class MapEditor : Control
         foreach ((string terrain, string art) in new[] { ("forest", "forest"), ("swamp", "ion-storm"), ("grave", "grave") })
             Item(space, Loc.T("presentation.name." + terrain), new Brush("terrain", terrain), () => (Control)Picture(art));
 
-        HFlowContainer projects = Section(list, "godot.editor.palette.factions");
+        HFlowContainer factions = Section(list, "godot.editor.palette.factions");
         foreach (int? owner in new int?[] { null }.Concat(Enumerable.Range(0, MapModel.FactionNames.Length).Select(i => (int?)i)))
         {
-            string ui = owner is not { } index ? Loc.T("godot.editor.item.neutral") : MapModel.FactionNames[index];
-            PaletteButton button = Palette(projects, ui, () => owner is not { } color ? new HexIcon() :
+            string label = owner is not { } index ? Loc.T("godot.editor.item.neutral") : MapModel.FactionNames[index];
+            PaletteButton button = Palette(factions, label, () => owner is not { } color ? new HexIcon() :
                 new HexIcon { Fill = BoardView.OwnerColor(color), Stroke = BoardView.BorderInk }, () => { _faction = owner; Refresh(); return new Brush("claim"); });
             button.Pressed += () => { _faction = owner; Pick(new Brush("claim")); };
             // Selected means this faction with the claim brush. Current means only this faction,
@@ -895,9 +895,9 @@ public partial class MapEditor : Control
             _items.Add((button, () => _faction == owner && _brush?.Kind == "claim", () => _faction == owner));
             _claims.Add(button);
         }
-        HFlowContainer info = Section(list, "godot.editor.palette.structures");
+        HFlowContainer structures = Section(list, "godot.editor.palette.structures");
         foreach (string building in MapModel.Buildings)
-            Item(info, Loc.T("presentation.name." + building), new Brush("building", building), () =>
+            Item(structures, Loc.T("presentation.name." + building), new Brush("building", building), () =>
                 Picture(building == "town" ? $"town-{_faction ?? 0}" : building), building == "town");
         HFlowContainer forces = Section(list, "godot.editor.palette.fleets");
         for (int level = 1; level <= 4; level++)

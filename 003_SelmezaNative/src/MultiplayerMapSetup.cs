@@ -99,10 +99,10 @@ public partial class MultiplayerMapSetup : VBoxContainer
         // The faction count may not drop below the highest occupied seat plus one, and never below
         // 2. Seats {0, 3} give 4; no seats give 2.
         if (_factions != null) _factions.MinValue = Math.Max(2, seats.DefaultIfEmpty().Max() + 1);
-        if (ReadyOptions != null && _chart is { } vp)
+        if (ReadyOptions != null && _chart is { } chart)
         {
             // Newly occupied seats join Humans, and seats not on the charted map are dropped.
-            ReadyOptions.Humans = ReadyOptions.Humans.Concat(seats).Distinct().Where(vp.Seats.Contains).ToList();
+            ReadyOptions.Humans = ReadyOptions.Humans.Concat(seats).Distinct().Where(chart.Seats.Contains).ToList();
             ShowSummary();
         }
     }
