@@ -881,7 +881,7 @@ public partial class MapEditor : Control
         Item(space, Loc.T("presentation.name.grass"), new Brush("terrain", "grass"),
             () => new HexIcon { Fill = new Color("34434b"), Dot = new Color("a1acb5") });
         foreach ((string terrain, string art) in new[] { ("forest", "forest"), ("swamp", "ion-storm"), ("grave", "grave") })
-            Item(space, Loc.T("presentation.name." + terrain), new Brush("terrain", terrain), () => (Control)Picture(art));
+            Item(space, Loc.T("presentation.name." + terrain), new Brush("terrain", terrain), () => Picture(art));
 
         HFlowContainer factions = Section(list, "godot.editor.palette.factions");
         foreach (int? owner in new int?[] { null }.Concat(Enumerable.Range(0, MapModel.FactionNames.Length).Select(i => (int?)i)))
