@@ -23,7 +23,7 @@ public partial class BoardView : Node2D
             DrawPolyline([.. hex, hex[0]], Cue, 3f / Board._zoom, true);
             // The dot's offset and radius are divided by zoom, so it keeps a constant on-screen
             // size above the hex.
-            DrawCircle(p + new Vector2(0, -33f - 12f / Board._zoom), 4f / Board._zoom, Cue);
+            DrawCircle(p + new Vector2(0, -Radius - 12f / Board._zoom), 4f / Board._zoom, Cue);
         }
     }
 

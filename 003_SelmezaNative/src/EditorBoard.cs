@@ -153,7 +153,7 @@ public partial class EditorBoard : Control
         // Inverse of the pointy-top layout with 33-pixel hexes: rows sit 1.5 × 33 = 49.5 apart and
         // columns √3 × 33 ≈ 57.16 apart, with each row shifted half a column.
         float r = p.Y / 49.5f;
-        float q = p.X / (Mathf.Sqrt(3f) * 33f) - r / 2f;
+        float q = p.X / (Mathf.Sqrt(3f) * BoardView.Radius) - r / 2f;
         float x = q, z = r, y = -x - z;
         // Cube rounding: each axis is rounded on its own, then the axis that moved furthest is
         // rebuilt from the other two, so the three still sum to zero and the point lands in the
@@ -214,10 +214,10 @@ public partial class EditorBoard : Control
         }
         Vector2 lo = new Vector2(
             System.Linq.Enumerable.Min(list, p => p.X),
-            System.Linq.Enumerable.Min(list, p => p.Y)) - Vector2.One * 33f;
+            System.Linq.Enumerable.Min(list, p => p.Y)) - Vector2.One * BoardView.Radius;
         Vector2 hi = new Vector2(
             System.Linq.Enumerable.Max(list, p => p.X),
-            System.Linq.Enumerable.Max(list, p => p.Y)) + Vector2.One * 33f;
+            System.Linq.Enumerable.Max(list, p => p.Y)) + Vector2.One * BoardView.Radius;
 
         var (left, top, right, bottom) = Insets(Size);
         // At least one pixel each way, so chrome wider than the control cannot give a zero or
@@ -679,7 +679,7 @@ public partial class EditorBoard : Control
     private void DrawTiles(Node2D canvas)
     {
         var draft = _draft;
-        const float radius = 33f;
+        const float radius = BoardView.Radius;
         var centers = System.Linq.Enumerable.ToArray(
             System.Linq.Enumerable.Select(
                 System.Linq.Enumerable.Range(0, draft.Cells.Length),
@@ -1165,7 +1165,7 @@ public partial class EditorBoard : Control
     {
         _cursor = hex;
         var (left, top, right, bottom) = Insets(Size);
-        float pad = 33f * _zoom;
+        float pad = BoardView.Radius * _zoom;
         Vector2 lo = new Vector2(left, top) + Vector2.One * pad;
         Vector2 hi = Size - new Vector2(right, bottom) - Vector2.One * pad;
         Vector2 at = _world.Position + Center(hex) * _zoom;
