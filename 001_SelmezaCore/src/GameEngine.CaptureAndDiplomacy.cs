@@ -27,7 +27,7 @@ public static partial class GameEngine
         if (!UsesKonkrRules(state) && !HasTreasure(tile)) return;
         // Town, camp and haunted-town gold is excluded here because ResolveCapture already took it
         // as capturedGold and zeroed the tile.
-        var amount = bonus; var righted = tile.Building is "town" or "camp" or "haunted-town" ? 0 : tile.Gold; var collected = false; var remaining = new List<MapObject>();
+        var amount = bonus; var looseGold = tile.Building is "town" or "camp" or "haunted-town" ? 0 : tile.Gold; var collected = false; var remaining = new List<MapObject>();
         foreach (var entry in tile.Objects)
         {
             if (entry.Type is "present" or "chest") { amount += entry.Loot ?? (entry.Type == "present" ? PirateSettleRounds : 0); collected = true; AddLog(state, "rules.log.cargo_collected", new object[] { FactionName(state, player) }, player, false); RecordDefeatedPawn(state, entry.SourceId, player); }
@@ -36,7 +36,7 @@ public static partial class GameEngine
         tile.Objects = remaining;
         // Loose tile gold is paid out only alongside a collected present or chest; otherwise it
         // stays on the tile.
-        if (collected && righted != 0) { amount += righted; tile.Gold = 0; }
+        if (collected && looseGold != 0) { amount += looseGold; tile.Gold = 0; }
         // If the tile's province has no town, the amount is dropped rather than stored.
         if (amount > 0 && NearestTown(ProvinceAt(state, tile.Id), tile) is { } town) town.Gold += amount;
     }
@@ -86,10 +86,9 @@ public static partial class GameEngine
         // cleared, so the mana is collected under the loser's ownership.
         if (defeatedUnit?.Type is "zombie" or "ladder-zombie" && IsUndeadFaction(state, oldOwner))
             CollectMana(state, tile);
-        // Despite its name, "retreated" is true when a defeated unit exists and could not retreat,
-        // i.e. the unit was destroyed; every later use of it means "destroyed".
-        var retreated = defeatedUnit != null && !RetreatUnit(state, tile, oldOwner, attackerFrom);
-        if (retreated && defeatedUnit is { }) RecordDefeatedPawn(state, defeatedUnit.SourceId, player);
+        // True when a defeated unit exists and could not retreat, i.e. the unit was destroyed.
+        var destroyed = defeatedUnit != null && !RetreatUnit(state, tile, oldOwner, attackerFrom);
+        if (destroyed && defeatedUnit is { }) RecordDefeatedPawn(state, defeatedUnit.SourceId, player);
         if (province?.Towns.Count > 0) RecordAggression(state, player, oldOwner, building);
         if (building != null)
         {
@@ -99,7 +98,7 @@ public static partial class GameEngine
             { tile.Feature = "town-ruins"; tile.FeatureSourceId = AllocatePawnId(state); }
             if (VoidActive(state) && building == "haunted-town") { tile.Feature = "town-ruins"; tile.FeatureSourceId = AllocatePawnId(state); tile.Mana = 0; AddLog(state, "rules.log.void.derelict_cleared", new object[] { FactionName(state, player) }, player, false); }
         }
-        if (VoidActive(state) && retreated && IsTitan(defeatedUnit) && oldOwner is null)
+        if (VoidActive(state) && destroyed && IsTitan(defeatedUnit) && oldOwner is null)
             AddLog(state, "rules.log.void.titan_destroyed", new object[] { FactionName(state, player) }, player, false);
         // Ownership changes only after building, mana and feature updates, and NormalizeProvinces
         // runs before any gold lookup so NearestTown sees the capturer's merged province.
@@ -111,12 +110,12 @@ public static partial class GameEngine
         // or the original province now spans zero or several provinces; victimIds was captured
         // before the split for this comparison.
         if (UsesKonkrRules(state) && oldOwner is { } old && IsUndeadFaction(state, old)
-            && (building == "town" || (retreated && defeatedUnit?.Type == "dread-knight") ||
+            && (building == "town" || (destroyed && defeatedUnit?.Type == "dread-knight") ||
             GetProvinces(state, old).Count(p => p.Tiles.Any(t => victimIds.Contains(t.Id))) != 1))
             ReconcileDreadPower(state, old, victimIds, tile);
         // capturedGold is passed as the bonus only under konkr rules, since otherwise it was
         // already paid above.
-        CollectImportedObjects(state, tile, player, (UsesKonkrRules(state) ? capturedGold : 0) + (retreated && defeatedUnit?.Type == "bunny" ? PirateSettleRounds : 0));
+        CollectImportedObjects(state, tile, player, (UsesKonkrRules(state) ? capturedGold : 0) + (destroyed && defeatedUnit?.Type == "bunny" ? PirateSettleRounds : 0));
         if (building == "camp") AddLog(state, "rules.log.pirate_base_cleared", new object[] { FactionName(state, player), capturedGold }, player, false);
         state.TurnConquests[player] = state.TurnConquests.GetValueOrDefault(player) + 1;
     }

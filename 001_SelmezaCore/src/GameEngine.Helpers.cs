@@ -76,7 +76,7 @@ public static partial class GameEngine
     static bool CanRaidersCross(GameState state, Tile tile, int strength) => RaiderCanEnter(state, tile, strength, null!);
 
     /// <summary>Fallback order key of a wild pawn without source id: the objects on its tile.</summary>
-    static int Count(Tile tile) => tile.Objects.Count;
+    static int ObjectCount(Tile tile) => tile.Objects.Count;
 
     /// <summary>A wild pawn may step onto an empty, unbuilt tile without crossing a wall.</summary>
     static bool IsWildMove(GameState state, Tile from, Tile to) => IsWorldEmpty(to) && !CrossesWall(state, from, to);

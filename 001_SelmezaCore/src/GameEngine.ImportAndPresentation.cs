@@ -119,8 +119,8 @@ state.Log = [IntroEntry(map["introduction"]?.GetValue<string>() ?? map["descript
 /// With no intro text, a generated intro is built from the player count. With intro text, a
 /// localization key is kept only if it exists, while Loc.Text still receives the key.
 /// </summary>
-static JournalEntry IntroEntry(string? intro, string? key, int signals) => intro is null
- ? new JournalEntry { Key = "content.intro.new_cluster", Args = [signals.ToString()], Text = Loc.T("content.intro.new_cluster", signals), Round = 1 }
+static JournalEntry IntroEntry(string? intro, string? key, int playerCount) => intro is null
+ ? new JournalEntry { Key = "content.intro.new_cluster", Args = [playerCount.ToString()], Text = Loc.T("content.intro.new_cluster", playerCount), Round = 1 }
  : new JournalEntry { Key = key is not null && Loc.Has(key) ? key : null, Text = key is not null ? Loc.Text(key, intro) : intro, Round = 1 };
 public static PresentationSnapshot Presentation(GameSession session, string? from = null, string? provinceId = null, int level = 1, string deploymentType = "recruit") {
 var state = session.State;

@@ -42,9 +42,9 @@ public static partial class GameEngine
                 foreach (var player in state.Players) player.Kind = options.Humans.Contains(player.Id) ? "human" : "bot";
             }
         }
-        var text2 = embedded ?? MapCatalog.MapData(options.Map);
+        var mapText = embedded ?? MapCatalog.MapData(options.Map);
         if (konkr is not null) ImportKonkr(state, konkr, options.Humans);
-        else if (MapCatalog.IsKonkr(text2)) ImportKonkr(state, JsonNode.Parse(MapCatalog.DecodeKonkr(text2))!.AsObject(), options.Humans);
+        else if (MapCatalog.IsKonkr(mapText)) ImportKonkr(state, JsonNode.Parse(MapCatalog.DecodeKonkr(mapText))!.AsObject(), options.Humans);
         else if (Tutorials.Find(options.Map) is { } tutorial && embedded is null) Tutorials.Initialize(state, tutorial);
         else
         {
@@ -78,7 +78,7 @@ public static partial class GameEngine
         // The name given for seat 0 is trimmed and cut to at most 24 characters.
         if (!string.IsNullOrWhiteSpace(options.PlayerName) && state.Players.Find(p => p.Id == 0) is { } seat) seat.Name = options.PlayerName.Trim()[..Math.Min(24, options.PlayerName.Trim().Length)];
         Require(options.Teams is null || (options.Teams.Count == state.Players.Count && options.Teams.All(t => t is null or >= 1 and <= MaxPlayers)), "content.setup.teams");
-        foreach (var bot in state.Players) bot.Team = options.Teams?[bot.Id];
+        foreach (var player in state.Players) player.Team = options.Teams?[player.Id];
         // The turn-order shuffle is seeded with its own prefix, so it stays independent of the map
         // seed, and the first player in the shuffled order moves first.
         if (options.TurnOrderSeed is not null) { state.TurnOrder = new SeededRandom("turn-order:" + options.TurnOrderSeed).Shuffle(state.Players.Select(p => p.Id)); state.ActivePlayer = state.TurnOrder[0]; }
@@ -176,7 +176,7 @@ public static partial class GameEngine
             // object are rejected whatever order the fields come in.
             Require(tile.Building is null || tile.Unit is null, "content.map_object.building_and_unit", at[0], at[1]);
             // The timer is applied last so it sees the tile's final building, unit and owner.
-            if (ticks is { } value2) ApplyTimer(state, tile, value2);
+            if (ticks is { } rounds) ApplyTimer(state, tile, rounds);
         }
     }
 }

@@ -45,7 +45,7 @@ public static partial class GameEngine
     {
         // The list is a snapshot taken before any pawn moves, so its order stays the same however
         // the pawns move. Pawns sort by SourceId, falling back to Count, then by tile id.
-        var wild = OrderedTiles(state).Where(t => t.Unit?.Type is "bandit" or "bunny").OrderBy(t => t.Unit!.SourceId ?? Count(t)).ThenBy(t => t.Id, StringComparer.Ordinal).ToList();
+        var wild = OrderedTiles(state).Where(t => t.Unit?.Type is "bandit" or "bunny").OrderBy(t => t.Unit!.SourceId ?? ObjectCount(t)).ThenBy(t => t.Id, StringComparer.Ordinal).ToList();
         foreach (var from in wild)
         {
             // Earlier moves in this loop can empty or change a listed tile, so the unit is checked
@@ -134,12 +134,12 @@ public static partial class GameEngine
     {
         var pawn = spawned ? null : from.Unit;
         var ladder = pawn?.Type == "ladder-zombie";
-        var (target, path) = ZombieTarget(state, from, ladder, spawned);
+        var (target, ladderHere) = ZombieTarget(state, from, ladder, spawned);
         if (target == null)
         {
             // A zombie becomes a ladder-zombie only when it is stuck and a wall was in the way.
             // Otherwise, next to an undead faction, it feeds mana instead.
-            if (pawn != null && !ladder && path) pawn.Type = "ladder-zombie";
+            if (pawn != null && !ladder && ladderHere) pawn.Type = "ladder-zombie";
             else if (Neighbors(state, from).Any(t => IsUndeadFaction(state, t.Owner))) CollectMana(state, from);
             return;
         }

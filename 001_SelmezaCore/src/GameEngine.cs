@@ -56,9 +56,9 @@ public static partial class GameEngine
             // The offer is only allowed from a bot-controlled faction, once no offer is pending
             // and none has been declined this turn; a decline blocks further offers until the flag
             // is cleared elsewhere.
-            var humanCalling = PlayerFor(state, player).Kind == "bot" && state.SurrenderOffer is null &&
+            var mayOffer = PlayerFor(state, player).Kind == "bot" && state.SurrenderOffer is null &&
                 state.SurrenderDeclined != true;
-            Require(humanCalling, "rules.surrender.cannot_offer");
+            Require(mayOffer, "rules.surrender.cannot_offer");
             return null;
         }
         if (action.Type is "acceptSurrender" or "declineSurrender")

@@ -167,9 +167,9 @@ public static class ProceduralMaps
 
         // Town sites need at least three open neighbours, so each start can get its town plus
         // three cells.
-        bool IsPenBoard((int X, int Y) c) => Neighbors(c).Count(n => At(n) == 'N') >= 3;
-        var siteBoard = main.Where(c => At(c) == 'N').ToList(); var penBoard = siteBoard.Where(IsPenBoard).ToList();
-        var expansion = penBoard.ToDictionary(c => c, c => BoardFlow(new[] { c }, 4).Count);
+        bool IsTownSite((int X, int Y) c) => Neighbors(c).Count(n => At(n) == 'N') >= 3;
+        var siteBoard = main.Where(c => At(c) == 'N').ToList(); var townSites = siteBoard.Where(IsTownSite).ToList();
+        var expansion = townSites.ToDictionary(c => c, c => BoardFlow(new[] { c }, 4).Count);
         string[] placements = ["frontiers", "heartlands", "crossroads"];
         string placement = placements[(int)(rng.Next() * placements.Length)];
         int spacing = 5 + (int)(rng.Next() * 5);
@@ -180,11 +180,11 @@ public static class ProceduralMaps
             // The minimum spacing between towns drops from 4 to 3 only with one town per faction
             // and after 12 failed attempts.
             int separation = perFaction > 1 || attempt < 12 ? 4 : 3;
-            var distances = penBoard.ToDictionary(c => c, _ => double.PositiveInfinity);
+            var distances = townSites.ToDictionary(c => c, _ => double.PositiveInfinity);
             while (chosen.Count < townCount)
             {
                 (int X, int Y)? best = null; double bestScore = double.NegativeInfinity;
-                foreach (var candidate in penBoard)
+                foreach (var candidate in townSites)
                 {
                     if (distances[candidate] < separation) continue;
                     // Distance to the nearest chosen town counts only up to spacing, so once towns
@@ -195,7 +195,7 @@ public static class ProceduralMaps
                 if (best is null) break;
                 chosen.Add(best.Value);
                 // Keeps, for each candidate, its hex distance to the nearest chosen town.
-                foreach (var candidate in penBoard) distances[candidate] = Math.Min(distances[candidate], Distance(candidate, best.Value));
+                foreach (var candidate in townSites) distances[candidate] = Math.Min(distances[candidate], Distance(candidate, best.Value));
             }
             return chosen;
         }
@@ -205,7 +205,7 @@ public static class ProceduralMaps
             var chosen = BoardTowns(attempt); if (chosen.Count != townCount) continue;
             // Prefers sets whose weakest town is strong and whose expansion values are close
             // together; e.g. values 20, 24, 22 give 20 - 4 + 2.2 = 18.2.
-            var factionOrder = chosen.Select(c => expansion[c]).ToList(); double spread = factionOrder.Min() - (factionOrder.Max() - factionOrder.Min()) + factionOrder.Average() * .1;
+            var expansions = chosen.Select(c => expansion[c]).ToList(); double spread = expansions.Min() - (expansions.Max() - expansions.Min()) + expansions.Average() * .1;
             if (spread > bestSpread) { townList = chosen; bestSpread = spread; }
         }
         GameEngine.Require(townList.Count == townCount, "presentation.procedural.no_room");
@@ -223,9 +223,9 @@ public static class ProceduralMaps
         // Scrub keeps at least 3 hexes away from every town, and Set refuses any cell that would
         // split the open land.
         var forestCandidates = siteBoard.Where(c => At(c) == 'N' && townList.All(t => Distance(c, t) > 2)).Select(c => (Cell: c, Score: rng.Next())).OrderBy(x => x.Score).ToList();
-        int shallowWanted = Round(forestCandidates.Count * forest); int shallow = 0;
+        int forestWanted = Round(forestCandidates.Count * forest); int forested = 0;
         foreach (var cell in forestCandidates)
-        { if (shallow >= shallowWanted) break; if (Set(cell.Cell, 'F')) shallow++; }
+        { if (forested >= forestWanted) break; if (Set(cell.Cell, 'F')) forested++; }
 
         // Hand out starts in snake order, from the roomiest start down, over a shuffled seating.
         var seating = rng.Shuffle(Enumerable.Range(0, players));

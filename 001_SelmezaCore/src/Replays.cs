@@ -83,12 +83,12 @@ public static class Replays
                 next.LastAction = action;
                 // History survives only while the same player keeps acting in the same turn; any
                 // turn or player change starts the rebuilt session with empty history.
-                var action_turn = next.TurnId == session.State.TurnId
+                var sameTurn = next.TurnId == session.State.TurnId
                     && next.ActivePlayer == session.State.ActivePlayer;
                 var next_session = new GameSession
                 {
                     State = next,
-                    History = action_turn
+                    History = sameTurn
                         ? [.. session.History, session.State]
                         : [],
                     Revision = session.Revision + 1,
