@@ -56,7 +56,7 @@ public static class Charts
 
     static Cell Decode(char symbol)
     {
-        int digit = "0123456789abcdef".IndexOf(symbol), letter = "GYPBRUHIJKLMOQSV".IndexOf(symbol);
+        int digit = GameEngine.TownSymbols.IndexOf(symbol), letter = GameEngine.OwnerSymbols.IndexOf(symbol);
         return new(
             symbol != 'W',
             symbol == 'F',
@@ -99,7 +99,7 @@ public static class Charts
         if ((long)width * height > MaxCells) { Add(true, "content.chart.too_large", [MaxCells]); return report; }
         // The highest faction index among the glyphs plus one, never below two; a chart whose top
         // glyph is 'B' (index 3) gives four factions.
-        summary.FactionCount = Math.Max(2, rows.SelectMany(r => r).Max(c => Math.Max("GYPBRUHIJKLMOQSV".IndexOf(c), "0123456789abcdef".IndexOf(c)) + 1));
+        summary.FactionCount = Math.Max(2, rows.SelectMany(r => r).Max(c => Math.Max(GameEngine.OwnerSymbols.IndexOf(c), GameEngine.TownSymbols.IndexOf(c)) + 1));
         int factions = summary.FactionCount;
         var cells = rows.SelectMany(row => row.Select(Decode)).ToArray();
 

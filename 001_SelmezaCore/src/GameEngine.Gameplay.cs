@@ -90,7 +90,7 @@ public static partial class GameEngine
         Require(IsSavedSession(restarted), "rules.save.start_position_invalid");
         // A restarted session always starts with 3 lives and an empty step list, whatever the old
         // timeline held.
-        restarted.Rewind = new Timeline { Base = restarted.State, LivesLeft = 3 };
+        restarted.Rewind = new Timeline { Base = restarted.State, LivesLeft = TimelineEngine.RewindLives };
         return restarted;
     }
 
@@ -110,7 +110,7 @@ public static partial class GameEngine
 
     static bool ValidState(GameState s)
     {
-        if (s.SchemaVersion != 1 || s.Version != 4 || s.Seed == null) return false;
+        if (s.SchemaVersion != Versions.Schema || s.Version != Versions.Rules || s.Seed == null) return false;
         var players = s.Players.Count;
         if (players is < 1 or > MaxPlayers || !s.Players.Select((p, i) => p.Id == i && p.Name != null && p.Team is null or >= 1 and <= MaxPlayers && p.Kind is "human" or "bot").All(b => b)
             || s.ActivePlayer < 0 || s.ActivePlayer >= players || s.TurnId < 1 || s.Round < 1
@@ -129,7 +129,7 @@ public static partial class GameEngine
         Require(IsSavedSession(session), "rules.save.invalid");
         if (session.Rewind is not { } rewind) return session;
         // Lives outside 0..3 are reset to 0 and not clamped.
-        var lives = rewind.LivesLeft is >= 0 and <= 3 ? rewind.LivesLeft : 0;
+        var lives = rewind.LivesLeft is >= 0 and <= TimelineEngine.RewindLives ? rewind.LivesLeft : 0;
         try
         {
             Require(rewind.Version == 1 && ValidState(rewind.Base) && rewind.Steps.All(s => s.UndoDepth is >= 0 and <= 512 && s.LogPrefix >= 0), "rules.save.timewarp_invalid");
@@ -202,12 +202,12 @@ public static partial class GameEngine
 
     static void ApplyTimer(GameState state, Tile tile, int rounds)
     {
-        var interval = tile.Building switch { "camp" => 3, "haunted-town" => 6,
-            null when tile.Terrain == "grave" => 4, _ => 0 };
+        var interval = tile.Building switch { "camp" => RaidInterval, "haunted-town" => TitanCharge,
+            null when tile.Terrain == "grave" => HatchInterval, _ => 0 };
         Require(interval > 0 && rounds >= 1 && rounds <= interval, "content.map_object.timer");
         // A haunted town keeps its countdown in Mana and not in TimerPhase, so 1..6 rounds maps to
         // 5..0 mana.
-        if (tile.Building == "haunted-town") tile.Mana = 6 - rounds;
+        if (tile.Building == "haunted-town") tile.Mana = TitanCharge - rounds;
         else tile.TimerPhase = ((interval - rounds - state.Round) % interval + interval) % interval;
     }
 
@@ -220,7 +220,7 @@ public static partial class GameEngine
     /// occupied.
     /// </summary>
     public static int WreckageCountdown(GameState state, Tile tile) =>
-        VoidActive(state) && tile.Terrain == "grave" && tile.Unit == null ? Countdown(state, tile.Id, 4) : 0;
+        VoidActive(state) && tile.Terrain == "grave" && tile.Unit == null ? Countdown(state, tile.Id, HatchInterval) : 0;
 
     /// <summary>
     /// This is the trigger predicate that Countdown mirrors. Any change to this formula has to be
@@ -305,7 +305,7 @@ public static partial class GameEngine
 
     // One seeded heading per storm cluster, re-drawn every four rounds.
     static (int dq, int dr) StormHeading(GameState state, int cluster, int round) =>
-        Directions[(int)(new SeededRandom($"{state.Seed}:storm:{cluster}:{round / 4}").Next() * 6.0)];
+        Directions[(int)(new SeededRandom($"{state.Seed}:storm:{cluster}:{round / StormHeadingRounds}").Next() * 6.0)];
 
     // A storm may spread only onto open grass without buildings, features, treasure or heavy units.
     static bool StormCanEnter(Tile to) =>

@@ -185,10 +185,10 @@ public static partial class GameEngine
 
     private static void CollectMana(GameState state, Tile from)
     {
-        var tile = OrderedTiles(state).Where(t => t.Building == "town" && IsUndeadFaction(state, t.Owner) && t.Mana < 6)
+        var tile = OrderedTiles(state).Where(t => t.Building == "town" && IsUndeadFaction(state, t.Owner) && t.Mana < TitanCharge)
             .OrderBy(t => HexDistance(t, from)).ThenBy(t => t.Id, StringComparer.Ordinal).FirstOrDefault();
         // Mana is capped at 6. Towns already at 6 are not candidates.
-        if (tile != null) tile.Mana = Math.Min(6, tile.Mana + 1);
+        if (tile != null) tile.Mana = Math.Min(TitanCharge, tile.Mana + 1);
     }
 
     private static void RunZombiePhase(GameState state)

@@ -87,9 +87,9 @@ public static partial class GameEngine
     {
         foreach (var camp in OrderedTiles(state).Where(t => t.Building == "camp").OrderBy(t => t.Id, StringComparer.Ordinal).ToList())
         {
-            if (!Fires(state, camp.Id, 3) || PiratesAtCapacity(state)) continue;
+            if (!Fires(state, camp.Id, RaidInterval) || PiratesAtCapacity(state)) continue;
             var strength = RaidStrength(camp);
-            var target = RaidTarget(state, camp, strength, 8);
+            var target = RaidTarget(state, camp, strength, RaidRange);
             // The bandit appears on the free tile next to the camp that is nearest the target, or
             // lowest Id when there is none. With no free tile the camp's turn is skipped.
             var spawn = Neighbors(state, camp).Where(IsWorldEmpty).OrderBy(t => target == null ? 0 : HexDistance(t, target)).ThenBy(t => t.Id, StringComparer.Ordinal).FirstOrDefault();
@@ -183,7 +183,7 @@ public static partial class GameEngine
 
     private static void HatchWreckage(GameState state)
     {
-        foreach (var tile in OrderedTiles(state).Where(t => t.Terrain == "grave" && t.Unit == null && !BlocksPlacement(t) && Fires(state, t.Id, 4)).ToList())
+        foreach (var tile in OrderedTiles(state).Where(t => t.Terrain == "grave" && t.Unit == null && !BlocksPlacement(t) && Fires(state, t.Id, HatchInterval)).ToList())
             tile.Unit = new Unit { Level = 0, Type = "zombie", SourceId = AllocatePawnId(state), Age = 0 };
     }
 
@@ -260,27 +260,27 @@ public static partial class GameEngine
         var titanCount = OrderedTiles(state).Count(t => IsTitan(t.Unit) && !t.Owner.HasValue);
         foreach (var derelict in abandoned)
         {
-            derelict.Mana = Math.Min(6, derelict.Mana + 1);
+            derelict.Mana = Math.Min(TitanCharge, derelict.Mana + 1);
             // Mana caps at 6. A titan is spawned only while unowned titans are fewer than haunted
             // towns, so each haunted town backs at most one titan. The mana is kept when no lair
             // exists, so it retries next round.
-            if (derelict.Mana >= 6 && titanCount < abandoned.Count)
+            if (derelict.Mana >= TitanCharge && titanCount < abandoned.Count)
             {
-                var lair = Choice(state, Neighbors(state, derelict).Where(t => IsWorldEmpty(t) && t.Terrain == "grass" && (!t.Owner.HasValue || DefenseAt(state, t.Id) < 3)).OrderBy(t => t.Id, StringComparer.Ordinal), $"titan:{derelict.Id}");
+                var lair = Choice(state, Neighbors(state, derelict).Where(t => IsWorldEmpty(t) && t.Terrain == "grass" && (!t.Owner.HasValue || DefenseAt(state, t.Id) < TitanStrength)).OrderBy(t => t.Id, StringComparer.Ordinal), $"titan:{derelict.Id}");
                 if (lair == null) continue;
                 ClaimForVoid(state, lair);
-                lair.Unit = new Unit { Level = 3, Type = "dread-knight", SourceId = AllocatePawnId(state), Age = 0 };
+                lair.Unit = new Unit { Level = TitanStrength, Type = "dread-knight", SourceId = AllocatePawnId(state), Age = 0 };
                 derelict.Mana = 0;
                 titanCount++;
                 AddLog(state, "rules.log.void.titan_emerged", []);
             }
-            else if (Fires(state, derelict.Id, 2)) SpawnCreatureNear(state, derelict, $"derelict:{derelict.Id}");
+            else if (Fires(state, derelict.Id, DerelictSpawnInterval)) SpawnCreatureNear(state, derelict, $"derelict:{derelict.Id}");
         }
     }
 
     private static bool TitanCanEnter(GameState state, Tile t, Tile? target) =>
         IsPassable(t) && t.Terrain != "swamp" && (t.Id == target?.Id || t.Building == null) && !IsTitan(t.Unit) &&
-        (t.Owner.HasValue ? DefenseAt(state, t.Id) < 3 : t.Unit == null || IsPest(t.Unit));
+        (t.Owner.HasValue ? DefenseAt(state, t.Id) < TitanStrength : t.Unit == null || IsPest(t.Unit));
 
     private static void StepTitan(GameState state, Tile from)
     {
@@ -297,7 +297,7 @@ public static partial class GameEngine
         {
             // A titan attacking a town stays where it is, and a town with defence 3 or more stops
             // it.
-            if (DefenseAt(state, next.Id) < 3) OverrunColony(state, next);
+            if (DefenseAt(state, next.Id) < TitanStrength) OverrunColony(state, next);
         }
         else
         {
@@ -331,16 +331,16 @@ public static partial class GameEngine
         {
             if (t.Building == "camp")
             {
-                var strength = RaidStrength(t); var rounds = Countdown(state, t.Id, 3);
+                var strength = RaidStrength(t); var rounds = Countdown(state, t.Id, RaidInterval);
                 // A raid target is previewed only when the camp fires next round, using the same
                 // range of 8 as a real launch.
-                threats.Add(new VoidThreat { Kind = "raid", SourceId = t.Id, TargetId = rounds == 1 ? RaidTarget(state, t, strength, 8)?.Id : null, Rounds = rounds, Strength = strength });
+                threats.Add(new VoidThreat { Kind = "raid", SourceId = t.Id, TargetId = rounds == 1 ? RaidTarget(state, t, strength, RaidRange)?.Id : null, Rounds = rounds, Strength = strength });
             }
-            else if (t.Building == "haunted-town") threats.Add(new VoidThreat { Kind = "derelict", SourceId = t.Id, Rounds = Math.Max(1, 6 - t.Mana), Strength = 1 });
-            if (t.Terrain == "grave" && t.Unit == null && !BlocksPlacement(t)) threats.Add(new VoidThreat { Kind = "wreckage", SourceId = t.Id, Rounds = Countdown(state, t.Id, 4), Strength = 1 });
+            else if (t.Building == "haunted-town") threats.Add(new VoidThreat { Kind = "derelict", SourceId = t.Id, Rounds = Math.Max(1, TitanCharge - t.Mana), Strength = 1 });
+            if (t.Terrain == "grave" && t.Unit == null && !BlocksPlacement(t)) threats.Add(new VoidThreat { Kind = "wreckage", SourceId = t.Id, Rounds = Countdown(state, t.Id, HatchInterval), Strength = 1 });
             if (IsRaider(t.Unit)) threats.Add(new VoidThreat { Kind = "raider", SourceId = t.Id, TargetId = t.Unit!.Target, Rounds = 1, Strength = t.Unit.Raid ?? 1 });
             else if (IsCreature(t.Unit)) threats.Add(new VoidThreat { Kind = "creature", SourceId = t.Id, Rounds = 1, Strength = CreatureStrength(t.Unit) });
-            else if (IsTitan(t.Unit) && !t.Owner.HasValue) threats.Add(new VoidThreat { Kind = "titan", SourceId = t.Id, TargetId = NearestPlayerTown(state, t)?.Id, Rounds = 1, Strength = 3 });
+            else if (IsTitan(t.Unit) && !t.Owner.HasValue) threats.Add(new VoidThreat { Kind = "titan", SourceId = t.Id, TargetId = NearestPlayerTown(state, t)?.Id, Rounds = 1, Strength = TitanStrength });
         }
         foreach (var (origin, target) in PlanStormDrift(state, state.Round + 1)) threats.Add(new VoidThreat { Kind = "storm", SourceId = origin.Id, TargetId = target.Id, Rounds = 1, Strength = 0 });
         return threats;

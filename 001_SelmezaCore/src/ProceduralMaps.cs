@@ -68,7 +68,7 @@ public static class ProceduralMaps
 
     public static GeneratedMap Generate(string seed = "uncharted", int width = 25, int height = 17, int playerCount = 4, int forestPercent = 10, int townsPerFaction = 1, bool scatteredClaims = true, bool ionStorms = true, bool stellarHarvesters = true, bool cargo = true)
     {
-        int players = Math.Clamp(playerCount == 0 ? 4 : playerCount, 2, 16);
+        int players = Math.Clamp(playerCount == 0 ? 4 : playerCount, 2, GameEngine.MaxPlayers);
         int perFaction = Math.Clamp(townsPerFaction == 0 ? 1 : townsPerFaction, 1, 3);
         // Scattered claims use their own stream, so switching claims on or off never changes the
         // terrain or the towns.

@@ -7,7 +7,7 @@ namespace Selmeza.Core;
 public static class Replays
 {
     public static bool IsReplay([NotNullWhen(true)] string? data) =>
-        data is not null && (data.TrimStart().StartsWith("konkrreplay.v7.", StringComparison.Ordinal) || IsSelmeza(data));
+        data is not null && (data.TrimStart().StartsWith(MapCatalog.KonkrReplayPrefix, StringComparison.Ordinal) || IsSelmeza(data));
     internal static bool IsSelmeza([NotNullWhen(true)] string? data)
     {
         // Only a document whose first property is "format" is recognized; whitespace between
