@@ -208,5 +208,5 @@ public static partial class GameEngine
     /// including list order inside the tile, makes them unequal.
     /// </summary>
     internal static bool TileEqual(Tile a, Tile b) => JsonSerializer.Serialize(a, CoreJsonContext.Default.Tile) == JsonSerializer.Serialize(b, CoreJsonContext.Default.Tile);
-    public static GameState CreateGame(GameOptions? options = null) => CreateGame(options, (JsonObject?)null);
+    public static GameState CreateGame(GameOptions? options = null) => CreateGame(options, null);
 }

@@ -11,7 +11,7 @@ public sealed partial class RuleException : InvalidOperationException
     public IReadOnlyList<string> Args { get; }
 
     public RuleException(string key, params object?[] args)
-        : base(Loc.T(key, args.Select(a => (object)(a ?? "")).ToArray()))
+        : base(Loc.T(key, args.Select(a => a ?? "").ToArray()))
     {
         Key = key;
         Args = args.Select(a => Convert.ToString(a, CultureInfo.InvariantCulture) ?? "").ToList();
