@@ -202,7 +202,7 @@ public static partial class GameEngine
         var unit = from.Unit!;
         unit.Age = (unit.Age ?? 0) + 1;
         var strength = CreatureStrength(unit);
-        var townMind = NearestPlayerTown(state, from);
+        var nearestTown = NearestPlayerTown(state, from);
         var options = new List<(Tile Tile, double Score)>();
         foreach (var n in Neighbors(state, from))
         {
@@ -212,7 +212,7 @@ public static partial class GameEngine
             if (n.Building == "town") score = 30 - crowding * 2;
             else if (IsPlayerFleet(n)) score = 20 - crowding * 2;
             else if (n.Owner.HasValue) score = 10 - crowding * 2;
-            else score = 1 + (townMind == null ? 0 : Math.Max(0, 6 - HexDistance(n, townMind)) * (HexDistance(n, townMind) < HexDistance(from, townMind) ? 1 : .25)) - crowding;
+            else score = 1 + (nearestTown == null ? 0 : Math.Max(0, 6 - HexDistance(n, nearestTown)) * (HexDistance(n, nearestTown) < HexDistance(from, nearestTown) ? 1 : .25)) - crowding;
             options.Add((n, score));
         }
         if (options.Count == 0) return;
