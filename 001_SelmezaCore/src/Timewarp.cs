@@ -15,7 +15,7 @@ public static class TimelineEngine
     public const int RewindLives = 3;
     /// <summary>
     /// Register the state transition as one step of the timeline: what changed
-    /// in the ship outside its journal, the tiles in question and the log tail
+    /// in the state outside its journal, the tiles in question and the log tail
     /// the move added.
     /// </summary>
     public static Timeline Record(
@@ -134,8 +134,8 @@ public static class TimelineEngine
         };
     }
 
-    /// <summary>The ship at step <paramref name="index"/> of the timeline: 0 is the
-    /// starting ship.</summary>
+    /// <summary>The session at step <paramref name="index"/> of the timeline: 0 is the
+    /// starting state.</summary>
     public static GameSession Position(Timeline timeline, int index)
         => Advance(timeline, new GameSession { State = CoreJson.Clone(timeline.Base) }, 0, index);
 
