@@ -1,6 +1,6 @@
 // Left out of the build (see README.md, "Files left out of the build"): parts of Main.cs that
 // belong to another version; kept here as they were. ShowIdentity is now the IdentityScope
-// version's entry (Main.Gaps.cs), as GAPS.md chose.
+// version's entry (Main.Dialogs.cs).
 using System;
 using System.Linq;
 using Selmeza.Contracts;

@@ -93,7 +93,7 @@ public partial class Main : Node2D
 		stats = Label(_panel, "", 10); stats.Modulate = BoardView.Muted;
 		var debounce = new Timer { WaitTime = .22, OneShot = true };
 		_feature.AddChild(debounce);
-		// The preview is GeneratorScope's (Main.19.cs): it reads the options from these controls and redraws the board.
+		// The preview is GeneratorScope's (Main.ScreenScopes.cs): it reads the options from these controls and redraws the board.
 		var scope = new GeneratorScope { seed = seed, sizes = sizes, sizeValues = sizeValues, players = players, forests = forests, towns = towns, scattered = scattered, storms = storms, harvesters = harvesters, cargo = cargo, voidRaids = voidRaids, viewport = viewport, stage = stage, owner = this, mapBoard = mapBoard, caption = caption, stats = stats, debounce = debounce };
 		void Refresh() => scope.RefreshPreviewGuarded();
 		// Only the debounce timeout rebuilds the preview; the handlers below restart the timer, so

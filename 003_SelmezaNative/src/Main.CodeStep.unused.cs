@@ -1,4 +1,4 @@
-// Left out of the build (see README.md, "Files left out of the build"): parts of Main.20.cs that
+// Left out of the build (see README.md, "Files left out of the build"): parts of Main.CodeStep.cs that
 // nothing calls and that belong to another version; kept here as they were.
 using Selmeza.Contracts;
 using Selmeza.Core;

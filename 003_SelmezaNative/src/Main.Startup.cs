@@ -270,7 +270,7 @@ public partial class Main : Node2D
         AddChild(background);
         // The backdrop is scaled to the viewport size at start-up and again on each resize (ReadyScope).
         background.Scale = GetViewportRect().Size / background.Texture.GetSize();
-        // The start-up handlers are ReadyScope's (Main.17.cs).
+        // The start-up handlers are ReadyScope's (Main.Scopes.cs).
         var ready = new ReadyScope { main = this, background = background };
         _board = new BoardView(); AddChild(_board);
         _board.CellPressed += SelectCell;

@@ -216,7 +216,7 @@ public partial class Main : Node2D
         Label(join, Loc.T("godot.main.multiplayer.room_code"), 12);
         var code = Entry(join, "", Loc.T("godot.main.multiplayer.room_code_placeholder"));
         _roomCode = code;
-        // The screen's actions are MultiplayerScope's (Main.17.cs, Main.18.cs).
+        // The screen's actions are MultiplayerScope's (Main.Scopes.cs, Main.MultiplayerScope.cs).
         var scope = new MultiplayerScope { main = this, code = code, address = address, name = name, saved = _identity };
         GoldButton(join, Loc.T("godot.main.multiplayer.join_room"), scope.RunQuaternary, false);
         code.TextSubmitted += scope.OnCodeSubmitted;

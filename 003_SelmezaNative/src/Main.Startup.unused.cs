@@ -1,4 +1,4 @@
-// Left out of the build (see README.md, "Files left out of the build"): a part of Main.5.cs that
+// Left out of the build (see README.md, "Files left out of the build"): a part of Main.Startup.cs that
 // nothing calls and that belongs to another version (MapInfo.Region/Tags/Difficulty,
 // TutorialLesson.Map, I18n.Active/Pick); kept here as it was.
 using System;

@@ -12,7 +12,7 @@ namespace Selmeza.Native;
 
 public partial class Main : Node2D
 {
-    // The other half of MultiplayerScope (Main.17.cs).
+    // The other half of MultiplayerScope (Main.Scopes.cs).
     private sealed partial class MultiplayerScope
     {
     private async Task PrimaryAsync()

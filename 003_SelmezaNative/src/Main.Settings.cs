@@ -40,7 +40,7 @@ public partial class Main : Node2D
         SettingRow(rows, Loc.T("godot.main.settings.commander"), Loc.T("godot.main.settings.commander_hint"), name);
         var home=AccountAddress(_prefs.ServerAddress); var account=SavedIdentity(home);
         var (accountText,accountIntent)=IdentityAction(account);
-        // The handlers are SettingsScope's (Main.19.cs).
+        // The handlers are SettingsScope's (Main.ScreenScopes.cs).
         var scope = new SettingsScope { owner = this, home = home, intent = accountIntent };
         var accountButton=new Button{Text=accountText,CustomMinimumSize=new Vector2(0,44),MouseDefaultCursorShape=Control.CursorShape.PointingHand};
         accountButton.Pressed+=scope.OpenIdentity;

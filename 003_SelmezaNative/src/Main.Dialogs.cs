@@ -6,7 +6,7 @@ using Godot;
 
 namespace Selmeza.Native;
 
-// Main members that the other Main files call and no file wrote, from their call sites.
+// Main's dialogs (the decision overlay, the game menu, the age question) and small members the other Main files share.
 public partial class Main : Node2D
 {
     /// <summary>The names CallDeferred is given for Main's own methods.</summary>
@@ -20,7 +20,7 @@ public partial class Main : Node2D
     static string G(string key, params object[] args) => Loc.T(key, args);
 
     /// <summary>
-    /// The identity screen, in the IdentityScope version (Main.19.cs, Main.20.cs). Deleting needs
+    /// The identity screen, in the IdentityScope version (Main.ScreenScopes.cs, Main.CodeStep.cs). Deleting needs
     /// no age answer; every other intent asks for it first and comes back here once it is given.
     /// </summary>
     void ShowIdentity(string address, Action back, string intent = "")
@@ -82,7 +82,7 @@ public partial class Main : Node2D
     }
 
     /// <summary>
-    /// The age question (AgeGateScope, AgeFormScope and AgeBandScope in Main.17.cs). An under-13
+    /// The age question (AgeGateScope, AgeFormScope and AgeBandScope in Main.Scopes.cs). An under-13
     /// answer blocks the gate: it can be answered again or the game quit, not closed.
     /// </summary>
     void ShowAgeGate(Action next = null)
@@ -249,7 +249,7 @@ public partial class Main : Node2D
         public Func<Task> aoc;
     }
 
-    // The notification list's scopes (ShowNotifications, Main.20.cs).
+    // The notification list's scopes (ShowNotifications, Main.CodeStep.cs).
     private sealed class bz
     {
         public Main afa;
