@@ -13,23 +13,23 @@ public partial class Main : Node2D
 {
     internal enum SecretKind { Email, Code }
 
-    private struct ay
+    private struct HudLayoutScope
     {
-        public Vector2 s;
-        public Main aaw;
+        public Vector2 size;
+        public Main main;
         public HudForm form;
     }
 
     private sealed partial class CodeStepScope
     {
-        internal void aod()
+        internal void ConfirmDelete()
         {
             // The deletion callback is created once and cached, so repeated presses reuse the same
             // delegate.
-            identity.RunBusy(verify, Loc.T("godot.main.identity.deleting", (object?[])[]), aoc ??= aoe);
+            identity.RunBusy(verify, Loc.T("godot.main.identity.deleting", (object?[])[]), deleteAccount ??= DeleteAccount);
         }
 
-        internal Task aoe()
+        internal Task DeleteAccount()
         {
             return identity.DeleteAccountAsync(new JsonObject
             {
@@ -38,12 +38,12 @@ public partial class Main : Node2D
             });
         }
 
-        internal void aof()
+        internal void Verify()
         {
             identity.VerifyCode(code.Text, verify);
         }
 
-        internal void aog(string text)
+        internal void OnCodeChanged(string text)
         {
             // Normalises typed or pasted input to digits only; the caret is moved to the end
             // because replacing Text would otherwise leave it at a stale column.
@@ -63,17 +63,17 @@ public partial class Main : Node2D
             }
         }
 
-        internal void aoh()
+        internal void Paste()
         {
-            aog(DisplayServer.ClipboardGet());
+            OnCodeChanged(DisplayServer.ClipboardGet());
         }
 
-        internal void aoi()
+        internal void Resend()
         {
             identity.SendCode(identity.email, resend);
         }
 
-        internal void aoj()
+        internal void UpdateResend()
         {
             if (!GodotObject.IsInstanceValid(resend) || !resend.IsInsideTree())
             {
@@ -93,14 +93,14 @@ public partial class Main : Node2D
             // the chain once the button leaves the tree.
             if (remaining > 0)
             {
-                identity.owner.GetTree().CreateTimer(1).Timeout += aoj;
+                identity.owner.GetTree().CreateTimer(1).Timeout += UpdateResend;
             }
         }
     }
 
     private async Task ShowNotifications(string server)
     {
-        bz scope = new() { afa = this, server = server };
+        NotificationListScope scope = new() { main = this, server = server };
         JsonObject result = await _network.Request(scope.server, "/v1/me/notifications", Godot.HttpClient.Method.Get, null, _token);
         Heading(Loc.T("godot.main.multiplayer.notifications", (object?[])[]), Loc.T("godot.main.notifications.description", (object?[])[]));
         // A missing or non-array "items" field is treated as an empty list.
@@ -112,12 +112,12 @@ public partial class Main : Node2D
 
         foreach (JsonNode? itemNode in items)
         {
-            ca item = new() { afb = scope, id = itemNode?["id"]?.GetValue<string>(), room = itemNode?["roomId"]?.GetValue<string>() };
+            NotificationScope item = new() { list = scope, id = itemNode?["id"]?.GetValue<string>(), room = itemNode?["roomId"]?.GetValue<string>() };
             // Entries lacking an id or room id are skipped because the button needs both to open
             // the room.
             if (item.id is not null && item.room is not null)
             {
-                Button(_panel, Loc.T("godot.main.notifications.entry", [itemNode?["read"]?.GetValue<bool>() == true ? Loc.T("godot.main.notifications.read", (object?[])[]) : Loc.T("godot.main.notifications.new", (object?[])[]), itemNode?["revision"]?.ToString()]), item.afd);
+                Button(_panel, Loc.T("godot.main.notifications.entry", [itemNode?["read"]?.GetValue<bool>() == true ? Loc.T("godot.main.notifications.read", (object?[])[]) : Loc.T("godot.main.notifications.new", (object?[])[]), itemNode?["revision"]?.ToString()]), item.OpenRoom);
             }
         }
 

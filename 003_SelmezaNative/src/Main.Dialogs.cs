@@ -55,7 +55,7 @@ public partial class Main : Node2D
     void ShowGameMenu()
     {
         if (Current is null) return;
-        var menu = new GameMenuScope { aag = this };
+        var menu = new GameMenuScope { main = this };
         var box = DecisionBox(10);
         Label(box, Loc.T("godot.game.game_menu.title"), 32).AddThemeFontOverride("font", Serif);
         void Choice(string text, Action action) => Button(box, text, new DecisionChoiceScope { menu = menu, action = action }.Choose);
@@ -76,8 +76,8 @@ public partial class Main : Node2D
 
     private sealed partial class GameMenuScope
     {
-        public Main aag;
-        public Action aah;
+        public Main main;
+        public Action sendSurrender;
         public HFlowContainer footer;
     }
 
@@ -246,28 +246,28 @@ public partial class Main : Node2D
 
     private sealed partial class CodeStepScope
     {
-        public Func<Task> aoc;
+        public Func<Task> deleteAccount;
     }
 
     // The notification list's scopes (ShowNotifications, Main.CodeStep.cs).
-    private sealed class bz
+    private sealed class NotificationListScope
     {
-        public Main afa;
+        public Main main;
         public string server;
     }
 
-    private sealed class ca
+    private sealed class NotificationScope
     {
-        public bz afb;
+        public NotificationListScope list;
         public string id;
         public string room;
 
         /// <summary>Opens the notification's room on the server the list came from.</summary>
-        internal void afd() => afb.afa.Async(async () =>
+        internal void OpenRoom() => list.main.Async(async () =>
         {
-            await afb.afa.Authenticate(afb.server, afb.afa._prefs.PlayerName);
-            afb.afa._multiplayer = true;
-            afb.afa._network.ConnectRoom(afb.server, room, afb.afa._token);
+            await list.main.Authenticate(list.server, list.main._prefs.PlayerName);
+            list.main._multiplayer = true;
+            list.main._network.ConnectRoom(list.server, room, list.main._token);
         });
     }
 }

@@ -16,50 +16,50 @@ public partial class Main : Node2D
 	{
 		internal void ToggleSound()
 		{
-			aag._prefs.Muted = !aag._prefs.Muted;
-			aag._storage.SavePreferences(aag._prefs);
-			if (!aag._prefs.Muted)
+			main._prefs.Muted = !main._prefs.Muted;
+			main._storage.SavePreferences(main._prefs);
+			if (!main._prefs.Muted)
 			{
 				// The chime plays only when sound has just been turned on, as audible
 				// confirmation.
-				aag.Chime();
+				main.Chime();
 			}
 			// Clearing the command context before ShowCommands rebuilds the command bar from
 			// scratch once the sound state has changed.
-			aag._commandContext = null;
-			aag.ShowCommands();
-			aag.ShowGameMenu();
+			main._commandContext = null;
+			main.ShowCommands();
+			main.ShowGameMenu();
 		}
 
 		internal void ToggleMusic()
 		{
-			aag._prefs.MusicMuted = !aag._prefs.MusicMuted;
-			aag._storage.SavePreferences(aag._prefs);
-			aag.ShowGameMenu();
+			main._prefs.MusicMuted = !main._prefs.MusicMuted;
+			main._storage.SavePreferences(main._prefs);
+			main.ShowGameMenu();
 		}
 
 		internal void ConfirmRestart()
 		{
-			aag.Confirm(Loc.T("godot.game.game_menu.restart_confirm"), aag.Restart);
+			main.Confirm(Loc.T("godot.game.game_menu.restart_confirm"), main.Restart);
 		}
 
 		internal void ConfirmSurrender()
 		{
-			aag.Confirm(Loc.T("godot.game.game_menu.surrender_confirm"), GuardSurrender);
+			main.Confirm(Loc.T("godot.game.game_menu.surrender_confirm"), GuardSurrender);
 		}
 
 		internal void GuardSurrender()
 		{
 			// The delegate is cached on first use so every later Guard call gets the same
 			// instance.
-			aag.Guard(aah ?? (aah = SendSurrender));
+			main.Guard(sendSurrender ?? (sendSurrender = SendSurrender));
 		}
 
 		internal void SendSurrender()
 		{
-			if (aag._multiplayer)
+			if (main._multiplayer)
 			{
-				aag._network.Send(new ClientMessage
+				main._network.Send(new ClientMessage
 				{
 					Type = "action",
 					Action = new GameAction
@@ -70,7 +70,7 @@ public partial class Main : Node2D
 			}
 			else
 			{
-				aag._local.Surrender(aag.Viewer);
+				main._local.Surrender(main.Viewer);
 			}
 		}
 
@@ -100,9 +100,9 @@ public partial class Main : Node2D
 		{
 			// The game is saved before the preferences and before quitting; Quit comes last so
 			// both writes happen first.
-			aag.Save();
-			aag._storage.SavePreferences(aag._prefs);
-			aag.GetTree().Quit();
+			main.Save();
+			main._storage.SavePreferences(main._prefs);
+			main.GetTree().Quit();
 		}
 	}
 
@@ -116,7 +116,7 @@ public partial class Main : Node2D
 		{
 			// The open decision closes before the action runs, so an action that opens a new
 			// dialog is not closed straight away.
-			menu.aag.CloseDecision();
+			menu.main.CloseDecision();
 			action();
 		}
 	}
@@ -129,7 +129,7 @@ public partial class Main : Node2D
 
 		internal void Press()
 		{
-			menu.aag.CloseDecision();
+			menu.main.CloseDecision();
 			action();
 		}
 	}

@@ -394,13 +394,13 @@ public partial class Main : Node2D
             scope.deleting = intent == "delete";
             scope.verify = null;
             // Both verify buttons start disabled. The code field's change handler enables them.
-            scope.verify = scope.deleting ? Ui.Style<Button>(Button(owner._panel, Loc.T("godot.main.identity.delete_confirm"), scope.aod, true), Ui.Tone.Danger, 5, 12)
-                : GoldButton(owner._panel, Loc.T("godot.main.identity.verify"), scope.aof, true);
-            scope.code.TextChanged += scope.aog;
-            if (DisplayServer.HasFeature(DisplayServer.Feature.Clipboard)) Button(row, Loc.T("godot.main.identity.paste"), scope.aoh).CustomMinimumSize = new Vector2(0, 42);
+            scope.verify = scope.deleting ? Ui.Style<Button>(Button(owner._panel, Loc.T("godot.main.identity.delete_confirm"), scope.ConfirmDelete, true), Ui.Tone.Danger, 5, 12)
+                : GoldButton(owner._panel, Loc.T("godot.main.identity.verify"), scope.Verify, true);
+            scope.code.TextChanged += scope.OnCodeChanged;
+            if (DisplayServer.HasFeature(DisplayServer.Feature.Clipboard)) Button(row, Loc.T("godot.main.identity.paste"), scope.Paste).CustomMinimumSize = new Vector2(0, 42);
             scope.resend = null;
-            scope.resend = Button(owner._panel, "", scope.aoi);
-            scope.aoj(); Button(owner._panel, Loc.T("godot.main.identity.change_email"), () => ShowStep("email"));
+            scope.resend = Button(owner._panel, "", scope.Resend);
+            scope.UpdateResend(); Button(owner._panel, Loc.T("godot.main.identity.change_email"), () => ShowStep("email"));
             scope.code.CallDeferred(Control.MethodName.GrabFocus);
         }
         public void VerifyCode(string code, Button button)

@@ -115,7 +115,7 @@ public partial class Main : Node2D
         var s = UiSize;
         var form = Form;
         var safe = SafeInsets();
-        var layout = new ay { s = s, aaw = this, form = form };
+        var layout = new HudLayoutScope { size = s, main = this, form = form };
         if (form == HudForm.Desktop)
         {
             PlaceControl(_hudMenu, 16, 16, 48, 48);
