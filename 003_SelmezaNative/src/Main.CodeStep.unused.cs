@@ -14,28 +14,28 @@ public partial class Main : Node2D
 {
     private enum HudForm { Desktop, Portrait, Landscape }
 
-    private struct ar
+    private struct RowsScope
     {
         public VBoxContainer rows;
     }
 
-    private sealed class dv
+    private sealed class VerifyScope
     {
         public string code;
-        public dn aok;
+        public IdentityScope identity;
 
-        internal async Task aol()
+        internal async Task VerifyAsync()
         {
             // For linking, the current account is authenticated first so the link request can
             // carry its token.
-            bool linking = aok.intent == "link";
+            bool linking = identity.intent == "link";
             if (linking)
             {
-                await aok.amm.Authenticate(aok.amm._prefs.ServerAddress, aok.amm._prefs.PlayerName);
+                await identity.owner.Authenticate(identity.owner._prefs.ServerAddress, identity.owner._prefs.PlayerName);
             }
 
-            JsonObject session = await aok.amm._network.Request(aok.server, "/v1/auth/email/verify", Godot.HttpClient.Method.Post,
-                new JsonObject { ["email"] = aok.email, ["code"] = code }, null);
+            JsonObject session = await identity.owner._network.Request(identity.server, "/v1/auth/email/verify", Godot.HttpClient.Method.Post,
+                new JsonObject { ["email"] = identity.email, ["code"] = code }, null);
             // A verify response without an access token is treated as a failure rather than
             // continuing without an identity.
             string verifiedToken = session["accessToken"]?.GetValue<string>()
@@ -44,33 +44,33 @@ public partial class Main : Node2D
             {
                 try
                 {
-                    await aok.amm._network.Request(aok.server, "/v1/auth/link", Godot.HttpClient.Method.Post,
-                        new JsonObject { ["verifiedAccessToken"] = verifiedToken }, aok.amm._token);
+                    await identity.owner._network.Request(identity.server, "/v1/auth/link", Godot.HttpClient.Method.Post,
+                        new JsonObject { ["verifiedAccessToken"] = verifiedToken }, identity.owner._token);
                 }
                 catch (ServerConnection.RequestFailure failure) when (failure.Code == "account_has_matches")
                 {
-                    aok.taken = session;
-                    aok.amq("taken", "");
+                    identity.taken = session;
+                    identity.ShowStep("taken", "");
                     return;
                 }
 
                 // After a successful link, the session is refreshed so the returned tokens reflect
                 // the linked account.
-                session = await aok.amm._network.Request(aok.server, "/v1/auth/refresh", Godot.HttpClient.Method.Post,
+                session = await identity.owner._network.Request(identity.server, "/v1/auth/refresh", Godot.HttpClient.Method.Post,
                     new JsonObject { ["refreshToken"] = session["refreshToken"]?.GetValue<string>() }, null);
             }
 
-            aok.ann(session, linking);
+            identity.FinishIdentity(session, linking);
         }
     }
 
-    private sealed class dx
+    private sealed class ControllerPromptsScope
     {
         public HFlowContainer preview;
-        public Main aoo;
+        public Main main;
         public string[] styles;
 
-        internal void aop()
+        internal void ShowPreview()
         {
             Clear(preview);
             foreach ((string action, string text) in new[] { ("pad_select", "Select"), ("pad_cancel", "Back"), ("pad_build", "Build"), ("pad_undo", "Undo") })
@@ -79,7 +79,7 @@ public partial class Main : Node2D
                 preview.AddChild(row);
                 row.AddChild(new TextureRect
                 {
-                    Texture = aoo._controllerIcons.ParsePath(action, ControllerIcons.EInputType.CONTROLLER, aoo._controllerDevice, aoo.ControllerStyle),
+                    Texture = main._controllerIcons.ParsePath(action, ControllerIcons.EInputType.CONTROLLER, main._controllerDevice, main.ControllerStyle),
                     CustomMinimumSize = new Vector2(28, 28),
                     ExpandMode = TextureRect.ExpandModeEnum.IgnoreSize,
                     StretchMode = TextureRect.StretchModeEnum.KeepAspectCentered
@@ -90,14 +90,14 @@ public partial class Main : Node2D
             }
         }
 
-        internal void aoq(long index)
+        internal void SelectStyle(long index)
         {
-            aoo._prefs.ControllerPrompts = styles[(int)index];
-            aoo._storage.SavePreferences(aoo._prefs);
+            main._prefs.ControllerPrompts = styles[(int)index];
+            main._storage.SavePreferences(main._prefs);
             // Clearing the cached prompt key forces prompts to be rebuilt in the newly chosen
             // style.
-            aoo._controllerPromptKey = "";
-            aop();
+            main._controllerPromptKey = "";
+            ShowPreview();
         }
     }
 }
