@@ -218,7 +218,7 @@ public partial class Main : Node2D
         _roomCode = code;
         // The screen's actions are MultiplayerScope's (Main.Scopes.cs, Main.MultiplayerScope.cs).
         var scope = new MultiplayerScope { main = this, code = code, address = address, name = name, saved = _identity };
-        GoldButton(join, Loc.T("godot.main.multiplayer.join_room"), scope.RunQuaternary, false);
+        GoldButton(join, Loc.T("godot.main.multiplayer.join_room"), scope.JoinRoom, false);
         code.TextSubmitted += scope.OnCodeSubmitted;
         Rule(join);
         Label(join, Loc.T("godot.main.multiplayer.matches_heading"), 11).Modulate = BoardView.Gold;
@@ -227,12 +227,12 @@ public partial class Main : Node2D
         var matchesRef = matches;
         scope.matches = matches;
         Label(matchesRef, Loc.T("godot.main.multiplayer.matches_hint"), 12);
-        Button(join, Loc.T("godot.main.multiplayer.refresh_matches"), scope.RunPrimary, false);
-        Button(join, Loc.T("godot.main.multiplayer.notifications"), scope.RunSecondary, false);
+        Button(join, Loc.T("godot.main.multiplayer.refresh_matches"), scope.RefreshMatches, false);
+        Button(join, Loc.T("godot.main.multiplayer.notifications"), scope.OpenNotifications, false);
         var saved = _identity;
         if (saved?.RoomId is { Length: > 0 })
         {
-            Button(join, Loc.T("godot.main.multiplayer.rejoin"), scope.RunTertiary, false);
+            Button(join, Loc.T("godot.main.multiplayer.rejoin"), scope.Rejoin, false);
         }
 
         var create = Card(_multiplayerColumns, 16);

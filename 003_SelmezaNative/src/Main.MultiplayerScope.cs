@@ -15,7 +15,7 @@ public partial class Main : Node2D
     // The other half of MultiplayerScope (Main.Scopes.cs).
     private sealed partial class MultiplayerScope
     {
-    private async Task PrimaryAsync()
+    private async Task RefreshMatchesAsync()
     {
         string typed = address.Text;
         await main.Authenticate(typed, name.Text);
@@ -54,13 +54,13 @@ public partial class Main : Node2D
         }
     }
 
-    private async Task SecondaryAsync()
+    private async Task OpenNotificationsAsync()
     {
         await main.Authenticate(address.Text, name.Text);
         await main.ShowNotifications(main._prefs.ServerAddress);
     }
 
-    private async Task TertiaryAsync()
+    private async Task RejoinAsync()
     {
         // An empty room address falls back to the saved server address.
         string destination = saved.RoomAddress.Length > 0 ? saved.RoomAddress : saved.ServerAddress;
@@ -96,6 +96,6 @@ public partial class Main : Node2D
         main._network.ConnectRoom(server, room, main._token);
     }
 
-    private async Task QuaternaryAsync() => await main.JoinLocator(code.Text, address.Text, name.Text);
+    private async Task JoinRoomAsync() => await main.JoinLocator(code.Text, address.Text, name.Text);
     }
 }

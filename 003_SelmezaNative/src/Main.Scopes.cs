@@ -628,15 +628,15 @@ public partial class Main : Node2D
 
 		public string intent;
 
-		public Func<Task> primaryTask;
+		public Func<Task> refreshMatches;
 
 		public Func<Task> joinWithCode;
 
-		public Func<Task> secondaryTask;
+		public Func<Task> openNotifications;
 
-		public Func<Task> tertiaryTask;
+		public Func<Task> rejoin;
 
-		public Func<Task> quaternaryTask;
+		public Func<Task> joinRoom;
 
 		public Func<Task> findMatch;
 
@@ -644,9 +644,9 @@ public partial class Main : Node2D
 
 		public Action showIdentityAction;
 
-		internal void RunPrimary()
+		internal void RefreshMatches()
 		{
-			main.Async(primaryTask ?? (primaryTask = PrimaryAsync));
+			main.Async(refreshMatches ?? (refreshMatches = RefreshMatchesAsync));
 		}
 
 		internal void OnCodeSubmitted(string text)
@@ -659,19 +659,19 @@ public partial class Main : Node2D
 			await main.JoinLocator(code.Text, address.Text, name.Text);
 		}
 
-		internal void RunSecondary()
+		internal void OpenNotifications()
 		{
-			main.Async(secondaryTask ?? (secondaryTask = SecondaryAsync));
+			main.Async(openNotifications ?? (openNotifications = OpenNotificationsAsync));
 		}
 
-		internal void RunTertiary()
+		internal void Rejoin()
 		{
-			main.Async(tertiaryTask ?? (tertiaryTask = TertiaryAsync));
+			main.Async(rejoin ?? (rejoin = RejoinAsync));
 		}
 
-		internal void RunQuaternary()
+		internal void JoinRoom()
 		{
-			main.Async(quaternaryTask ?? (quaternaryTask = QuaternaryAsync));
+			main.Async(joinRoom ?? (joinRoom = JoinRoomAsync));
 		}
 
 		internal void FindMatch()
