@@ -26,7 +26,7 @@ public partial class Main : Node2D
         {
             // The deletion callback is created once and cached, so repeated presses reuse the same
             // delegate.
-            identity.RunBusy(verify, Loc.T("godot.main.identity.deleting", (object?[])[]), deleteAccount ??= DeleteAccount);
+            identity.RunBusy(verify, Loc.T("godot.main.identity.deleting"), deleteAccount ??= DeleteAccount);
         }
 
         internal Task DeleteAccount()
@@ -87,8 +87,8 @@ public partial class Main : Node2D
             // Rounds seconds up, so 1 to 1000 ms shows 1 and 1001 ms shows 2; the button never
             // reads 0 while still disabled.
             resend.Text = remaining > 0
-                ? Loc.T("godot.main.identity.resend_in", (object?[])[(remaining + 999) / 1000])
-                : Loc.T("godot.main.identity.resend", (object?[])[]);
+                ? Loc.T("godot.main.identity.resend_in", (remaining + 999) / 1000)
+                : Loc.T("godot.main.identity.resend");
             // Re-arms a one-second timer only while counting down; the validity check above stops
             // the chain once the button leaves the tree.
             if (remaining > 0)
@@ -102,12 +102,12 @@ public partial class Main : Node2D
     {
         NotificationListScope scope = new() { main = this, server = server };
         JsonObject result = await _network.Request(scope.server, "/v1/me/notifications", Godot.HttpClient.Method.Get, null, _token);
-        Heading(Loc.T("godot.main.multiplayer.notifications", (object?[])[]), Loc.T("godot.main.notifications.description", (object?[])[]));
+        Heading(Loc.T("godot.main.multiplayer.notifications"), Loc.T("godot.main.notifications.description"));
         // A missing or non-array "items" field is treated as an empty list.
         JsonArray items = result["items"] as JsonArray ?? [];
         if (items.Count == 0)
         {
-            Label(_panel, Loc.T("godot.main.notifications.empty", (object?[])[]), 13);
+            Label(_panel, Loc.T("godot.main.notifications.empty"), 13);
         }
 
         foreach (JsonNode? itemNode in items)
@@ -117,10 +117,10 @@ public partial class Main : Node2D
             // the room.
             if (item.id is not null && item.room is not null)
             {
-                Button(_panel, Loc.T("godot.main.notifications.entry", [itemNode?["read"]?.GetValue<bool>() == true ? Loc.T("godot.main.notifications.read", (object?[])[]) : Loc.T("godot.main.notifications.new", (object?[])[]), itemNode?["revision"]?.ToString()]), item.OpenRoom);
+                Button(_panel, Loc.T("godot.main.notifications.entry", [itemNode?["read"]?.GetValue<bool>() == true ? Loc.T("godot.main.notifications.read") : Loc.T("godot.main.notifications.new"), itemNode?["revision"]?.ToString()]), item.OpenRoom);
             }
         }
 
-        Button(_panel, Loc.T("godot.main.back", (object?[])[]), ShowMultiplayer);
+        Button(_panel, Loc.T("godot.main.back"), ShowMultiplayer);
     }
 }

@@ -39,7 +39,7 @@ public partial class Main : Node2D
             // A verify response without an access token is treated as a failure rather than
             // continuing without an identity.
             string verifiedToken = session["accessToken"]?.GetValue<string>()
-                ?? throw new IOException(Loc.T("godot.main.error.no_verified_identity", (object?[])[]));
+                ?? throw new IOException(Loc.T("godot.main.error.no_verified_identity"));
             if (linking)
             {
                 try

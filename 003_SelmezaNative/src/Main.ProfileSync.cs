@@ -458,7 +458,7 @@ public partial class Main : Node2D
         GoldButton(_featureActions, Loc.T("godot.game.atlas.engage"), () => Start(new GameOptions { Map = "custom", MapData = chart.Text, Seed = "imported", PlayerCount = chart.FactionCount }));
         var row = new HBoxContainer(); _featureActions.AddChild(row);
         Button(row, Loc.T("godot.game.atlas.edit_chart"), () => { ShowEditor(); _editor!.OpenChart(chart); }).SizeFlagsHorizontal = Control.SizeFlags.ExpandFill;
-        var del = (Control)Button(row, Loc.T("godot.game.atlas.delete_chart"), () => {
+        var del = Button(row, Loc.T("godot.game.atlas.delete_chart"), () => {
             Confirm(Loc.T("godot.game.atlas.delete_confirm", chart.Name), () =>
                 Guard(() => { _charts.Delete(chart.Id); _atlasChart = null; ShowAtlas(); }));
         });

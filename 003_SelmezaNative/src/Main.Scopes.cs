@@ -507,7 +507,7 @@ public partial class Main : Node2D
 			}, ready.main._token);
 			// A missing or null "deliveryEnabled" counts as false and shows the plain registered
 			// notice.
-			ready.main.Notify(Loc.T(((bool?)jsonObject["deliveryEnabled"]?.GetValue<bool>() ?? false) ? "godot.main.notice.notifications_enabled" : "godot.main.notice.device_registered"));
+			ready.main.Notify(Loc.T((jsonObject["deliveryEnabled"]?.GetValue<bool>() ?? false) ? "godot.main.notice.notifications_enabled" : "godot.main.notice.device_registered"));
 		}
 	}
 

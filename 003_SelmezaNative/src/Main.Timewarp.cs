@@ -164,7 +164,7 @@ public partial class Main : Node2D
 			var card = Card(grid, 18); card.GetParent<Control>().SizeFlagsHorizontal = Control.SizeFlags.ExpandFill;
 			// Mission numbers are 1-based and zero-padded to two digits, such as "01".
 			Label(card, Loc.T("godot.game.training.mission", (++mission).ToString("00")), 9).Modulate = BoardView.Gold;
-			((Control)Label(card, lesson.Name, 24)).AddThemeFontOverride("font", Serif);
+			Label(card, lesson.Name, 24).AddThemeFontOverride("font", Serif);
 			Label(card, lesson.Topic, 12);
 			Label(card, lesson.Summary, 11).Modulate = BoardView.Muted;
 			// A tutorial uses its lesson id as both map and seed, so each run of it is identical.
@@ -271,7 +271,7 @@ public partial class Main : Node2D
 		Clear(_shellFooter);
 		_shellFooter.AddThemeConstantOverride("separation", 8);
 		var top = new HBoxContainer(); _shellFooter.AddChild(top);
-		((Control)Label(top, Loc.T(Watching ? "godot.game.replay" : "godot.game.common.timewarp"), 28)).AddThemeFontOverride("font", Serif);
+		Label(top, Loc.T(Watching ? "godot.game.replay" : "godot.game.common.timewarp"), 28).AddThemeFontOverride("font", Serif);
 		((Control)top.GetChild(0)).SizeFlagsHorizontal = Control.SizeFlags.ExpandFill;
 		IconButton(top, "X", Loc.T(Watching ? "godot.game.common.main_menu" : "godot.game.timewarp.keep_present"), () => LeaveTimeline());
 		var transport = new HBoxContainer(); _shellFooter.AddChild(transport);
@@ -311,7 +311,7 @@ public partial class Main : Node2D
 			if (TimewarpBlocked) { OfferCharge(); return; }
 			_playing = false; _local.Restore(_timelineIndex); _selected = null; _province = null; EnterGame();
 		}));
-		((Control)_timewarpResume).AddThemeFontSizeOverride("font_size", 12);
+		_timewarpResume.AddThemeFontSizeOverride("font_size", 12);
 		_timewarpStatus = Label(_shellFooter, ""); _timewarpStatus.Modulate = BoardView.Muted;
 		UpdateTimewarpControls();
 		_board.Mark(null, Array.Empty<string>(), false, null, null, null);
