@@ -16,9 +16,6 @@ public partial class Main : Node2D
         public static readonly StringName Capture = "Capture";
     }
 
-    /// <summary>A client message, looked up through Loc like every other text.</summary>
-    static string G(string key, params object[] args) => Loc.T(key, args);
-
     /// <summary>
     /// The identity screen, in the IdentityScope version (Main.ScreenScopes.cs, Main.CodeStep.cs). Deleting needs
     /// no age answer; every other intent asks for it first and comes back here once it is given.

@@ -192,15 +192,15 @@ public partial class Main : Node2D
 		// Without an email there is nothing to show after "signed in as", so a verified identity
 		// with no email falls back to the generic verified label.
 		if (identity is null || identity.Email is not { Length: > 0 } || !Verified(identity))
-			return Label(parent, G("godot.main.identity." + (identity is null ? "none" : Verified(identity) ? "verified" : "guest")), size);
+			return Label(parent, Loc.T("godot.main.identity." + (identity is null ? "none" : Verified(identity) ? "verified" : "guest")), size);
 		return SecretText(parent, "godot.main.identity.signed_in_as", identity.Email, SecretKind.Email, size);
 	}
 	static string IdentityHint(StoredIdentity identity) =>
-		G("godot.main.identity." + (identity is null ? "none_hint" : Verified(identity) ? "verified_hint" : "guest_hint"));
+		Loc.T("godot.main.identity." + (identity is null ? "none_hint" : Verified(identity) ? "verified_hint" : "guest_hint"));
 	static (string Text, string Intent) IdentityAction(StoredIdentity identity) =>
-		identity is null ? (G("godot.main.identity.sign_in"), "recover")
-		: Verified(identity) ? (G("godot.main.identity.manage"), "")
-		: (G("godot.main.identity.save"), "link");
+		identity is null ? (Loc.T("godot.main.identity.sign_in"), "recover")
+		: Verified(identity) ? (Loc.T("godot.main.identity.manage"), "")
+		: (Loc.T("godot.main.identity.save"), "link");
 	/// <summary>
 	/// Keeps at most the first six ASCII digits, e.g. "12-34 5678" gives "123456".
 	/// </summary>
@@ -286,7 +286,7 @@ public partial class Main : Node2D
 		// the notice is shown once per run so each periodic check does not repeat it.
 		if (cloud.SchemaVersion != 1 || cloud.RulesVersion != 4)
 		{
-			if (!_otherVersionNoticed) Notify(G("godot.main.cloud_save.other_version"));
+			if (!_otherVersionNoticed) Notify(Loc.T("godot.main.cloud_save.other_version"));
 			_otherVersionNoticed = true;
 			return;
 		}
@@ -304,7 +304,7 @@ public partial class Main : Node2D
 		// the cloud copy overwrites the local save.
 		Confirm(Loc.T("godot.main.cloud_save.conflict", NameOf(state.MapName ?? state.Map), state.Round, NameOf(cloud.MapName), cloud.Round),
 			() => RequestSaveUpload(0, true),
-			G("godot.main.cloud_save.title"), G("godot.main.cloud_save.keep_device"), G("godot.main.cloud_save.use_cloud"),
+			Loc.T("godot.main.cloud_save.title"), Loc.T("godot.main.cloud_save.keep_device"), Loc.T("godot.main.cloud_save.use_cloud"),
 			() => Guard(() => UseCloudSave(home, playerId, cloud)));
 	}
 

@@ -23,7 +23,7 @@ public partial class Main : Node2D
 		string taken = null;
 		void choose(string view, string note = "")
 		{
-			Page(view == "email" ? G("godot.main.identity.link_email") : note.Length > 0 ? note : G("godot.main.identity.title"));
+			Page(view == "email" ? Loc.T("godot.main.identity.link_email") : note.Length > 0 ? note : Loc.T("godot.main.identity.title"));
 			if (!string.IsNullOrEmpty(note) && view != "email")
 			{
 				var row = new HBoxContainer { SizeFlagsHorizontal = Control.SizeFlags.ExpandFill, SizeFlagsVertical = Control.SizeFlags.ExpandFill };
@@ -33,13 +33,13 @@ public partial class Main : Node2D
 			var identity = SavedIdentity(server);
 			if (view == "delete")
 			{
-				Label(_panel, G("godot.main.identity.delete"), 16).Modulate = new Color("ff6d6d");
+				Label(_panel, Loc.T("godot.main.identity.delete"), 16).Modulate = new Color("ff6d6d");
 				IdentityTitle(_panel, identity, 15).SizeFlagsHorizontal = Control.SizeFlags.ExpandFill;
-				var maps = new CheckBox { Text = G("godot.main.identity.delete_maps") };
+				var maps = new CheckBox { Text = Loc.T("godot.main.identity.delete_maps") };
 				_panel.AddChild(maps);
 				maps.ButtonPressed = deleteMaps;
 				maps.Toggled += value => deleteMaps = value;
-				var confirm = Button(_panel, G("godot.main.identity.delete_confirm"), () => Guard(async () =>
+				var confirm = Button(_panel, Loc.T("godot.main.identity.delete_confirm"), () => Guard(async () =>
 				{
 					try
 					{
@@ -49,12 +49,12 @@ public partial class Main : Node2D
 						// different server's identity stays loaded.
 						if (_identity == identity) _identity = null;
 						_prefs.LastPlayerId = "";
-						FinishIdentityAction(server, back, identity is null ? G("godot.main.identity.none") : G("godot.main.identity.deleted"));
+						FinishIdentityAction(server, back, identity is null ? Loc.T("godot.main.identity.none") : Loc.T("godot.main.identity.deleted"));
 					}
 					catch (Exception exception) { choose("delete", exception.Message); }
 				}), false);
 				confirm.AddThemeColorOverride("font_color", new Color("ff6d6d"));
-				Button(_panel, identity is null ? G("process.back") : G("godot.main.identity_deletion.cancel"), () =>
+				Button(_panel, identity is null ? Loc.T("process.back") : Loc.T("godot.main.identity_deletion.cancel"), () =>
 				{
 					if (identity is null) ShowIdentity(server, back);
 					else OpenManageIdentity(server, back);
@@ -72,8 +72,8 @@ public partial class Main : Node2D
 			details.CallDeferred(CanvasItem.MethodName.QueueRedraw);
 			if (view != "email" && action.Intent == "")
 			{
-				Button(_panel, G("godot.main.identity.save"), () => choose("email"));
-				Button(_panel, G("godot.main.identity.sign_in"), () => ShowRecover(server, back, SavedIdentity(server)));
+				Button(_panel, Loc.T("godot.main.identity.save"), () => choose("email"));
+				Button(_panel, Loc.T("godot.main.identity.sign_in"), () => ShowRecover(server, back, SavedIdentity(server)));
 			}
 			if (action.Text != "")
 			{
@@ -93,10 +93,10 @@ public partial class Main : Node2D
 				}
 			}
 			if (identity is not null && !Verified(identity))
-				Button(_panel, G("godot.main.identity.delete"), () => choose("delete"), true);
+				Button(_panel, Loc.T("godot.main.identity.delete"), () => choose("delete"), true);
 			// A pending link hides Cancel so the player finishes or resets the link instead of
 			// leaving it half-done.
-			if ((intent == "" || intent == "delete") && identity is not {LinkPending:true}) Button(_panel, G("process.cancel"), back);
+			if ((intent == "" || intent == "delete") && identity is not {LinkPending:true}) Button(_panel, Loc.T("process.cancel"), back);
 			var features = new HFlowContainer { Alignment = FlowContainer.AlignmentMode.Center, SizeFlagsHorizontal = Control.SizeFlags.ExpandFill };
 			_panel.AddChild(features);
 			foreach (var item in _network.Destinations())
