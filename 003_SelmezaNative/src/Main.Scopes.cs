@@ -222,7 +222,7 @@ public partial class Main : Node2D
 		{
 			if (selected.Length != 0 && (selected != "teen" || permission.ButtonPressed))
 			{
-				(string AgeBand, long AgeUpdatedAt, bool ParentalPermission, bool AnalyticsConsent) tuple = (gate.main._prefs.AgeBand, gate.main._prefs.AgeUpdatedAt, gate.main._prefs.ParentalPermission, gate.main._prefs.AnalyticsConsent);
+				(string AgeBand, long AgeUpdatedAt, bool ParentalPermission, bool AnalyticsConsent) snapshot = (gate.main._prefs.AgeBand, gate.main._prefs.AgeUpdatedAt, gate.main._prefs.ParentalPermission, gate.main._prefs.AnalyticsConsent);
 				gate.main._prefs.AgeBand = selected;
 				gate.main._prefs.AgeUpdatedAt = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds();
 				gate.main._prefs.ParentalPermission = selected == "teen" && permission.ButtonPressed;
@@ -236,10 +236,10 @@ public partial class Main : Node2D
 				{
 					// The save threw, so the in-memory preferences go back to the snapshot and
 					// stay in step with what is stored; the gate stays open and shows the error.
-					gate.main._prefs.AgeBand = tuple.AgeBand;
-					gate.main._prefs.AgeUpdatedAt = tuple.AgeUpdatedAt;
-					gate.main._prefs.ParentalPermission = tuple.ParentalPermission;
-					gate.main._prefs.AnalyticsConsent = tuple.AnalyticsConsent;
+					gate.main._prefs.AgeBand = snapshot.AgeBand;
+					gate.main._prefs.AgeUpdatedAt = snapshot.AgeUpdatedAt;
+					gate.main._prefs.ParentalPermission = snapshot.ParentalPermission;
+					gate.main._prefs.AnalyticsConsent = snapshot.AnalyticsConsent;
 					failure.Text = Loc.T("age.storage_error");
 					failure.Visible = true;
 					return;
@@ -498,16 +498,16 @@ public partial class Main : Node2D
 				return;
 			}
 			// Apple devices register with "apns"; every other platform is reported as "fcm".
-			string value = ((OS.GetName() != "iOS") ? "fcm" : "apns");
-			JsonObject jsonObject = await ready.main._network.Request(ready.main._prefs.ServerAddress, "/v1/me/devices", HttpClient.Method.Post, new JsonObject
+			string platform = ((OS.GetName() != "iOS") ? "fcm" : "apns");
+			JsonObject response = await ready.main._network.Request(ready.main._prefs.ServerAddress, "/v1/me/devices", HttpClient.Method.Post, new JsonObject
 			{
-				["platform"] = value,
+				["platform"] = platform,
 				["deviceId"] = OS.GetUniqueId(),
 				["token"] = token
 			}, ready.main._token);
 			// A missing or null "deliveryEnabled" counts as false and shows the plain registered
 			// notice.
-			ready.main.Notify(Loc.T((jsonObject["deliveryEnabled"]?.GetValue<bool>() ?? false) ? "godot.main.notice.notifications_enabled" : "godot.main.notice.device_registered"));
+			ready.main.Notify(Loc.T((response["deliveryEnabled"]?.GetValue<bool>() ?? false) ? "godot.main.notice.notifications_enabled" : "godot.main.notice.device_registered"));
 		}
 	}
 
