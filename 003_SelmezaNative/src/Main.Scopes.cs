@@ -87,8 +87,7 @@ public partial class Main : Node2D
 			}, Ui.Tone.Icon, 5, 10);
 			button.AddThemeFontOverride("font", Ui.Face(600, 85));
 			button.AddThemeFontSizeOverride("font_size", 12);
-			string[] array = new string[2] { "font_color", "font_focus_color" };
-			foreach (string item in array)
+			foreach (string item in new string[2] { "font_color", "font_focus_color" })
 			{
 				button.AddThemeColorOverride(item, Ui.Muted);
 			}
