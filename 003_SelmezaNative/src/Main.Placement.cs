@@ -21,10 +21,10 @@ public partial class Main : Node2D
     internal static void PlaceControl(Control c,float x,float y,float w=-1,float h=-1) { if(c is null) return; var d=MinSize(c); c.Position=new(x,y); c.Size=new(w<0?d.X:w,h<0?d.Y:h); }
     private float RightAlignedX(Control? c,float r,ref HudLayoutScope layout) => c is null?0:layout.size.X-r-MinSize(c).X;
     /// <summary>
-    /// The strip never grows wider than the limit; when the row overflows in form 0, eight extra
+    /// The strip never grows wider than the limit; when the row overflows in the portrait form, eight extra
     /// pixels of height are reserved below the cards.
     /// </summary>
-    private void FitHudCards(float limit,ref HudLayoutScope layout) { if(_hudCards is null||_hudCardsRow is null) return; var rowSize=MinSize(_hudCardsRow); bool overflow=rowSize.X>limit; _hudCards.CustomMinimumSize=new(Mathf.Max(0,Mathf.Min(rowSize.X,limit)),rowSize.Y+(overflow&&layout.form==0?8:0)); }
+    private void FitHudCards(float limit,ref HudLayoutScope layout) { if(_hudCards is null||_hudCardsRow is null) return; var rowSize=MinSize(_hudCardsRow); bool overflow=rowSize.X>limit; _hudCards.CustomMinimumSize=new(Mathf.Max(0,Mathf.Min(rowSize.X,limit)),rowSize.Y+(overflow&&layout.form==HudForm.Portrait?8:0)); }
     internal static Vector2 MeasureNatural(Control control)
     {
         if(control is Label label)
