@@ -153,11 +153,11 @@ public partial class TouchUi : Node
         // A scroll beginning in an enclosing container (47, propagated down to
         // this node) cancels the long press of a text input; a ScrollContainer
         // keeps its finger.
-        if (what == 47 && !(_control is ScrollContainer))
+        if (what == Control.NotificationScrollBegin && !(_control is ScrollContainer))
             _finger = -1;
         // The application losing focus (2017) or being paused (2015) drops the
         // tracked finger.
-        if (what == 2017 || what == 2015)
+        if (what == NotificationApplicationFocusOut || what == NotificationApplicationPaused)
             _finger = -1;
     }
 
