@@ -529,7 +529,7 @@ public partial class MapEditor : Control
         // visits one claim entry, not every faction.
         List<(Button button, Func<bool> selected, Func<bool> current)> cycle = [.. _items.Where(item => !_claims.Contains(item.button) || item.current())];
         int current = cycle.FindIndex(item => item.selected());
-        (cycle[((current < 0 ? 0 : current) + step + cycle.Count) % cycle.Count].button as BaseButton)!
+        cycle[((current < 0 ? 0 : current) + step + cycle.Count) % cycle.Count].button
             .EmitSignal(BaseButton.SignalName.Pressed);
     }
 
