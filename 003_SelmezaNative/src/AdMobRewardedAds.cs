@@ -104,18 +104,18 @@ public sealed class AdMobRewardedAds : IRewardedAds
             {
                 // Whether the form is completed, dismissed or fails to load, the outcome is
                 // decided by re-reading the consent status.
-                UserMessagingPlatform.LoadConsentForm(form => form.Show(_ => GrantConsent()), _ => GrantConsent());
+                UserMessagingPlatform.LoadConsentForm(form => form.Show(_ => CheckConsent()), _ => CheckConsent());
                 return;
             }
-            GrantConsent();
+            CheckConsent();
         }, error =>
         {
             // A failed update does not block on its own; the stored consent status still decides.
             GD.PushWarning($"Ad consent check failed: {error.Message}");
-            GrantConsent();
+            CheckConsent();
         });
 
-        void GrantConsent()
+        void CheckConsent()
         {
             _consentChecked = ConsentAllowsAds;
             if (_consentChecked)
