@@ -16,11 +16,11 @@ internal static class AppleCredentialStore
     public static string? Read(string profile)
     {
         using var query = new Query(profile);
-        var bools = NativeLibrary.Load(CoreFoundation);
+        var coreFoundation = NativeLibrary.Load(CoreFoundation);
         // kCFBooleanTrue is likewise a variable holding the boolean reference, hence the extra
         // read.
-        try { query.Set("kSecReturnData", Marshal.ReadIntPtr(NativeLibrary.GetExport(bools, "kCFBooleanTrue"))); }
-        finally { NativeLibrary.Free(bools); }
+        try { query.Set("kSecReturnData", Marshal.ReadIntPtr(NativeLibrary.GetExport(coreFoundation, "kCFBooleanTrue"))); }
+        finally { NativeLibrary.Free(coreFoundation); }
         // Limits the match to one item, so the result is a single CFData rather than an array.
         query.Set("kSecMatchLimit", Symbol("kSecMatchLimitOne"));
         var status = SecItemCopyMatching(query.Dictionary, out var item);

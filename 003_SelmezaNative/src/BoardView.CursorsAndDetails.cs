@@ -416,9 +416,9 @@ public partial class BoardView : Node2D
     {
         // While the controller cursor is on, peers see the focused cell rather than wherever the
         // mouse rests.
-        if (ControllerCursorActive && ControllerCell is { } controllerCell && _cells.TryGetValue(controllerCell, out var controllerCellPointer))
+        if (ControllerCursorActive && ControllerCell is { } controllerCell && _cells.TryGetValue(controllerCell, out var cell))
         {
-            PointerMoved?.Invoke(controllerCellPointer.Q, controllerCellPointer.R, true);
+            PointerMoved?.Invoke(cell.Q, cell.R, true);
             _pointerVisible = true; return;
         }
         var active = CursorActive && IsVisibleInTree() && DisplayServer.WindowIsFocused() &&

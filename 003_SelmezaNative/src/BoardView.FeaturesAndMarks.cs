@@ -16,7 +16,7 @@ public partial class BoardView : Node2D
             var font = ThemeDB.FallbackFont;
             var cells = Board._position.Cells;
             var fills = new List<(Vector2 At, float Radius, Color Color)>();
-            var units = new List<(Vector2 At, float Radius, Color Color)>();
+            var suns = new List<(Vector2 At, float Radius, Color Color)>();
             var pips = new List<(Vector2 At, float Radius, Color Color)>();
             var linework = new Lines();
             var fallbackText = new List<(Vector2 At, string Glyph, Color Color)>();
@@ -30,13 +30,13 @@ public partial class BoardView : Node2D
                 // Unowned cells get a stronger tint (alpha 0.6) than owned ones (0.35); Variation
                 // widens the ring beyond its base radius of 20.
                 fills.Add((at, 20f + cell.Variation, ownerColor with { A = cell.Owner == null ? 0.6f : 0.35f }));
-                // Only a completely empty cell gets the unit marker, a small disc inside a larger
+                // Only a completely empty cell gets a sun, a small disc inside a larger
                 // one plus a faint offset speck.
                 if (cell.UnitLevel == 0 && cell.UnitType == null && cell.Building == null)
                 {
-                    units.Add((at, cell.Owner == null ? 3.5f : 5.2f, ownerColor));
-                    units.Add((at, 1.7f, new Color("fff2d3")));
-                    units.Add((at + new Vector2(-16f, -11f), 1f, new Color("e9e1c980")));
+                    suns.Add((at, cell.Owner == null ? 3.5f : 5.2f, ownerColor));
+                    suns.Add((at, 1.7f, new Color("fff2d3")));
+                    suns.Add((at + new Vector2(-16f, -11f), 1f, new Color("e9e1c980")));
                 }
                 if (cell.Building == "town")
                 {
@@ -71,12 +71,12 @@ public partial class BoardView : Node2D
                     }
                 }
             }
-            // Draw order sets layering: owner rings first, then unit discs, overlay art, fallback
+            // Draw order sets layering: owner rings first, then suns, overlay art, fallback
             // letters, pips, and the feature ellipses last on top.
             var ring = (AtlasTexture)Board._art["ring"];
             foreach (var (at, radius, color) in fills) DrawTextureRect(ring, new Rect2(at - Vector2.One * radius * 1.05f, Vector2.One * radius * 2.1f), false, color);
             var disc = (AtlasTexture)Board._art["disc"];
-            foreach (var (at, radius, color) in units) DrawTextureRect(disc, new Rect2(at - Vector2.One * radius, Vector2.One * radius * 2f), false, color);
+            foreach (var (at, radius, color) in suns) DrawTextureRect(disc, new Rect2(at - Vector2.One * radius, Vector2.One * radius * 2f), false, color);
             foreach (var (name, center, scale) in overlays) Art(name, center, scale, 1f);
             foreach (var (at, glyph, color) in fallbackText)
             {
@@ -86,8 +86,8 @@ public partial class BoardView : Node2D
             foreach (var (at, radius, color) in pips) DrawTextureRect(disc, new Rect2(at - Vector2.One * radius, Vector2.One * radius * 2f), false, color);
             Flush(linework, 2f);
 
-            var shapes = new Lines();
-            var orbitLines = new Lines();
+            var shieldBands = new Lines();
+            var shieldEdges = new Lines();
             foreach (var shield in Board._position.Shields)
             {
                 var boundary = new Dictionary<string, (Vector2 A, Vector2 B)>();
@@ -114,12 +114,12 @@ public partial class BoardView : Node2D
                 var owner = shield.ProtectedIds.Select(id => Board._cells.GetValueOrDefault(id)?.Owner).FirstOrDefault();
                 foreach (var (A, B) in boundary.Values)
                 {
-                    shapes.Add(A, B, BoardView.OwnerColor(owner) with { A = 0.12f });
-                    orbitLines.Add(A, B, new Color(.72f, .89f, .85f, .8f));
+                    shieldBands.Add(A, B, BoardView.OwnerColor(owner) with { A = 0.12f });
+                    shieldEdges.Add(A, B, new Color(.72f, .89f, .85f, .8f));
                 }
             }
-            Flush(shapes, 6f);
-            Flush(orbitLines, 1.6f);
+            Flush(shieldBands, 6f);
+            Flush(shieldEdges, 1.6f);
         }
 
         /// <summary>
@@ -232,8 +232,8 @@ public partial class BoardView : Node2D
                     DrawPolyline([.. outline, outline[0]], Cue with { A = 0.55f + 0.45f * pulse }, 2.5f, true);
                     // The expanding ring fades as it grows, so it is strongest when pulse is low.
                     if (!still) DrawArc(at, 35 + 7 * pulse, 0, Mathf.Tau, 28, Cue with { A = 0.4f * (1f - pulse) }, 2f, true);
-                    var index = at + new Vector2(0, -27); DrawCircle(index, 10, Casing); DrawCircle(index, 8, Cue);
-                    DrawString(ThemeDB.FallbackFont, index + new Vector2(-4, 4), (highlight + 1).ToString(), HorizontalAlignment.Left, -1, 11, new("091820"));
+                    var badge = at + new Vector2(0, -27); DrawCircle(badge, 10, Casing); DrawCircle(badge, 8, Cue);
+                    DrawString(ThemeDB.FallbackFont, badge + new Vector2(-4, 4), (highlight + 1).ToString(), HorizontalAlignment.Left, -1, 11, new("091820"));
                 }
                 if (Board._position.ReadyColonies?.Contains(c.Id) == true)
                 {
@@ -291,10 +291,10 @@ public partial class BoardView : Node2D
                     // so the route avoids the hex centres; the divisor of at least 1 guards
                     // against coincident points.
                     var distance = from.DistanceTo(target.Value); var shorten = Mathf.Min(distance / 2, 22); var unit = (target.Value - from) / Mathf.Max(1, distance); var raid = threat.Kind == "raid";
-                    var path = from + unit * shorten; var end = target.Value - unit * shorten;
+                    var start = from + unit * shorten; var end = target.Value - unit * shorten;
                     // A wide dark casing sits under a thin coloured dash; raids are drawn fainter
                     // than raiders and titans.
-                    Dashed(path, end, VoidCasing with { A = .7f }, 4, 7, 6); Dashed(path, end, VoidInk with { A = raid ? .55f : .9f }, 1.6f, 7, 6);
+                    Dashed(start, end, VoidCasing with { A = .7f }, 4, 7, 6); Dashed(start, end, VoidInk with { A = raid ? .55f : .9f }, 1.6f, 7, 6);
                     DrawArc(target.Value, 26, 0, Mathf.Tau, 32, VoidInk with { A = raid ? .35f : .7f }, 1.5f, true);
                 }
                 if (threat.Kind is "creature" or "titan") DrawArc(from, 24, 0, Mathf.Tau, 32, VoidInk with { A = threat.Kind == "titan" ? .85f : .5f }, threat.Kind == "titan" ? 2f : 1.2f, true);

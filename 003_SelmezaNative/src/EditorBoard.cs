@@ -159,20 +159,20 @@ public partial class EditorBoard : Control
         // rebuilt from the other two, so the three still sum to zero and the point lands in the
         // hex that truly holds it.
         var rx = Mathf.Round(x);
-        var ry = Mathf.Round(z);
-        var rz = Mathf.Round(y);
-        float dx = Mathf.Abs(rx - x), dy = Mathf.Abs(ry - z), dz = Mathf.Abs(rz - y);
-        if (dx > dy && dx > dz)
+        var rz = Mathf.Round(z);
+        var ry = Mathf.Round(y);
+        float dx = Mathf.Abs(rx - x), dz = Mathf.Abs(rz - z), dy = Mathf.Abs(ry - y);
+        if (dx > dz && dx > dy)
         {
-            rx = -ry - rz;
+            rx = -rz - ry;
         }
-        else if (dy > dz)
+        else if (dz > dy)
         {
-            ry = -rx - rz;
+            rz = -rx - ry;
         }
         // Only the first two rounded values go into the hex; the third exists only to settle the
         // rounding.
-        return new ChartHex((int)rx, (int)ry);
+        return new ChartHex((int)rx, (int)rz);
     }
 
     /// Cube hex under a viewport point.

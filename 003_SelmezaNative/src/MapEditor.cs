@@ -131,11 +131,11 @@ public partial class MapEditor : Control
         try
         {
             string? saved = storage.Read(DraftFile);
-            if (saved != null && JsonNode.Parse(saved) is JsonObject one && one["text"]?.GetValue<string>() is string text)
+            if (saved != null && JsonNode.Parse(saved) is JsonObject backup && backup["text"]?.GetValue<string>() is string text)
             {
                 _draft = MapModel.Normalize(MapModel.Parse(text));
-                _sourceId = one["sourceId"]?.GetValue<string>();
-                _savedText = one["savedText"]?.GetValue<string>();
+                _sourceId = backup["sourceId"]?.GetValue<string>();
+                _savedText = backup["savedText"]?.GetValue<string>();
             }
         }
         catch (Exception) { }
@@ -696,7 +696,7 @@ public partial class MapEditor : Control
         bool mobile = Mobile;
         float pad = mobile ? 8 : 18, paletteWidth = mobile ? size.X - 2 * pad : 252, inspectorWidth = mobile ? size.X - 2 * pad : 272;
         // At 1100 px wide or less, top action buttons show only their icons.
-        foreach ((Button b, string f) in _actions) b.Text = size.X <= 1100 ? "" : f;
+        foreach ((Button button, string label) in _actions) button.Text = size.X <= 1100 ? "" : label;
         _redo.Visible = _copy.Visible = _undo.Visible = !mobile;
         _settings.Visible = mobile;
         float headerBottom = _top.GetCombinedMinimumSize().Y;
@@ -887,8 +887,8 @@ public partial class MapEditor : Control
         foreach (int? owner in new int?[] { null }.Concat(Enumerable.Range(0, MapModel.FactionNames.Length).Select(i => (int?)i)))
         {
             string label = owner is not { } index ? Loc.T("godot.editor.item.neutral") : MapModel.FactionNames[index];
-            PaletteButton button = Palette(factions, label, () => owner is not { } color ? new HexIcon() :
-                new HexIcon { Fill = BoardView.OwnerColor(color), Stroke = BoardView.BorderInk }, () => { _faction = owner; Refresh(); return new Brush("claim"); });
+            PaletteButton button = Palette(factions, label, () => owner is not { } faction ? new HexIcon() :
+                new HexIcon { Fill = BoardView.OwnerColor(faction), Stroke = BoardView.BorderInk }, () => { _faction = owner; Refresh(); return new Brush("claim"); });
             button.Pressed += () => { _faction = owner; Pick(new Brush("claim")); };
             // Selected means this faction with the claim brush. Current means only this faction,
             // drawn as a faint border and used by CycleBrush.

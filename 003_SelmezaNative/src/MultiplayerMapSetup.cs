@@ -240,8 +240,8 @@ public partial class MultiplayerMapSetup : VBoxContainer
     }
     public override void _Process(double delta)
     {
-        var area = _stage.GetGlobalTransformWithCanvas().Scale.Abs();
-        var world = _stage.Size * area;
+        var scale = _stage.GetGlobalTransformWithCanvas().Scale.Abs();
+        var world = _stage.Size * scale;
         // Redraw in proportion to effort: 1:1 where affordable, a capped, never refused
         // finer raster where the panel stands out at a scale the backing store cannot
         // supply, and inside a rounded-up extent so no page edge falls between pixels.

@@ -78,7 +78,7 @@ public partial class NativeAnalytics:Node,IGameAnalytics{
    // The delivered event is found again by $insert_id rather than by position. While the request
    // was running, Capture may have dropped the head at the 128 cap, or Opened may have appended
    // more.
-   if(delivered){var index=Queue.FirstOrDefault(item=>item?["properties"]?["$insert_id"]?.ToString()==insertId);if(index!=null)Queue.Remove(index);_failures=0;}
+   if(delivered){var sent=Queue.FirstOrDefault(item=>item?["properties"]?["$insert_id"]?.ToString()==insertId);if(sent!=null)Queue.Remove(sent);_failures=0;}
    else _failures++;_delay=delivered?.2:Math.Min(300,5*Math.Pow(2,Math.Min(_failures,6)));_sending=false;_request=null;request.QueueFree();Persist();
   }
   // Delivery counts only when the transport succeeds and the status is 2xx. Redirects are
