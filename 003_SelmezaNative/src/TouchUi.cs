@@ -75,10 +75,10 @@ public partial class TouchUi : Node
                 // The first noticeable movement (not the smallest, which reads
                 // shaky detectors as a scroll drag) turns the long press into
                 // a scroll.
-                float screen = _control.GetGlobalTransformWithCanvas().Scale.Y;
+                float scale = _control.GetGlobalTransformWithCanvas().Scale.Y;
                 // The threshold grows with the canvas scale so it stays about the same on screen:
                 // at scale 2 it is 24 px, and below scale 1 it stays at 12 px.
-                if (drag.Position.DistanceTo(_origin) > 12f * Mathf.Max(1f, screen))
+                if (drag.Position.DistanceTo(_origin) > 12f * Mathf.Max(1f, scale))
                     _dragging = true;
                 if (_dragging && _control is ScrollContainer scroll)
                 {
@@ -91,9 +91,9 @@ public partial class TouchUi : Node
                     // Horizontal scrolling is used only when vertical scrolling is disabled;
                     // otherwise the drag's X movement is ignored.
                     if (scroll.VerticalScrollMode == ScrollContainer.ScrollMode.Disabled)
-                        scroll.ScrollHorizontal -= (int)Mathf.Round(drag.Relative.X / Mathf.Max(0.1f, screen));
+                        scroll.ScrollHorizontal -= (int)Mathf.Round(drag.Relative.X / Mathf.Max(0.1f, scale));
                     else
-                        scroll.ScrollVertical -= (int)Mathf.Round(drag.Relative.Y / Mathf.Max(0.1f, screen));
+                        scroll.ScrollVertical -= (int)Mathf.Round(drag.Relative.Y / Mathf.Max(0.1f, scale));
                     // Marking the drag handled keeps children from also acting on a finger that is
                     // scrolling.
                     GetViewport().SetInputAsHandled();
