@@ -56,12 +56,12 @@ public static class Replays
         var replay = JsonNode.Parse(MapCatalog.InflateKonkr(encoded));
         var steps = replay?["steps"] as JsonArray ?? throw new RuleException("content.import.unsupported_state");
         var first = steps.FirstOrDefault();
-        var base_ = MapCatalog.KonkrSnapshot(replay!, first)!;
+        var baseSnapshot = MapCatalog.KonkrSnapshot(replay!, first)!;
         // The caller's options contribute only the seed; the map and the human seat are fixed.
         var values = new GameOptions { Map = "custom", Seed = options.Seed, Humans = [0] };
         var session = new GameSession
         {
-            State = GameEngine.CreateGame(values, base_),
+            State = GameEngine.CreateGame(values, baseSnapshot),
         };
         session.Rewind = new Timeline { Base = session.State, Replay = true };
         var turn = session.State.TurnId;
@@ -85,7 +85,7 @@ public static class Replays
                 // turn or player change starts the rebuilt session with empty history.
                 var sameTurn = next.TurnId == session.State.TurnId
                     && next.ActivePlayer == session.State.ActivePlayer;
-                var next_session = new GameSession
+                var nextSession = new GameSession
                 {
                     State = next,
                     History = sameTurn
@@ -93,8 +93,8 @@ public static class Replays
                         : [],
                     Revision = session.Revision + 1,
                 };
-                next_session.Rewind = TimelineEngine.Record(session.Rewind, session, next_session, action);
-                session = next_session;
+                nextSession.Rewind = TimelineEngine.Record(session.Rewind, session, nextSession, action);
+                session = nextSession;
             }
             else
             {
@@ -153,10 +153,10 @@ public static class Replays
         var state = CoreJson.DeserializeState(replay["base"]?.ToJsonString()
             ?? throw new RuleException("content.replay.invalid"));
         var session = new GameSession { State = state, Rewind = new Timeline { Base = state, Replay = true } };
-        var step_no = 0;
+        var stepNumber = 0;
         foreach (var step in replay["steps"] as JsonArray ?? [])
         {
-            step_no++;
+            stepNumber++;
             var action = step?["action"] is { } node
                 ? JsonSerializer.Deserialize(node, CoreJsonContext.Default.GameAction)
                 : null;
@@ -168,7 +168,7 @@ public static class Replays
             catch (RuleException)
             {
                 // Step numbers are 1-based and also count steps that had no action.
-                throw new RuleException("content.replay.diverged", step_no);
+                throw new RuleException("content.replay.diverged", stepNumber);
             }
         }
         // Player kinds are reset after replay to the fixed rule in Kind, across history, the
