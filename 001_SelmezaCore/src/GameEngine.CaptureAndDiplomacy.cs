@@ -13,13 +13,13 @@ public static partial class GameEngine
             // first, with tile Id breaking distance ties so the result does not depend on
             // dictionary order.
             var dread = province.Tiles.Where(t => t.Unit?.Type == "dread-knight").OrderBy(t => HexDistance(t, origin)).ThenBy(t => t.Id, StringComparer.Ordinal).ToList();
-            var towers = province.Towns.Where(t => t.Mana > 6).OrderBy(t => HexDistance(t, origin)).ThenBy(t => t.Id, StringComparer.Ordinal).ToList();
-            // After both loops the two lists are equal in length; e.g. 3 knights and 1 tower turns
+            var chargedTowns = province.Towns.Where(t => t.Mana > 6).OrderBy(t => HexDistance(t, origin)).ThenBy(t => t.Id, StringComparer.Ordinal).ToList();
+            // After both loops the two lists are equal in length; e.g. 3 knights and 1 town turns
             // the 2 nearest knights into zombies.
-            while (dread.Count > towers.Count) { ReplaceWithWildPawn(state, dread[0], "zombie"); dread.RemoveAt(0); }
-            // Each surplus tower loses 7 mana, clamped at 0, so a tower at 10 drops to 3 and no
+            while (dread.Count > chargedTowns.Count) { ReplaceWithWildPawn(state, dread[0], "zombie"); dread.RemoveAt(0); }
+            // Each surplus town loses 7 mana, clamped at 0, so a town at 10 drops to 3 and no
             // longer counts as one above 6.
-            while (towers.Count > dread.Count) { towers[0].Mana = Math.Max(0, towers[0].Mana - 7); towers.RemoveAt(0); }
+            while (chargedTowns.Count > dread.Count) { chargedTowns[0].Mana = Math.Max(0, chargedTowns[0].Mana - 7); chargedTowns.RemoveAt(0); }
         }
     }
     static void CollectImportedObjects(GameState state, Tile tile, int player, int bonus = 0)

@@ -167,9 +167,9 @@ public static partial class GameEngine
             // An out-of-range player index is ignored for the player list, but log and step
             // entries are still renamed.
             if (player < s.Players.Count) s.Players[player].Name = clean;
-            foreach (var step in s.Log)
-                if (step.Fields["value"] is JsonArray steps)
-                    foreach (var node in steps)
+            foreach (var entry in s.Log)
+                if (entry.Fields["value"] is JsonArray factions)
+                    foreach (var node in factions)
                         if (node?["id"]?.GetValue<int>() == player) node["name"] = clean;
         }
         apply(copy.State);
