@@ -44,7 +44,7 @@ public static partial class GameEngine
     private static void WanderWildPawns(GameState state, Func<Tile, bool>? skip = null)
     {
         // The list is a snapshot taken before any pawn moves, so its order stays the same however
-        // the pawns move. Pawns sort by SourceId, falling back to Count, then by tile id.
+        // the pawns move. Pawns sort by SourceId, falling back to ObjectCount, then by tile id.
         var wild = OrderedTiles(state).Where(t => t.Unit?.Type is "bandit" or "bunny").OrderBy(t => t.Unit!.SourceId ?? ObjectCount(t)).ThenBy(t => t.Id, StringComparer.Ordinal).ToList();
         foreach (var from in wild)
         {
