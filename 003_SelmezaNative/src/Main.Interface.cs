@@ -9,7 +9,7 @@ namespace Selmeza.Native;
 
 public partial class Main
 {
-    private void BuildParityInterface()
+    private void BuildCoach()
     {
         _coach = new PanelContainer { Visible = false };
         _ui.AddChild(_coach);
@@ -376,7 +376,7 @@ public partial class Main
             });
             if (!_multiplayer) Button(box, Loc.T("godot.game.result.review"),
                 () => ReviewWinner(state, victory, lessonDone));
-            // Restart clears the result screen (ResetParity) when it starts the game again.
+            // Restart clears the result screen (ResetGameView) when it starts the game again.
             if (!_multiplayer) Button(box, Loc.T("godot.game.result.restart"), Restart);
         }
         GoldButton(box, Loc.T("godot.game.result.back"), () => Open("menu")).GrabFocus();

@@ -218,7 +218,7 @@ public partial class Main : Node2D
 		// The tooltip is repositioned whenever its content changes its size.
 		_hover.Resized += PositionTooltip;
 		BuildTitleBackdrop();
-		BuildParityInterface();
+		BuildCoach();
 		Layout();
 	}
 

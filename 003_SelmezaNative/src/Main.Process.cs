@@ -349,7 +349,7 @@ public partial class Main : Node2D
         return _derived;
     }
 
-    private void ResetParity()
+    private void ResetGameView()
     {
         _resultOverlay?.QueueFree(); _resultOverlay = null; _resultToken = null; _soundRevision = -1;
         // Clearing these references forces the next frame to rebuild the derived data and the

@@ -431,7 +431,7 @@ public partial class Main : Node2D
         {
             Guard(() =>
             {
-                _network.Disconnect(); _board.ClearCursors(); _multiplayer = false; ResetParity();
+                _network.Disconnect(); _board.ClearCursors(); _multiplayer = false; ResetGameView();
                 // Tutorial maps always start with 3 charges; other maps use the monetisation
                 // starting charges.
                 _local.Restart(_options, Tutorials.Find(_local.State.Map) is null ? _monetization.StartingCharges : 3);
@@ -446,7 +446,7 @@ public partial class Main : Node2D
     {
         // Any room connection and cursors are dropped before the local game is created, so the
         // game never starts while still online.
-        _network.Disconnect(); _board.ClearCursors(); _multiplayer = false; ResetParity(); _options = options; _options.PlayerName = _prefs.PlayerName; _options.Difficulty = _prefs.Difficulty;
+        _network.Disconnect(); _board.ClearCursors(); _multiplayer = false; ResetGameView(); _options = options; _options.PlayerName = _prefs.PlayerName; _options.Difficulty = _prefs.Difficulty;
         _local.New(options, restarted, Tutorials.Find(options.Map) is null ? _monetization.StartingCharges : 3);
         // The options are saved so that Continue can restore them after the state is loaded.
         _storage.Write(OptionsFile, JsonSerializer.Serialize(_options, CoreJsonContext.Default.GameOptions));
