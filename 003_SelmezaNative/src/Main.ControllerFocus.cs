@@ -191,9 +191,9 @@ public partial class Main
             // or behind the current one are never chosen.
             if (forward < 2) continue;
             bool horizontal = direction.X != 0;
-            // Despite the name, this is the sideways distance between the two rects off the axis
+            // This is the sideways distance between the two rects off the axis
             // of travel. It is zero when they share rows or columns, and grows as they move apart.
-            float overlap = horizontal
+            float sideways = horizontal
                 ? Mathf.Max(0, Mathf.Max(rect.Position.Y - currentRect.End.Y, currentRect.Position.Y - rect.End.Y))
                 : Mathf.Max(0, Mathf.Max(rect.Position.X - currentRect.End.X, currentRect.Position.X - rect.End.X));
             float gap = horizontal
@@ -203,7 +203,7 @@ public partial class Main
             // and uses centre distance only to break ties. Example: a control 10px ahead that is
             // 5px off-axis scores 10 + 15 = 25, so it loses to one 20px ahead sitting directly in
             // line, which scores 20.
-            float score = Mathf.Max(0, gap) + overlap * 3 + forward * 0.001f;
+            float score = Mathf.Max(0, gap) + sideways * 3 + forward * 0.001f;
             if (score < bestScore) { bestScore = score; best = candidate; }
         }
         if (best != null) FocusControllerControl(best);

@@ -96,13 +96,13 @@ public partial class Main
             y += height + 4;
         }
         // The 4 px line gap added after the last row is removed; with no rows the height stays 0.
-        var mapSize = new Vector2(textWidth, Mathf.Max(0, y - 4));
+        var contentSize = new Vector2(textWidth, Mathf.Max(0, y - 4));
         var minimumHeight = UiSize.X >= 1200 ? 60 : 0;
         // On desktop the content is at least 44 px tall, so with the 16 px padding the panel is at
         // least 60 px.
-        _hoverRow.CustomMinimumSize = mapSize with { Y = Mathf.Max(mapSize.Y, minimumHeight - 16) };
+        _hoverRow.CustomMinimumSize = contentSize with { Y = Mathf.Max(contentSize.Y, minimumHeight - 16) };
         _hover.Size = _hoverRow.CustomMinimumSize + new Vector2(28, 16);
-        var centerOffset = (_hoverRow.CustomMinimumSize.Y - mapSize.Y) / 2;
+        var centerOffset = (_hoverRow.CustomMinimumSize.Y - contentSize.Y) / 2;
         // Content shorter than the minimum is moved down by half the difference so it sits
         // vertically centred.
         if (centerOffset > 0) foreach (var item in items) item.Item1.Position += new Vector2(0, centerOffset);
@@ -389,8 +389,8 @@ public partial class Main
         // filtered out before the lookup.
         if (!_sounds.TryGetValue(kind!, out var sound))
         {
-            var victory = kind is "victory" or "defeat";
-            var length = victory ? 1.25 : .22;
+            var resultCue = kind is "victory" or "defeat";
+            var length = resultCue ? 1.25 : .22;
             // Buffer holds 16-bit mono samples at 22050 Hz, two bytes each; a victory or defeat
             // cue of 1.25 s is 27562 samples, so 55124 bytes.
             var data = new byte[(int)(22050 * length) * 2];
@@ -400,7 +400,7 @@ public partial class Main
             {
                 var time = index / 22050.0;
                 double amplitude = 0;
-                if (victory)
+                if (resultCue)
                 {
                     for (var tone = 0; tone < chord.Length; tone++)
                     {

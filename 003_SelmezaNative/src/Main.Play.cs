@@ -225,15 +225,15 @@ public partial class Main
     // issuing a move onto itself.
     if (CanAct() && (_selected is not null || _tool == "land") && !(_tool == "move" && id == _selected))
     {
-      var attack = TargetAction(id);
+      var action = TargetAction(id);
       // For moves the engine-chosen source replaces the selected tile, so a move can come from a
       // different unit in the province.
-      if (_tool == "move" && _moveSources.TryGetValue(id, out var source)) attack.From = source;
-      var error = Core.GameEngine.ActionError(state, state.ActivePlayer, attack);
+      if (_tool == "move" && _moveSources.TryGetValue(id, out var source)) action.From = source;
+      var error = Core.GameEngine.ActionError(state, state.ActivePlayer, action);
       if (error is null)
       {
         var wasDeployment = _tool != "move";
-        Command(attack);
+        Command(action);
         // After a successful deployment the tool returns to move at level 1, so the next tap does
         // not place another unit.
         if (wasDeployment)
@@ -248,7 +248,7 @@ public partial class Main
       else if (_tool != "move") Notify(error);
     }
     if (CanAct() && _tool == "move" && Core.GameEngine.AutoMoveSource(state, id) is { } moveFrom) { Command(new Core.GameAction { Type = "move", From = moveFrom, To = id }); return; }
-    var wasProvinceTarget = Core.GameEngine.ProvinceAt(state, _selected ?? "")?.Id;
+    var previousProvince = Core.GameEngine.ProvinceAt(state, _selected ?? "")?.Id;
     var previousTool = _tool;
     _selected = id;
     var province = Core.GameEngine.ProvinceAt(state, id);
@@ -256,7 +256,7 @@ public partial class Main
     _tool = "move";
     // When the tool was already move and the tapped tile is in the same province, only the targets
     // are refreshed. This avoids rebuilding the command panel.
-    if (previousTool == "move" && wasProvinceTarget == province?.Id) MarkTargets();
+    if (previousTool == "move" && previousProvince == province?.Id) MarkTargets();
     else ShowCommands();
   }
 

@@ -429,11 +429,11 @@ public partial class Main : Node2D
         public void FinishIdentity(JsonObject response, bool linking)
         {
             owner.AcceptIdentity(response, server, linking, email);
-            bool signedIn = Main.AccountAddress(owner._network.Address) == server;
+            bool sameServer = Main.AccountAddress(owner._network.Address) == server;
             // The open connection is kept, with its token updated, only when linking on the server
             // already in use during multiplayer. Signing in to a recovered or different account
             // always disconnects.
-            if (owner._multiplayer && signedIn && linking) owner._network.UpdateIdentity(owner._token);
+            if (owner._multiplayer && sameServer && linking) owner._network.UpdateIdentity(owner._token);
             else { owner._network.Disconnect(); owner._multiplayer = false; }
             ShowStep("choose", Loc.T(linking ? "godot.main.notice.identity_linked" : "godot.main.notice.identity_recovered"));
         }

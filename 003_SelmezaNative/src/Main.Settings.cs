@@ -24,10 +24,10 @@ public partial class Main : Node2D
         var titles=new VBoxContainer{SizeFlagsVertical=Control.SizeFlags.ShrinkCenter};titles.AddThemeConstantOverride("separation",4);layout.AddChild(titles);Ui.Text(titles,Loc.T("godot.main.settings.title"),narrow?30:Mathf.RoundToInt(Mathf.Clamp(UiSize.X*0.03f,30,40)),Ui.Heading,Ui.Ink,1f);
         _panel.AddChild(new Control{CustomMinimumSize=new Vector2(0,22),MouseFilter=Control.MouseFilterEnum.Ignore});Rule(_panel);
         // For example, a 1000 px width gives 30 px side padding. Narrow screens get no padding.
-        var padS=narrow?0:Mathf.RoundToInt(Mathf.Clamp(UiSize.X*0.03f,12,48));var s=new MarginContainer();s.AddThemeConstantOverride("margin_left",padS);s.AddThemeConstantOverride("margin_right",padS);s.AddThemeConstantOverride("margin_top",26);s.AddThemeConstantOverride("margin_bottom",8);_panel.AddChild(s);
+        var padS=narrow?0:Mathf.RoundToInt(Mathf.Clamp(UiSize.X*0.03f,12,48));var margins=new MarginContainer();margins.AddThemeConstantOverride("margin_left",padS);margins.AddThemeConstantOverride("margin_right",padS);margins.AddThemeConstantOverride("margin_top",26);margins.AddThemeConstantOverride("margin_bottom",8);_panel.AddChild(margins);
         var rows = new VBoxContainer();
         rows.AddThemeConstantOverride("separation", 9);
-        s.AddChild(rows);
+        margins.AddChild(rows);
         var name = new LineEdit {
             Text = _prefs.PlayerName,
             PlaceholderText = Loc.T("godot.main.commander.placeholder"),

@@ -104,8 +104,8 @@ public partial class Main : Node2D
         _hudRound.Text = $"{state.Round}";
         // In multiplayer, the turn belongs to the viewer when their seat is active. Locally, the
         // active player must be human and not in the planning phase.
-        var human = state.Winner is null && state.ActivePlayer == Viewer && (_multiplayer ? _network.MySeat == state.ActivePlayer : state.Players[state.ActivePlayer].Kind == "human" && !_local.Planning);
-        _hudStatus.Text = human ? Loc.T("godot.game.hud.status_your_turn") : (_local.Planning && !_multiplayer ? Loc.T("godot.game.hud.fleet_in_motion") : state.Players[state.ActivePlayer].Name);
+        var yourTurn = state.Winner is null && state.ActivePlayer == Viewer && (_multiplayer ? _network.MySeat == state.ActivePlayer : state.Players[state.ActivePlayer].Kind == "human" && !_local.Planning);
+        _hudStatus.Text = yourTurn ? Loc.T("godot.game.hud.status_your_turn") : (_local.Planning && !_multiplayer ? Loc.T("godot.game.hud.fleet_in_motion") : state.Players[state.ActivePlayer].Name);
         _hudStatus.AddThemeColorOverride("font_color", BoardView.OwnerColor(state.ActivePlayer));
     }
 

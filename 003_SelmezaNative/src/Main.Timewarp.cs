@@ -28,8 +28,8 @@ public partial class Main : Node2D
 		// A "--seed=" user argument fixes the starting seed; the [7..] slice drops exactly the
 		// seven characters of "--seed=", so "--seed=abc" yields "abc". Otherwise the first 8 hex
 		// digits of a fresh GUID are used.
-		var slot = Array.Find(OS.GetCmdlineUserArgs(), a => a.StartsWith("--seed="))?[7..] ?? Guid.NewGuid().ToString("N")[..8];
-		var seed = Entry(seedRow, slot, Loc.T("godot.game.generator.seed"));
+		var startSeed = Array.Find(OS.GetCmdlineUserArgs(), a => a.StartsWith("--seed="))?[7..] ?? Guid.NewGuid().ToString("N")[..8];
+		var seed = Entry(seedRow, startSeed, Loc.T("godot.game.generator.seed"));
 		seed.SizeFlagsHorizontal = Control.SizeFlags.ExpandFill;
 		seed.MaxLength = 64;
 		// Reroll refreshes immediately rather than waiting for the debounce.

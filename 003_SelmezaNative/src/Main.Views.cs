@@ -236,13 +236,13 @@ public partial class Main
             for (int rank = 1; rank <= 4; rank++)
             {
                 // Copies the loop variable so each card's press handler captures its own rank.
-                int frigateRank = rank;
-                UnitDefinition rule = GameEngine.UnitRules(state, frigateRank);
+                int cardRank = rank;
+                UnitDefinition rule = GameEngine.UnitRules(state, cardRank);
                 // Ship art is chosen by viewer id modulo 16 and rank, so ids 0 and 16 share one
                 // set of sprites.
-                _focusTargets["recruit:" + frigateRank] = BuildCard(_hudCardsRow, rule.Name, Loc.T("godot.game.common.strength", frigateRank), rule.Cost, rule.Upkeep,
-                    "res://Assets/Art/ship-" + viewer % 16 + "-" + frigateRank + ".svg",
-                    frigateRank, () => { _tool = "recruit"; _level = frigateRank; Refresh(); }, _tool == "recruit" && _level == frigateRank, !tools || economyProvince.Gold < rule.Cost);
+                _focusTargets["recruit:" + cardRank] = BuildCard(_hudCardsRow, rule.Name, Loc.T("godot.game.common.strength", cardRank), rule.Cost, rule.Upkeep,
+                    "res://Assets/Art/ship-" + viewer % 16 + "-" + cardRank + ".svg",
+                    cardRank, () => { _tool = "recruit"; _level = cardRank; Refresh(); }, _tool == "recruit" && _level == cardRank, !tools || economyProvince.Gold < rule.Cost);
             }
             StructureDefinition beaconRule = GameEngine.StructureRules(state, "tower");
             _focusTargets["tower"] = BuildCard(_hudCardsRow, Loc.T("godot.game.hud.shield_relay"), Loc.T("godot.game.hud.defense_two"), beaconRule.Cost, beaconRule.Upkeep,
