@@ -89,8 +89,8 @@ public partial class Main
             float x = 0;
             foreach (var item in lineItems)
             {
-                item.Item1.Position = new Vector2(x, y + (height - item.size.Y) / 2);
-                item.Item1.Size = item.size;
+                item.control.Position = new Vector2(x, y + (height - item.size.Y) / 2);
+                item.control.Size = item.size;
                 x += item.size.X + 12;
             }
             y += height + 4;
@@ -105,7 +105,7 @@ public partial class Main
         var centerOffset = (_hoverRow.CustomMinimumSize.Y - contentSize.Y) / 2;
         // Content shorter than the minimum is moved down by half the difference so it sits
         // vertically centred.
-        if (centerOffset > 0) foreach (var item in items) item.Item1.Position += new Vector2(0, centerOffset);
+        if (centerOffset > 0) foreach (var item in items) item.control.Position += new Vector2(0, centerOffset);
         PositionTooltip();
     }
 

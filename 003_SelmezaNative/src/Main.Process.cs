@@ -258,7 +258,7 @@ public partial class Main : Node2D
     /// <summary>
     /// Map calls that need an account fail with a 401 when there is no profile session.
     /// </summary>
-    private async Task<string> MapToken() => (await ProfileSession(MapHome))?.Item1 ?? throw new ServerConnection.RequestFailure(401, Loc.T("server.http.bearer_required"));
+    private async Task<string> MapToken() => (await ProfileSession(MapHome))?.token ?? throw new ServerConnection.RequestFailure(401, Loc.T("server.http.bearer_required"));
     private async Task<T> MapRequest<T>(string path, HttpClient.Method method, System.Text.Json.Serialization.Metadata.JsonTypeInfo<T> type, string token, System.Text.Json.Nodes.JsonObject body = null)
         => JsonSerializer.Deserialize((JsonNode)await _network.Request(MapHome, path, method, body, token), type) ?? throw new IOException(Loc.T("godot.platform.net.empty_message"));
     private static string MapPath(string mapId) => "/v1/maps/" + Uri.EscapeDataString(mapId);
@@ -273,7 +273,7 @@ public partial class Main : Node2D
     /// <summary>
     /// Map info sends a token when one is available, and otherwise asks without one.
     /// </summary>
-    private async Task<MapSummary> MapInfo(string mapId) => await MapRequest(MapPath(mapId), HttpClient.Method.Get, ContractJsonContext.Default.MapSummary, (await ProfileSession(MapHome))?.Item1);
+    private async Task<MapSummary> MapInfo(string mapId) => await MapRequest(MapPath(mapId), HttpClient.Method.Get, ContractJsonContext.Default.MapSummary, (await ProfileSession(MapHome))?.token);
     /// <summary>
     /// A version of 0 or less asks for the current version.
     /// </summary>
