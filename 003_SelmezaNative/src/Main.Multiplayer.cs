@@ -224,9 +224,8 @@ public partial class Main : Node2D
         Label(join, Loc.T("godot.main.multiplayer.matches_heading"), 11).Modulate = BoardView.Gold;
         var matches = new VBoxContainer();
         join.AddChild(matches);
-        var matchesRef = matches;
         scope.matches = matches;
-        Label(matchesRef, Loc.T("godot.main.multiplayer.matches_hint"), 12);
+        Label(matches, Loc.T("godot.main.multiplayer.matches_hint"), 12);
         Button(join, Loc.T("godot.main.multiplayer.refresh_matches"), scope.RefreshMatches, false);
         Button(join, Loc.T("godot.main.multiplayer.notifications"), scope.OpenNotifications, false);
         var saved = _identity;

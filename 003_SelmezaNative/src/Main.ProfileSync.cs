@@ -193,8 +193,7 @@ public partial class Main : Node2D
             _ageCloudReady = _vault.Load(home) == null;
             ApplyAgeFeatures(); return;
         }
-        var raw = JsonNode.Parse(_storage.Read(ProfileSyncFile) ?? "{}") as JsonObject ?? new JsonObject();
-        var states = raw;
+        var states = JsonNode.Parse(_storage.Read(ProfileSyncFile) ?? "{}") as JsonObject ?? new JsonObject();
         var key = ServerConnection.Destination(home).IdentityKey;
         var state = states[key] as JsonObject;
         bool sameAccount = state?["playerId"]?.GetValue<string>() == playerId;
@@ -371,10 +370,9 @@ public partial class Main : Node2D
         label.SizeFlagsHorizontal = Control.SizeFlags.ShrinkBegin;
         label.SizeFlagsVertical = Control.SizeFlags.ShrinkCenter;
         toggle = Ui.GlyphButton(row, "Eye", "", () => {
-            var secrets = RevealedSecrets;
             // Add fails when the key is already present, so the same click toggles it back to
             // hidden.
-            if (!secrets.Add(key)) secrets.Remove(key);
+            if (!RevealedSecrets.Add(key)) RevealedSecrets.Remove(key);
             Show();
         }, Ui.Tone.Icon, size >= 24 ? 40 : 30, size >= 24 ? 22 : 16);
         Show();
