@@ -119,7 +119,7 @@ public partial class Main : Node2D
 		// Deferred so the first preview runs after the controls are in the tree and sized, and
 		// after _generatorPreview is assigned below.
 		CallDeferred(MethodName.RefreshGeneratorPreview);
-		_generatorPreview = (Action)Refresh;
+		_generatorPreview = Refresh;
 	}
 
 	private void ExportMap(GameOptions options)
