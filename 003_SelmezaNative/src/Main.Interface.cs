@@ -366,7 +366,7 @@ public partial class Main
             // keyed by the hash of the rewind base state.
             if (victory && !_multiplayer && _local.Session?.Rewind is { } earned
                 && _monetization.Earn(CoreJson.StateHash(earned.Base)))
-                Label(box, Loc.T("godot.game.result.charge_banked", _monetization.Banked, 3), 11)
+                Label(box, Loc.T("godot.game.result.charge_banked", _monetization.Banked, Monetization.MaxBanked), 11)
                     .Modulate = BoardView.Gold;
             Button(box, Loc.T("godot.game.result.explore"), () =>
             {

@@ -365,8 +365,8 @@ public partial class Main
 		var seats = _network.Room?.Seats.Where(seat => seat.PlayerId != null && seat.Seat != _network.MySeat).ToArray() ?? [];
 		foreach (var seat in seats) recipient.AddItem(seat.DisplayName, -1);
 		composer.AddChild(recipient);
-		recipient.Visible = _chatChannel == 2;
-		channel.ItemSelected += index => { _chatChannel = (int)index; recipient.Visible = index == 2; };
+		recipient.Visible = (ChatChannel)_chatChannel == ChatChannel.Whisper;
+		channel.ItemSelected += index => { _chatChannel = (int)index; recipient.Visible = (ChatChannel)index == ChatChannel.Whisper; };
 		var line = new HBoxContainer();
 		parent.AddChild(line);
 		var text = Entry(line, _chatDraft, Loc.T("godot.main.chat.placeholder"));
@@ -377,7 +377,7 @@ public partial class Main
 		{
 			var message = text.Text.Trim();
 			if (message.Length == 0) return;
-			_network.Chat(message, ((ChatChannel)channel.Selected).ToString().ToLowerInvariant(), channel.Selected == 2 && seats.Length != 0 ? seats[recipient.Selected].PlayerId : null);
+			_network.Chat(message, ((ChatChannel)channel.Selected).ToString().ToLowerInvariant(), (ChatChannel)channel.Selected == ChatChannel.Whisper && seats.Length != 0 ? seats[recipient.Selected].PlayerId : null);
 			// Clearing the draft too stops the rebuilt chat from restoring a message that was
 			// already sent.
 			text.Text = _chatDraft = "";
