@@ -528,7 +528,7 @@ public partial class Main : Node2D
 			while (enumerator.MoveNext())
 			{
 				AtlasMapScope entry = new AtlasMapScope();
-				entry.scope = scope;
+				entry.search = scope;
 				entry.map = enumerator.Current;
 				(Button(list, (entry.map.Id == "greenreach") ? Loc.T("godot.main.atlas.map.greenreach") : entry.map.Name, entry.Preview, disabled: false)).TooltipText = entry.map.Description ?? "";
 			}
@@ -571,11 +571,11 @@ public partial class Main : Node2D
 	{
 		public MapInfo map;
 
-		public AtlasQueryScope scope;
+		public AtlasQueryScope search;
 
 		internal void Preview()
 		{
-			scope.atlas.main.PreviewMap(new GameOptions
+			search.atlas.main.PreviewMap(new GameOptions
 			{
 				Map = map.Id,
 				Seed = map.Id,
