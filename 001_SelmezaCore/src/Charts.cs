@@ -48,7 +48,6 @@ public static class Charts
     // Engine errors that repeat a check already reported here.
     private static readonly string[] Repeats =
         ["content.map.too_few_factions", "content.chart.isolated_colony", "content.setup.human_seats"];
-    private static readonly (int, int)[] Directions = [(1, 0), (0, 1), (-1, 1), (-1, 0), (0, -1), (1, -1)];
 
     static bool IsSpace(Cell cell) => cell.Space && !cell.Nebula;
 
@@ -157,7 +156,7 @@ public static class Charts
                 if (!stretch.TryAdd(start, start)) continue;
                 var queue = new List<int> { start };
                 for (int head = 0; head < queue.Count; head++)
-                    foreach (var (dx, dy) in Directions)
+                    foreach (var (dx, dy) in GameEngine.Directions)
                     {
                         // Six neighbours on a skewed grid: (-1,1) and (1,-1) are the diagonals, so
                         // a cell at (2,3) touches (1,4) and (3,2) but not (3,4).

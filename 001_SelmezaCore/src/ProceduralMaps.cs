@@ -3,8 +3,6 @@ namespace Selmeza.Core;
 /// <summary>Seeded hex maps with shaped landmasses, faction starts, scattered claims and map objects.</summary>
 public static class ProceduralMaps
 {
-    private const string Owners = "GYPBRUHIJKLMOQSV";
-    private const string Towns = "0123456789abcdef";
     public static readonly IReadOnlyDictionary<string, (int Width, int Height)> Sizes = new Dictionary<string, (int, int)>
     {
         ["small"] = (21, 15), ["medium"] = (27, 19), ["large"] = (35, 25)
@@ -216,7 +214,7 @@ public static class ProceduralMaps
             start.AddRange(rng.Shuffle(Neighbors(townList[order]).Where(n => At(n) == 'N')).Take(3));
             // Colours are temporary here; the owner is assigned again below after scrub and
             // seating, but the cells already block scrub and claims.
-            foreach (var cell in start) grid[cell.Y][cell.X] = Owners[order % players];
+            foreach (var cell in start) grid[cell.Y][cell.X] = GameEngine.OwnerSymbols[order % players];
             starts.Add(new Start { Town = townList[order], Cells = start });
         }
 
@@ -243,8 +241,8 @@ public static class ProceduralMaps
             int owner = seating[slot];
             var start = starts[index];
             factionTowns[owner].Add(start.Town);
-            foreach (var cell in start.Cells) grid[cell.Y][cell.X] = Owners[owner];
-            grid[start.Town.Y][start.Town.X] = Towns[owner];
+            foreach (var cell in start.Cells) grid[cell.Y][cell.X] = GameEngine.OwnerSymbols[owner];
+            grid[start.Town.Y][start.Town.X] = GameEngine.TownSymbols[owner];
         }
 
         int claimedRounds = 0;
@@ -256,7 +254,7 @@ public static class ProceduralMaps
             int rounds = (int)(claimCandidates.Count * share / players);
             int anchorEvery = 3 + (int)(scatter.Next() * 4);
             // Each faction's candidate list leaves out cells next to its own start cells or town.
-            List<Claim> Scattered(int owner) => claimCandidates.Select(c => (Cell: c, Neighbors: Neighbors(c).ToList(), Jitter: scatter.Next() * 4)).Where(x => !x.Neighbors.Any(n => At(n) == Owners[owner] || At(n) == Towns[owner])).Select(x => new Claim(x.Cell, x.Jitter, x.Neighbors)).ToList();
+            List<Claim> Scattered(int owner) => claimCandidates.Select(c => (Cell: c, Neighbors: Neighbors(c).ToList(), Jitter: scatter.Next() * 4)).Where(x => !x.Neighbors.Any(n => At(n) == GameEngine.OwnerSymbols[owner] || At(n) == GameEngine.TownSymbols[owner])).Select(x => new Claim(x.Cell, x.Jitter, x.Neighbors)).ToList();
             var available = Enumerable.Range(0, players).Select(Scattered).ToArray();
             var allocation = new Dictionary<(int X, int Y), int>();
             var claimed = Enumerable.Range(0, players).Select(_ => new List<(int X, int Y)>()).ToArray();
@@ -315,7 +313,7 @@ public static class ProceduralMaps
                 claimedRounds++;
             }
             for (int owner = 0; owner < players; owner++)
-                foreach (var cell in claimed[owner]) grid[cell.Y][cell.X] = Owners[owner];
+                foreach (var cell in claimed[owner]) grid[cell.Y][cell.X] = GameEngine.OwnerSymbols[owner];
         }
 
         var objects = new List<GeneratedObject>();
