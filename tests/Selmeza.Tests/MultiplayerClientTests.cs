@@ -157,6 +157,7 @@ public class MultiplayerClientTests
 		ann.Run("press Host controls");
 		ann.Run("press Pause");
 		Until(bob.Run, "\"Paused\"");
+		Until(ann.Run, "Button \"Resume\"\n");
 		ann.Run("press Resume");
 		for (var round = 1; round < 3; round++) { EndTurn(ann.Run); EndTurn(bob.Run); }
 		Until(ann.Run, "Label \"11\"");
