@@ -59,7 +59,8 @@ public partial class Control : CanvasItem
 	}
 	public Vector2 Size
 	{
-		get { var p = ParentSize; var pos = Position; return new(_anchor[2] * p.X + _offset[2] - pos.X, _anchor[3] * p.Y + _offset[3] - pos.Y); }
+		// The parent's size is read once: a Position read here would read it again, at every level of the tree.
+		get { var p = ParentSize; return new((_anchor[2] - _anchor[0]) * p.X + _offset[2] - _offset[0], (_anchor[3] - _anchor[1]) * p.Y + _offset[3] - _offset[1]); }
 		set
 		{
 			var old = Size; var p = ParentSize; var pos = Position;
