@@ -64,7 +64,12 @@ public class AccountClientTests(AccountClientTests.Server server) : IClassFixtur
 	}
 
 	static void Quit(Host host) { Assert.Empty(host.Errors); host.Run("quit"); }
-	static void EndTurn(Host host) => Run(host, "press END TURN", "wait 10", "key Right", "key Enter");
+	// The continued game may still be loading: without its END TURN button the press is lost and the keys after it go astray.
+	void EndTurn(Host host)
+	{
+		Until(host, "\"END TURN\"");
+		Run(host, "press END TURN", "wait 10", "key Right", "key Enter");
+	}
 
 	[Fact]
 	public void AGuestSavesProgressWithAnEmailCodeAndDeletesTheAccount()
@@ -129,7 +134,7 @@ public class AccountClientTests(AccountClientTests.Server server) : IClassFixtur
 		Until(host, "\"END THE TURN\"");
 		Run(host, "press END TURN");
 		Until(host, () => (host.Run("press CONTINUE") + host.Run("show")).Contains("\"Lesson complete\""));
-		Logged(host, mark, @"charts 1 in");
+		Logged(host, mark, @"charts 1 in[\s\S]*charts 2 in");
 		Logged(host, mark, @"name Pia, age adult, tutorials \[moving\]");
 		Quit(host);
 		host = ClientHost.Start(b, Server.Arg);

@@ -16,4 +16,12 @@ public static class ClientHost
 		host.Start(["--user-dir", userDir, "--", .. gameArgs]);
 		return host;
 	}
+
+	/// <summary>Runs frames until what the screen shows passes the check, giving real time between tries: the bots plan on the thread pool.</summary>
+	public static string Until(Host host, Func<string, bool> seen)
+	{
+		var shown = host.Run("show");
+		for (var i = 0; i < 1000 && !seen(shown); i++) { Thread.Sleep(10); host.Run("wait 30"); shown = host.Run("show"); }
+		return shown;
+	}
 }

@@ -33,9 +33,8 @@ public class PlayClientTests
 	{
 		host.Run("key Enter");
 		if (host.Run("show").Contains("\"Orders remain\"")) { host.Run("key Right"); host.Run("key Enter"); }
-		var hud = "";
-		for (var i = 0; i < 200 && !hud.Contains("\"Your turn\"") && !hud.Contains("\"Defeat\""); i++) { host.Run("wait 30"); hud = host.Run("show"); }
-		return hud;
+		host.Run("wait 30");
+		return ClientHost.Until(host, hud => hud.Contains("\"Your turn\"") || hud.Contains("\"Defeat\""));
 	}
 
 	[Fact]

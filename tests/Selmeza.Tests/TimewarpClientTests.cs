@@ -24,7 +24,7 @@ public class TimewarpClientTests
 	static void EndTurn(Host host)
 	{
 		Run(host, "press END TURN", "key Right", "key Enter");
-		for (var i = 0; i < 100 && !host.Run("show").Contains("\"Your turn\""); i++) host.Run("wait 30");
+		ClientHost.Until(host, shown => shown.Contains("\"Your turn\""));
 	}
 
 	static Host Frontier(string dir, params string[] args)
@@ -55,8 +55,8 @@ public class TimewarpClientTests
 		Assert.Contains("\"Move your ship from the tile next to your colony onto the empty tile to its right.\"", host.Run("show"));
 		Click(host, -1, 0); Click(host, 0, 0);
 		Assert.Contains("\"END THE TURN\"", host.Run("show"));
-		Run(host, "press END TURN", "wait 90");
-		Assert.Contains("\"YOUR RIVAL\"", host.Run("show"));
+		host.Run("press END TURN");
+		Assert.Contains("\"YOUR RIVAL\"", ClientHost.Until(host, shown => shown.Contains("\"YOUR RIVAL\"")));
 		Click(host, 3, -2); // the rival's scripted move
 		Assert.Matches("Label \"Rival\"\\s+Label \"Open space\"\\s+Label \"Scout wing \\(strength 1\\)\"", host.Run("show"));
 		Run(host, "press CONTINUE", "wait 3");
