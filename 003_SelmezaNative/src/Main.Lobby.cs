@@ -15,6 +15,7 @@ public partial class Main
 		_lobbySubmittedMap = null;
 		_lobbySetup = null;
 		_lobbySetupSlot = null;
+		_menu = true;
 		SetSurface("room");
 		Clear(_panel);
 		Clear(_selectionHeader);

@@ -172,6 +172,10 @@ public class MultiplayerClientTests
 		Assert.Contains("\"Defeat\"", Until(bob.Run, "Ann won in 3 rounds."));
 		foreach (var step in new[] { "press Explore the map", "press Room settings", "press New lobby" }) ann.Run(step);
 		Until(bob.Run, "45 s per turn · Waiting");
+		Until(ann.Run, "\"START\"\n");
+		ann.Run("press START");
+		Until(ann.Run, "Back to the board");
+		Until(bob.Run, "\"WAITING\"");
 		Assert.Empty(ann.Errors);
 		ann.Run("quit");
 	}
