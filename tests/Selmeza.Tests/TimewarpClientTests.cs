@@ -56,7 +56,7 @@ public class TimewarpClientTests
 		Click(host, -1, 0); Click(host, 0, 0);
 		Assert.Contains("\"END THE TURN\"", host.Run("show"));
 		host.Run("press END TURN");
-		Assert.Contains("\"YOUR RIVAL\"", ClientHost.Until(host, shown => shown.Contains("\"YOUR RIVAL\"")));
+		Assert.Contains("\"YOUR RIVAL\"", ClientHost.Until(host, shown => shown.Contains("\"YOUR RIVAL\"") && shown.Contains("\"Your turn\"")));
 		Click(host, 3, -2); // the rival's scripted move
 		Assert.Matches("Label \"Rival\"\\s+Label \"Open space\"\\s+Label \"Scout wing \\(strength 1\\)\"", host.Run("show"));
 		Run(host, "press CONTINUE", "wait 3");
